@@ -1,0 +1,30 @@
+using System.Diagnostics;
+using ReSI.Models;
+
+namespace ReSI.SSH
+{
+    class SshNetSh
+    {
+        /// <summary>
+        /// Starts netsh elevated through the shell, which may show a consent prompt, blocks until
+        /// it exits and returns its exit code; runas requires UseShellExecute.
+        /// </summary>
+        public static int Run(string args)
+        {
+            var p = new ProcessStartInfo("netsh", args)
+            {
+                Verb = "runas",
+                UseShellExecute = true,
+                CreateNoWindow = true,
+                WindowStyle = ProcessWindowStyle.Hidden
+            };
+
+            Logging.Info("Running '{0}' '{1}'", p.FileName, p.Arguments);
+            var e = new Process {StartInfo = p};
+            e.Start();
+            e.WaitForExit();
+            Logging.Info("ExitCode of '{0}' '{1}': {2}", p.FileName, p.Arguments, e.ExitCode);
+            return e.ExitCode;
+        }
+    }
+}
