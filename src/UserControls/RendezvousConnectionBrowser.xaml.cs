@@ -74,7 +74,7 @@ namespace ReSI.UserControls
                         }
                         else
                         {
-                            if (Settings.Default.ActivateHistory)
+                            if (Properties.Settings.Default.ActivateHistory)
                             {
                                 var vm = new AskReasonViewModel {Connecting = true, AskReason = true};
                                 var reasonDialog = new AskReasonView
@@ -109,7 +109,7 @@ namespace ReSI.UserControls
                     }
                     else
                     {
-                        if (Settings.Default.ActivateHistory)
+                        if (Properties.Settings.Default.ActivateHistory)
                         {
                             var vm = new AskReasonViewModel {Connecting = true, AskReason = true};
                             var reasonDialog = new AskReasonView

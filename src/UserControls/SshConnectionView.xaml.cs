@@ -94,7 +94,7 @@ namespace ReSI.UserControls
                 if (!forwarding.RemoteStatus.HasValue || !forwarding.RemoteStatus.Value) return;
                 if (forwarding.Command == null)
                 {
-                    Logging.Error(Resources.CommandEmpty, true);
+                    Logging.Error(ReSI_Resources.Properties.Resources.CommandEmpty, true);
                     return;
                 }
 

@@ -67,7 +67,7 @@ namespace ReSI.Views
                 if (result != true) return;
 
                 File.WriteAllText(savefile.FileName, viewmodel.LogData);
-                Logging.Info(String.Format(Resources.SavedFile, savefile.FileName));
+                Logging.Info(String.Format(ReSI_Resources.Properties.Resources.SavedFile, savefile.FileName));
             }
             catch (Exception exception)
             {

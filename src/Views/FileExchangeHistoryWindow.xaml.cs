@@ -75,11 +75,11 @@ namespace ReSI.Views
         {
             var tdOpts = new TaskDialogOptions
             {
-                Title = Resources.AskReallyRemove,
+                Title = ReSI_Resources.Properties.Resources.AskReallyRemove,
                 MainInstruction =
-                    String.Format(Resources.ReallyRemove, multiple ? Resources.Files : Resources.File,
+                    String.Format(ReSI_Resources.Properties.Resources.ReallyRemove, multiple ? ReSI_Resources.Properties.Resources.Files : ReSI_Resources.Properties.Resources.File,
                         filename),
-                CustomButtons = new[] { Resources._Yes, Resources._No },
+                CustomButtons = new[] { ReSI_Resources.Properties.Resources._Yes, ReSI_Resources.Properties.Resources._No },
                 MainIcon = VistaTaskDialogIcon.Information,
                 Owner = this
             };
@@ -126,7 +126,7 @@ namespace ReSI.Views
                 var dialog = new System.Windows.Forms.FolderBrowserDialog
                 {
                     ShowNewFolderButton = true,
-                    Description = Resources.DownloadFilesDescription
+                    Description = ReSI_Resources.Properties.Resources.DownloadFilesDescription
                 };
                 var result = dialog.ShowDialog(this.GetIWin32Window());
 

@@ -27,7 +27,7 @@ namespace ReSI.Views
             // done.
             if (!viewmodel.CanCancel && !viewmodel.IsDone)
             {
-                Logging.Error(Resources.CannotCancel);
+                Logging.Error(ReSI_Resources.Properties.Resources.CannotCancel);
                 e.Cancel = true;
                 return;
             }

@@ -59,7 +59,7 @@ namespace ReSI.Views
                             {
                                 var ve1 = new ValidationError(new ExceptionValidationRule(),
                                                           memberBining,
-                                                          Resources.InvalidPrivateKey, null);
+                                                          ReSI_Resources.Properties.Resources.InvalidPrivateKey, null);
                                 // MarkInvalid shows the error template without touching the
                                 // source, so an invalid value never reaches the Role.
                                 Validation.MarkInvalid(memberBining, ve1);
@@ -76,7 +76,7 @@ namespace ReSI.Views
                             {
                                 var ve = new ValidationError(new ExceptionValidationRule(),
                                                              memberBining,
-                                                             Resources.Mandatory, null);
+                                                             ReSI_Resources.Properties.Resources.Mandatory, null);
                                 Validation.MarkInvalid(memberBining, ve);
                                 error = true;
                             }
