@@ -71,6 +71,69 @@ namespace ReSI.ViewModels
         [DllImport("shell32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         public static extern void SHChangeNotify(uint wEventId, uint uFlags, IntPtr dwItem1, IntPtr dwItem2);
         #endregion
+
+        #region constructor
+        /// <summary>
+        /// Also used by XmlSerializer, which then adds the saved items to these collections. The
+        /// settings are read into the fields, so no setter saves or loads anything here.
+        /// </summary>
+        public MainWindowViewModel()
+        {
+            RendezvousConnections = new ObservableCollection<RendezvousConnection>();
+            RendezvousConnections.CollectionChanged += UpdateListEvents<RendezvousConnection>;
+            RendezvousConnections.CollectionChanged += SelectSshConnection;
+            Maintainers = new ObservableCollection<Maintainer>();
+            Maintainers.CollectionChanged += UpdateListEvents<Maintainer>;
+            Operators = new ObservableCollection<Operator>();
+            Operators.CollectionChanged += UpdateListEvents<Operator>;
+            Commands = new ObservableCollection<Command>();
+            Commands.CollectionChanged += UpdateListEvents<Command>;
+
+            Documents = new ObservableCollection<RendezvousConnectionViewModel>();
+            Tools = new ObservableCollection<NotifyModel>();
+            AllCommands = new ObservableCollection<Command>();
+            Plugins = new ObservableCollection<Plugin>();
+            Plugins.CollectionChanged += Plugins_CollectionChanged;
+            // The default theme is the settings' default value; without a running Application
+            // (for example under tests) nothing is merged, so it gets no dictionary.
+            string defaulttheme = Properties.Settings.Default.Properties["Theme"].DefaultValue.ToString();
+            Themes = new ObservableCollection<Theme>
+            {
+                new Theme(defaulttheme, Application.Current == null ? null : new ResourceDictionary
+                {
+                    Source = new Uri(App.Component + "Themes/Theme.xaml", UriKind.RelativeOrAbsolute)
+                })
+            };
+            IconSets = new ObservableCollection<string> { "Default", "Bunt" };
+            HistoryEntries = new ObservableCollection<HistoryEntry>(HistoryCsv.ReadHistoryEntries());
+            HistoryEntries.CollectionChanged += HistoryEntries_CollectionChanged;
+            Terminals = new ObservableCollection<SshTerminal>();
+            Interfaces = SshMappingInterface.GetNetworkInterfacesDescription();
+
+            // A new config starts with this limit; e.g. 12 forwardings with a limit of 10 start
+            // only the autostart ones (SshConnection.Start).
+            MaximumForwardings = 10;
+            AutoSave = true;
+            var version = Assembly.GetExecutingAssembly().GetName().Version;
+            Version = version.ToString(3);
+            Build = version.Revision.ToString();
+
+            _pkcs11ApiDll = Properties.Settings.Default.Pkcs11ApiDll;
+            _associateFileExtension = Properties.Settings.Default.AssociateFileExtension;
+            _sshDebug = Properties.Settings.Default.SshDebug;
+            _activateHistory = Properties.Settings.Default.ActivateHistory;
+            _useOwnVnc = Properties.Settings.Default.UseOwnVnc;
+            _showDetails = Properties.Settings.Default.ShowDetails;
+            _mappingInterface = Properties.Settings.Default.MappingInterface;
+            _redirectionHost = Properties.Settings.Default.RedirectionHost;
+            _redirectionPort = Properties.Settings.Default.RedirectionPort;
+            _httpProxy = Properties.Settings.Default.HttpProxy;
+            _useProxy = (SshProxyTypes)Properties.Settings.Default.UseProxy;
+            _ldapUsername = Properties.Settings.Default.LdapUsername;
+            _sshTimeout = Properties.Settings.Default.SshTimeout;
+            _sshCommandTimeout = Properties.Settings.Default.SshCommandTimeout;
+        }
+        #endregion
         
         #region methods
         
