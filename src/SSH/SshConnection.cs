@@ -322,10 +322,10 @@ namespace ReSI.SSH
                                 RSAParameters par = ((RSACryptoServiceProvider) x509.PublicKey.Key).ExportParameters(false);
                                 // RSAParameters holds the exponent in big-endian order, while the
                                 // SSH.NET BigInteger constructor takes little-endian bytes, so the
-                                // arrays are reversed. The leading 1 forces a positive value even
-                                // when the top bit of the first byte is set.
-                                var exp = new Renci.SshNet.Common.BigInteger(1, par.Exponent.Reverse().ToArray());
-                                var mod = new Renci.SshNet.Common.BigInteger(1, par.Modulus.Reverse().ToArray());
+                                // arrays are reversed. The zero byte appended on top keeps the value
+                                // positive even when the top bit of the first byte is set.
+                                var exp = new Renci.SshNet.Common.BigInteger(par.Exponent.Reverse().Concat(new byte[] {0}).ToArray());
+                                var mod = new Renci.SshNet.Common.BigInteger(par.Modulus.Reverse().Concat(new byte[] {0}).ToArray());
 
                                 var searchTemplate2 = new List<Pkcs11ObjectAttribute>
                                     {
@@ -368,8 +368,8 @@ namespace ReSI.SSH
                                 // The PKCS#11 public exponent and modulus attributes are
                                 // big-endian too, so they are reversed the same way as the
                                 // certificate parameters above.
-                                var pubExp = new Renci.SshNet.Common.BigInteger(1, attributes[1].GetValueAsByteArray().Reverse().ToArray());
-                                var pubMod = new Renci.SshNet.Common.BigInteger(1, attributes[2].GetValueAsByteArray().Reverse().ToArray());
+                                var pubExp = new Renci.SshNet.Common.BigInteger(attributes[1].GetValueAsByteArray().Reverse().Concat(new byte[] {0}).ToArray());
+                                var pubMod = new Renci.SshNet.Common.BigInteger(attributes[2].GetValueAsByteArray().Reverse().Concat(new byte[] {0}).ToArray());
                                 string idAsHex = ByteArrayToHexString(id);
 
                                 var searchTemplate2 = new List<Pkcs11ObjectAttribute>
