@@ -143,6 +143,8 @@ namespace ReSI.CSV
 				{
 					Logging.Debug("Writing CSV Header to: " + filename);
 					writer.WriteHeader(typeof(HistoryEntry));
+					// The header stays in the writer's record buffer until the row is ended.
+					writer.NextRecord();
 					csv.Flush();
 					csv.Close();
 				}

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using ReSI.Models;
 using ReSI.ViewModels;
 using ReSI_Resources.Properties;
 

@@ -111,7 +111,7 @@ namespace ReSI.UserControls.Settings
 
             if (button != null)
             {
-                // The Tag is bound to LicenseUrl, so a plugin without one throws here, outside the
+                // The Tag is bound to License, so a plugin without one throws here, outside the
                 // try.
                 var link = button.Tag.ToString();
 
