@@ -34,9 +34,9 @@ namespace ReSI.ViewModels
 
         public void CancelSearch()
         {
-            // Valid only with the SshConnection constructor; with the settings constructor
-            // SshConnection is null.
-            SshConnection.CancelSmartCardSearch();
+            // Only the SshConnection constructor gives a search to cancel; with the settings
+            // constructor SshConnection is null and the window waits for the reader.
+            if (SshConnection != null) SshConnection.CancelSmartCardSearch();
         }
     }
 }

@@ -18,12 +18,13 @@ namespace ReSI.Views
         {
             _viewmodel = Application.Current.MainWindow.DataContext as MainWindowViewModel;
 
-            // Without the configuration lock the window closes at once and clears the view model,
-            // so the Closed handler neither imports nor saves nor releases a lock it never took.
+            // Without the configuration lock the window closes as soon as it is shown (the caller
+            // shows it right after construction) and clears the view model, so the Closed handler
+            // neither imports nor saves nor releases a lock it never took.
             if (!XmlConfigurator.GetLock(_viewmodel))
             {
                 _viewmodel = null;
-                Close();
+                Loaded += (sender, args) => Close();
                 return;
             }
 
