@@ -6,6 +6,9 @@ namespace ReSI.SSH.Pkcs11
     // No unsafe types here (such as void********), because of CLR new 'security features' -> MaxMem exception
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    internal delegate Ckr CloseSessionDelegate(uint session);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal delegate Ckr DecryptDelegate(uint session, byte[] encryptedData, uint encryptedDataLen, byte[] data, ref uint dataLen);
 
     /// <summary>
