@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Web;
 using System.Windows.Threading;
 using System.Xml;
 using System.Xml.Linq;

@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Web;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -90,7 +91,7 @@ namespace ReSI.Views
                 upDownload.Loader.Cancel();
 
             if (viewmodel.UsedSshForwarding.IsConnected)
-                viewmodel.SshConnection.StopForwarding(viewmodel.UsedSshForwarding);
+                viewmodel.SshConnection.StopForwarding(viewmodel.UsedSshForwarding, true);
         }
 
         private void FileExchangeWindow_OnDrop(object sender, DragEventArgs e)
@@ -176,7 +177,7 @@ namespace ReSI.Views
 
                 Logging.Debug("BaseUrl: " + baseurl);
 
-                viewmodel.SshConnection.StartForwarding(viewmodel.UsedSshForwarding, dynamic: true);
+                viewmodel.SshConnection.StartForwarding(viewmodel.UsedSshForwarding, true);
 
                 viewmodel.BaseUrl = baseurl;
                 viewmodel.Refresh();
