@@ -18,32 +18,25 @@ namespace ReSI.Tests
 {
     /// <summary>
     /// The config store and .resi files as MainWindow uses them: XmlConfigurator, ConfigCrypto,
-    /// Importer, Exporter and MainWindowViewModel. MainWindowViewModel.ReSIFolder() lies under the
-    /// ApplicationData folder, which Mono takes from XDG_CONFIG_HOME.
+    /// Importer, Exporter and MainWindowViewModel.
     /// </summary>
     [Collection("AppState")]
-    public class ConfigTests : IDisposable
+    public class ConfigTests : TempAppFolder
     {
-        private readonly string _root;
-        private readonly string _oldConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
         private readonly string _oldReadOnly = Environment.GetEnvironmentVariable("RESI_READONLY");
         private readonly SecureString _oldConfigPassword = MainWindow.ConfigPassword;
 
         public ConfigTests()
         {
-            _root = Path.Combine(Path.GetTempPath(), "resi-config-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(_root);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_root, "config"));
             AppEnvironment.SetReadonly(false);
             SetConfigPassword("config password");
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _oldConfigHome);
             Environment.SetEnvironmentVariable("RESI_READONLY", _oldReadOnly);
             typeof(MainWindow).GetProperty("ConfigPassword").SetValue(null, _oldConfigPassword);
-            Directory.Delete(_root, true);
+            base.Dispose();
         }
 
         #region Helpers
@@ -77,7 +70,7 @@ namespace ReSI.Tests
 
         private string Export(RendezvousConnection rcon, string password)
         {
-            string file = Path.Combine(_root, "Plant.resi");
+            string file = Path.Combine(Root, "Plant.resi");
             using (var exporter = new Exporter())
             {
                 exporter.PasswordNeeded += (s, e) => e.Passphrase = ConfigCrypto.ToSecureString(password);
@@ -414,7 +407,7 @@ namespace ReSI.Tests
         [Fact]
         public void CommandStart_ReplacesHostAndPortOrGivesNull()
         {
-            string output = Path.Combine(_root, "out");
+            string output = Path.Combine(Root, "out");
             var command = new Command(0, "echo", "/bin/sh", "-c \"echo %HOST% %PORT% >> " + output + "\"");
 
             using (var process = command.Start(new SshForwarding { LocalBound = "127.0.0.3", LocalPort = 5900 }))
@@ -423,7 +416,7 @@ namespace ReSI.Tests
                 Assert.True(process.WaitForExit(10000));
 
             Assert.Equal(new[] { "127.0.0.3 5900", "10.0.0.5 3389" }, File.ReadAllLines(output));
-            Assert.Null(new Command(1, "none", Path.Combine(_root, "missing"), "").Start(new L2tpTarget()));
+            Assert.Null(new Command(1, "none", Path.Combine(Root, "missing"), "").Start(new L2tpTarget()));
         }
 
         #endregion

@@ -18,28 +18,9 @@ namespace ReSI.Tests
     /// its rules are tested through the two predicates the filter calls.
     /// </summary>
     [Collection("AppState")]
-    public class HistoryTests : IDisposable
+    public class HistoryTests : TempAppFolder
     {
-        private readonly string _root;
-        private readonly string _oldConfigHome;
-
         private static readonly DateTime Monday = new DateTime(2024, 3, 4, 9, 0, 0);
-
-        public HistoryTests()
-        {
-            // MainWindowViewModel.ReSIFolder() lies under the ApplicationData folder, which Mono
-            // takes from XDG_CONFIG_HOME.
-            _root = Path.Combine(Path.GetTempPath(), "resi-history-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(_root);
-            _oldConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_root, "config"));
-        }
-
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _oldConfigHome);
-            Directory.Delete(_root, true);
-        }
 
         #region Helpers
 
@@ -100,7 +81,7 @@ namespace ReSI.Tests
         [Fact]
         public void SaveSelected_WritesOnlyThoseEntriesToTheChosenFile()
         {
-            var file = Path.Combine(_root, "export.csv");
+            var file = Path.Combine(Root, "export.csv");
             var viewModel = new HistoryViewModel { HistoryEntries = new ObservableCollection<HistoryEntry>() };
             viewModel.HistoryEntries.Add(Entry("alice", Monday, Monday.AddHours(1)));
             viewModel.HistoryEntries.Add(Entry("bob", Monday, null));
@@ -135,7 +116,7 @@ namespace ReSI.Tests
         [Fact]
         public void Csv_EmptyHistoryKeepsItsHeader()
         {
-            var file = Path.Combine(_root, "empty.csv");
+            var file = Path.Combine(Root, "empty.csv");
 
             HistoryCsv.WriteHistoryEntries(new List<HistoryEntry>(), file);
 

@@ -18,27 +18,8 @@ namespace ReSI.Tests
     /// Plugins list that Install and the deinstaller change.
     /// </summary>
     [Collection("AppState")]
-    public class PluginTests : IDisposable
+    public class PluginTests : TempAppFolder
     {
-        private readonly string _root;
-        private readonly string _oldConfigHome;
-
-        public PluginTests()
-        {
-            // MainWindowViewModel.ReSIFolder() lies under the ApplicationData folder, which Mono
-            // takes from XDG_CONFIG_HOME.
-            _root = Path.Combine(Path.GetTempPath(), "resi-plugins-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(_root);
-            _oldConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_root, "config"));
-        }
-
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _oldConfigHome);
-            Directory.Delete(_root, true);
-        }
-
         #region Helpers
 
         private static string CommandInfo(string name, string version, params string[] commandNames)
@@ -51,7 +32,7 @@ namespace ReSI.Tests
 
         private string Zip(string fileName, string info, params string[] files)
         {
-            var path = Path.Combine(_root, fileName);
+            var path = Path.Combine(Root, fileName);
             using (var zip = new ZipFile())
             {
                 if (info != null) zip.AddEntry(PluginInfoFile.Filename, info);
@@ -186,7 +167,7 @@ namespace ReSI.Tests
         [Fact]
         public void NotAZip_IsRefused()
         {
-            var file = Path.Combine(_root, "plugin.zip");
+            var file = Path.Combine(Root, "plugin.zip");
             File.WriteAllText(file, "no zip");
 
             var error = Assert.Throws<PluginException>(() => new PluginInstaller(file));
@@ -201,8 +182,8 @@ namespace ReSI.Tests
         [Fact]
         public void InfoFile_ResolvesPathsIntoThePluginFolder()
         {
-            var file = Path.Combine(_root, PluginInfoFile.Filename);
-            var absolute = Path.Combine(_root, "bin", "tool.exe");
+            var file = Path.Combine(Root, PluginInfoFile.Filename);
+            var absolute = Path.Combine(Root, "bin", "tool.exe");
             File.WriteAllText(file,
                 "<plugin name=\"Tools\" version=\"2.1.3\" type=\"Commands\" license=\"LICENSE.txt\" description=\"d\" size=\"42\">" +
                 "<command name=\"Rel\" exe=\"viewer.exe\" args=\"a\" /><command name=\"Abs\" exe=\"" + absolute + "\" args=\"b\" /></plugin>");
@@ -222,7 +203,7 @@ namespace ReSI.Tests
         [Fact]
         public void InfoFile_ThemeKeepsItsSourceAndAWebLicense()
         {
-            var file = Path.Combine(_root, PluginInfoFile.Filename);
+            var file = Path.Combine(Root, PluginInfoFile.Filename);
             File.WriteAllText(file, "<plugin name=\"Dark\" version=\"1.0\" type=\"THEME\" source=\"Dark.xaml\" license=\"https://example.org/license\" />");
 
             var plugin = PluginInfoFile.Read(file);
@@ -235,7 +216,7 @@ namespace ReSI.Tests
         [Fact]
         public void InfoFile_VersionsCompareAsNumbers()
         {
-            var file = Path.Combine(_root, PluginInfoFile.Filename);
+            var file = Path.Combine(Root, PluginInfoFile.Filename);
             File.WriteAllText(file, CommandInfo("Tools", "1.10"));
             var newer = PluginInfoFile.Read(file);
             File.WriteAllText(file, CommandInfo("Tools", "1.9"));
