@@ -15,8 +15,7 @@ using Xceed.Wpf.AvalonDock.Layout;
 namespace Xceed.Wpf.AvalonDock
 {
     /// <summary>
-    /// Shows each item of DocumentsSource and AnchorablesSource through a data template: the
-    /// LayoutItemTemplate, else the LayoutItemTemplateSelector, else the DataTemplate whose
+    /// Shows each item of DocumentsSource and AnchorablesSource through the DataTemplate whose
     /// DataType is the item's type, found in the resources as usual.
     /// The root element of an item's template names the item with the attached properties
     /// DockingManager.ContentId (the name in a saved layout) and DockingManager.Title (its header).
@@ -44,14 +43,6 @@ namespace Xceed.Wpf.AvalonDock
             DependencyProperty.Register("ActiveContent", typeof(object), typeof(DockingManager),
                                         new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
                                                                       OnActiveContentChanged));
-
-        public static readonly DependencyProperty LayoutItemTemplateProperty =
-            DependencyProperty.Register("LayoutItemTemplate", typeof(DataTemplate), typeof(DockingManager),
-                                        new FrameworkPropertyMetadata(null));
-
-        public static readonly DependencyProperty LayoutItemTemplateSelectorProperty =
-            DependencyProperty.Register("LayoutItemTemplateSelector", typeof(DataTemplateSelector), typeof(DockingManager),
-                                        new FrameworkPropertyMetadata(null));
 
         /// <summary>
         /// Set on the root element of an item's template: the item's name in a saved layout.
@@ -89,20 +80,6 @@ namespace Xceed.Wpf.AvalonDock
         {
             get { return GetValue(ActiveContentProperty); }
             set { SetValue(ActiveContentProperty, value); }
-        }
-
-        /// <summary>The template of every item; when null, LayoutItemTemplateSelector or an implicit DataTemplate is used.</summary>
-        public DataTemplate LayoutItemTemplate
-        {
-            get { return (DataTemplate)GetValue(LayoutItemTemplateProperty); }
-            set { SetValue(LayoutItemTemplateProperty, value); }
-        }
-
-        /// <summary>Chooses an item's template when LayoutItemTemplate is null.</summary>
-        public DataTemplateSelector LayoutItemTemplateSelector
-        {
-            get { return (DataTemplateSelector)GetValue(LayoutItemTemplateSelectorProperty); }
-            set { SetValue(LayoutItemTemplateSelectorProperty, value); }
         }
 
         public static string GetContentId(DependencyObject element)
@@ -381,10 +358,6 @@ namespace Xceed.Wpf.AvalonDock
             var host = new ItemHost { Model = model, Header = new TextBlock { VerticalAlignment = VerticalAlignment.Center } };
 
             host.Presenter = new ContentPresenter { Content = model.Content };
-            host.Presenter.SetBinding(ContentPresenter.ContentTemplateProperty,
-                                      new Binding { Source = this, Path = new PropertyPath(LayoutItemTemplateProperty) });
-            host.Presenter.SetBinding(ContentPresenter.ContentTemplateSelectorProperty,
-                                      new Binding { Source = this, Path = new PropertyPath(LayoutItemTemplateSelectorProperty) });
             host.Presenter.Loaded += (sender, args) => Realize(host);
 
             if (model is LayoutDocument)
