@@ -369,8 +369,9 @@ namespace ReSI.UserControls
         private void OpenRcon_Click(object sender, System.Windows.Input.ExecutedRoutedEventArgs e)
         {
             // Synthesizes left-button args, because subscribers to ElementDoubleClick receive
-            // MouseButtonEventArgs from real double clicks as well.
-            HandleDoubleClick(sender,
+            // MouseButtonEventArgs from real double clicks as well. The sender is the list, so the
+            // selected connection is handed on, which the main window opens.
+            HandleDoubleClick(((ListView)sender).SelectedItem,
                 new MouseButtonEventArgs(InputManager.Current.PrimaryMouseDevice, 0, MouseButton.Left));
         }
 
