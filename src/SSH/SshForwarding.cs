@@ -473,7 +473,7 @@ namespace ReSI.SSH
 		public void Stop()
 		{
 			if(ForwardedPort != null)
-				ForwardedPort.Stop();
+				ForwardedPort.Stop(TimeSpan.Zero);
 		}
 
 		public void StartVncWindow(bool isOperator, SshConnection sshConnection = null)
