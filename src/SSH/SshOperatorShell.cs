@@ -50,6 +50,11 @@ namespace ReSI.SSH
             }
             catch (Exception ex)
             {
+                // At connect (not yet connected) the error ends the start, as the maintainer's
+                // initial parse does.
+                if (!sshConnection.IsConnected)
+                    throw;
+
                 Logging.Error(ex);
                 sshConnection.Stop();
             }
