@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using log4net;
 using log4net.Appender;
 using log4net.Config;
@@ -81,9 +82,12 @@ namespace ReSI.Models
                 _level = severity;
         }
 
+        /// <summary>
+        /// An exception among the arguments is also logged as the entry's exception.
+        /// </summary>
         public static void Debug(string message, params object[] args)
         {
-            Add(LoggingSeverity.Debug, Format(message, args), null, false, false);
+            Add(LoggingSeverity.Debug, Format(message, args), args.OfType<Exception>().FirstOrDefault(), false, false);
         }
 
         public static void Debug(Exception ex)
@@ -93,7 +97,7 @@ namespace ReSI.Models
 
         public static void Info(string message, params object[] args)
         {
-            Add(LoggingSeverity.Info, Format(message, args), null, true, false);
+            Add(LoggingSeverity.Info, Format(message, args), args.OfType<Exception>().FirstOrDefault(), true, false);
         }
 
         public static void Info(Exception ex)
