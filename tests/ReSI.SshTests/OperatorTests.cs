@@ -310,8 +310,8 @@ namespace ReSI.SshTests
 
             vm.SwitchAccess(alice);
 
-            WaitUntil(() => !vm.Busy);
-            Assert.Equal("full access", alice.Access);
+            // The operator timer's parse may briefly put back what it read before the switch.
+            WaitUntil(() => !vm.Busy && alice.Access == "full access");
             Assert.Contains("\"3\": \"full access\"", File.ReadAllText(StateFile));
 
             vm.AllRead();
