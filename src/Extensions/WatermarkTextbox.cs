@@ -13,26 +13,14 @@ namespace ReSI.Extensions
     {
         #region Fields
 
-        public static readonly DependencyProperty WatermarkProperty =
-            DependencyProperty.Register("Watermark", typeof(string), typeof(WatermarkTextbox),
-                                        new FrameworkPropertyMetadata("Search", OnWatermarkChanged));
+        /// <summary>
+        /// The hint text shown while the box is empty: every such box is a search box.
+        /// </summary>
+        private const string Watermark = "Search";
 
         private WatermarkAdorner _adorner;
 
         #endregion Fields
-
-        #region Properties
-
-        /// <summary>
-        /// The hint text shown while the box is empty.
-        /// </summary>
-        public string Watermark
-        {
-            get { return (string)GetValue(WatermarkProperty); }
-            set { SetValue(WatermarkProperty, value); }
-        }
-
-        #endregion Properties
 
         #region Constructors
 
@@ -57,13 +45,6 @@ namespace ReSI.Extensions
         {
             base.OnIsKeyboardFocusWithinChanged(e);
             UpdateWatermark();
-        }
-
-        private static void OnWatermarkChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
-        {
-            var textbox = (WatermarkTextbox)d;
-            if (textbox._adorner != null)
-                textbox._adorner.InvalidateVisual();
         }
 
         private void UpdateWatermark()
@@ -111,12 +92,9 @@ namespace ReSI.Extensions
 
             protected override void OnRender(DrawingContext drawingContext)
             {
-                if (string.IsNullOrEmpty(_textbox.Watermark))
-                    return;
-
                 // The text box puts its text 2 units inside its padding and border.
                 double left = _textbox.BorderThickness.Left + _textbox.Padding.Left + 2;
-                var text = new FormattedText(_textbox.Watermark,
+                var text = new FormattedText(Watermark,
                                              CultureInfo.CurrentUICulture,
                                              _textbox.FlowDirection,
                                              new Typeface(_textbox.FontFamily, FontStyles.Italic, _textbox.FontWeight, _textbox.FontStretch),
