@@ -13,6 +13,9 @@ namespace ReSI.SSH
     /// </summary>
     public static class WscApiHelper
     {
+        /// <summary>The callback handles of the registrations not yet ended.</summary>
+        private static readonly HashSet<IntPtr> Registered = new HashSet<IntPtr>();
+
         public delegate void WscChangedHandler(IntPtr param);
 
         private delegate uint ThreadStartRoutine(IntPtr param);
@@ -108,19 +111,26 @@ namespace ReSI.SSH
                     return 0;
                 };
             gHandle = GCHandle.Alloc(routine);
+            lock (Registered)
+                Registered.Add(GCHandle.ToIntPtr(gHandle));
             if (WscRegisterForChanges(IntPtr.Zero, out regHandle, routine, IntPtr.Zero) != 0)
                 regHandle = IntPtr.Zero;
         }
 
         /// <summary>
-        /// Also takes the handles of a registration that never happened.
+        /// Also takes the handles of a registration that never happened, or that was already
+        /// ended: the caller keeps its copies of the handles after a stop.
         /// </summary>
         public static void UnRegisterForWscChange(GCHandle gHandle, IntPtr regHandle)
         {
+            lock (Registered)
+            {
+                if (!gHandle.IsAllocated || !Registered.Remove(GCHandle.ToIntPtr(gHandle)))
+                    return;
+            }
             if (regHandle != IntPtr.Zero)
                 WscUnRegisterChanges(regHandle);
-            if (gHandle.IsAllocated)
-                gHandle.Free();
+            gHandle.Free();
         }
 
         private static bool IsAvailable()
