@@ -1,11 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
-using System.Threading.Tasks;
 using ReSI.Models;
 using ReSI.SSH;
 using Xunit;
+using static ReSI.SshTests.SshServerFixture;
 
 namespace ReSI.SshTests
 {
@@ -45,8 +44,7 @@ namespace ReSI.SshTests
             if (_connection != null && _connection.IsConnected)
             {
                 _connection.Stop();
-                var task = (Task) typeof(SshConnection).GetField("_startStopTask", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_connection);
-                task.Wait(TimeSpan.FromSeconds(30));
+                Wait(_connection);
             }
             _service.Kill();
             _service.WaitForExit();
@@ -70,8 +68,7 @@ namespace ReSI.SshTests
             _connection.ParentConnection = site;
             _connection.HostKeyVerificationNeeded += (s, e) => e.CanTrust = true;
             _connection.Start(maintainer, site, "files");
-            var task = (Task) typeof(SshConnection).GetField("_startStopTask", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_connection);
-            Assert.True(task.Wait(TimeSpan.FromSeconds(30)));
+            Wait(_connection);
             Assert.True(_connection.IsConnected);
             return _connection;
         }

@@ -12,6 +12,7 @@ using ReSI.Models;
 using ReSI.SSH;
 using ReSI.ViewModels;
 using Xunit;
+using static ReSI.SshTests.SshServerFixture;
 
 namespace ReSI.SshTests
 {
@@ -105,20 +106,6 @@ namespace ReSI.SshTests
             Wait(connection);
             Assert.True(connection.IsConnected);
             return connection;
-        }
-
-        private static void Wait(SshConnection connection)
-        {
-            var task = (Task) typeof(SshConnection).GetField("_startStopTask", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connection);
-            Assert.True(task.Wait(TimeSpan.FromSeconds(30)));
-        }
-
-        private static void WaitUntil(Func<bool> condition, int seconds = 20)
-        {
-            DateTime deadline = DateTime.Now.AddSeconds(seconds);
-            while (!condition() && DateTime.Now < deadline)
-                Thread.Sleep(100);
-            Assert.True(condition());
         }
 
         /// <summary>What RecordingsBrowserView.SendCommand does for convert, abort and remove.</summary>

@@ -134,6 +134,21 @@ namespace ReSI.SshTests
             }
         }
 
+        /// <summary>Waits for the connection's running start or stop task.</summary>
+        public static void Wait(SshConnection connection)
+        {
+            var task = (Task) typeof(SshConnection).GetField("_startStopTask", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(connection);
+            Assert.True(task.Wait(TimeSpan.FromSeconds(30)));
+        }
+
+        public static void WaitUntil(Func<bool> condition, int seconds = 20)
+        {
+            DateTime deadline = DateTime.Now.AddSeconds(seconds);
+            while (!condition() && DateTime.Now < deadline)
+                Thread.Sleep(100);
+            Assert.True(condition());
+        }
+
         public string Dir { get; private set; }
 
         /// <summary>RENDEZVOUS_DIR of the forced command: status.xml and the other state files.</summary>

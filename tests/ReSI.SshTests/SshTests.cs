@@ -13,6 +13,7 @@ using ReSI.SSH;
 using ReSI.ViewModels;
 using Xunit;
 using Resources = ReSI_Resources.Properties.Resources;
+using static ReSI.SshTests.SshServerFixture;
 
 namespace ReSI.SshTests
 {
@@ -123,21 +124,6 @@ namespace ReSI.SshTests
         {
             connection.Start(role, connection.ParentConnection, "maintenance");
             Wait(connection);
-        }
-
-        /// <summary>Waits for the running start or stop task.</summary>
-        private static void Wait(SshConnection connection)
-        {
-            var task = (Task) typeof(SshConnection).GetField("_startStopTask", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connection);
-            Assert.True(task.Wait(TimeSpan.FromSeconds(30)));
-        }
-
-        private static void WaitUntil(Func<bool> condition, int seconds = 15)
-        {
-            DateTime deadline = DateTime.Now.AddSeconds(seconds);
-            while (!condition() && DateTime.Now < deadline)
-                Thread.Sleep(100);
-            Assert.True(condition());
         }
 
         private static void AnswerPassphrase(SshConnection connection, string passphrase)
