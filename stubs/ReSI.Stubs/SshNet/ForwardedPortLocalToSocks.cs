@@ -141,7 +141,7 @@ namespace ReSI
                 NetworkStream socksStream = socks.GetStream();
                 Connect(socksStream);
                 NetworkStream clientStream = client.GetStream();
-                Task.WaitAny(clientStream.CopyToAsync(socksStream), socksStream.CopyToAsync(clientStream));
+                Task.WaitAll(Pump(clientStream, socksStream, socks.Client), Pump(socksStream, clientStream, client.Client));
             }
             catch (Exception e)
             {
@@ -158,6 +158,25 @@ namespace ReSI
                     _connections.Remove(socks);
                 }
             }
+        }
+
+        /// <summary>
+        /// Copies one direction; at its end the other side is told that nothing more comes, so a
+        /// peer that half-closes still gets its answer.
+        /// </summary>
+        private static Task Pump(Stream from, Stream to, Socket toSocket)
+        {
+            return from.CopyToAsync(to).ContinueWith(copy =>
+                {
+                    try
+                    {
+                        toSocket.Shutdown(SocketShutdown.Send);
+                    }
+                    catch (Exception)
+                    {
+                        // The other side is already closed.
+                    }
+                });
         }
 
         /// <summary>
