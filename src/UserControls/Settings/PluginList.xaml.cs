@@ -111,9 +111,9 @@ namespace ReSI.UserControls.Settings
 
             if (button != null)
             {
-                // The Tag is bound to License, so a plugin without one throws here, outside the
-                // try.
-                var link = button.Tag.ToString();
+                // The Tag is bound to License; a plugin without one gets an empty link, which
+                // Process.Start refuses with the error logged below.
+                var link = Convert.ToString(button.Tag);
 
                 Logging.Debug("Opening License: " + link);
 
