@@ -25,12 +25,19 @@ namespace ReSI.Plugins
                     Logging.Debug("PluginsFolder {0} does not exist", PluginsFolder());
                     return;
                 }
-                // One unreadable subfolder throws out of the loop, so plugins after it in the
-                // listing are not loaded; the error is only logged.
+                // An unreadable subfolder is logged and skipped, so the plugins after it in the
+                // listing are still loaded.
                 foreach (var folder in Directory.GetDirectories(PluginsFolder()))
                 {
                     Logging.Debug("Checking Pluginfolder: {0}", folder);
-                    PluginInstaller.Install(PluginInfoFile.Read(Path.Combine(folder, PluginInfoFile.Filename)));
+                    try
+                    {
+                        PluginInstaller.Install(PluginInfoFile.Read(Path.Combine(folder, PluginInfoFile.Filename)));
+                    }
+                    catch (Exception e)
+                    {
+                        Logging.Error(Resources.PluginScanError, e, true);
+                    }
                 }
                 Logging.Debug("Check for Plugins Done");
             }
