@@ -195,25 +195,28 @@ namespace Xceed.Wpf.AvalonDock
         private static void OnDocumentsSourceChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var manager = (DockingManager)d;
-            var oldCollection = e.OldValue as INotifyCollectionChanged;
-            if (oldCollection != null)
-                oldCollection.CollectionChanged -= manager.Documents_CollectionChanged;
-            var newCollection = e.NewValue as INotifyCollectionChanged;
-            if (newCollection != null)
-                newCollection.CollectionChanged += manager.Documents_CollectionChanged;
+            MoveHandler(e, manager.Documents_CollectionChanged);
             manager.SyncDocuments();
         }
 
         private static void OnAnchorablesSourceChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var manager = (DockingManager)d;
+            MoveHandler(e, manager.Anchorables_CollectionChanged);
+            manager.SyncAnchorables();
+        }
+
+        /// <summary>
+        /// Moves the change handler from the old source collection to the new one.
+        /// </summary>
+        private static void MoveHandler(DependencyPropertyChangedEventArgs e, NotifyCollectionChangedEventHandler handler)
+        {
             var oldCollection = e.OldValue as INotifyCollectionChanged;
             if (oldCollection != null)
-                oldCollection.CollectionChanged -= manager.Anchorables_CollectionChanged;
+                oldCollection.CollectionChanged -= handler;
             var newCollection = e.NewValue as INotifyCollectionChanged;
             if (newCollection != null)
-                newCollection.CollectionChanged += manager.Anchorables_CollectionChanged;
-            manager.SyncAnchorables();
+                newCollection.CollectionChanged += handler;
         }
 
         private void Documents_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
