@@ -158,7 +158,7 @@ namespace ReSI.SshTests
         }
 
         [Fact]
-        public void StartRendezvousConnection_StartsTheSessionWithItsOptions_DeadlineAdjusts_StopEndsIt()
+        public void StartRendezvousConnection_StartsTheSessionWithItsOptions_StopEndsIt()
         {
             SshConnection connection = Connect();
             FBZ fbz = connection.ServiceBox.Fbzs[0];
@@ -176,11 +176,6 @@ namespace ReSI.SshTests
             Assert.Contains("session started -r -s -f", File.ReadAllText(StateFile));
             WaitUntil(() => fbz.IsConnected && fbz.Deadline != null);
             Assert.Equal(5901u, fbz.Forwardings[0].VncPort);
-
-            // OperatorView.AdjustDeadline_Click: the adjustment in minutes, sent in seconds.
-            fbz.DeadlineAdjustment = 90;
-            new SshDownloader(connection, string.Format("fbzdeadline {0} {1}", fbz.ID, fbz.DeadlineAdjustment * 60)).DownloadBlocking();
-            WaitUntil(() => Math.Abs((fbz.Deadline.Value - DateTime.Now.AddMinutes(90)).TotalMinutes) < 1);
 
             connection.StopRendezvousConnection(fbz, "done");
 

@@ -108,7 +108,6 @@ namespace ReSI.SshTests
                 "PasswordAuthentication yes",
                 "KbdInteractiveAuthentication yes",
                 "UsePAM yes",
-                "PubkeyAcceptedAlgorithms +ssh-rsa",
                 "AllowTcpForwarding yes",
                 "PrintMotd no",
                 String.Format("ForceCommand RENDEZVOUS_DIR={0} /usr/bin/python3 {1}", StateDir, Path.Combine(Dir, "rendezvous-server")),

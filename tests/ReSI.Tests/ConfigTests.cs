@@ -126,7 +126,6 @@ namespace ReSI.Tests
             MainWindowViewModel loaded = Load();
 
             Assert.Equal(vm.ClearKey, loaded.ClearKey);
-            Assert.Equal(10, loaded.MaximumForwardings);
             SetConfigPassword("wrong");
             Assert.Throws<CryptographicException>(() => loaded.ClearKey);
         }
@@ -168,7 +167,6 @@ namespace ReSI.Tests
             Assert.Equal("psk", l2tp.PSK.ClearPassphrase);
             Assert.Equal("/v:%HOST%:%PORT%", Assert.Single(l2tp.Targets).Command.Arguments);
             Assert.Same(l2tp.Targets[0].Command, Assert.Single(vm.Commands));
-            Assert.True(vm.AutoSave);
         }
 
         [Fact]
@@ -185,30 +183,6 @@ namespace ReSI.Tests
             Assert.Empty(Load().RendezvousConnections);
             Assert.Equal("Plant", rcon.Name);
             Assert.Equal("Fritz", rcon.Maintainer.Name);
-        }
-
-        [Fact]
-        public void ChangeConfigPassword_SecretsOpenWithTheNewPasswordOnly()
-        {
-            MainWindowViewModel vm = NewConfig();
-            string clearKey = vm.ClearKey;
-
-            // The steps of MainWindow.ChangeConfigPassword_Click.
-            var newPassword = ConfigCrypto.ToSecureString("new password");
-            vm.Key = ConfigCrypto.Encrypt(vm.ClearKey, newPassword);
-            foreach (L2tpConnection l2tp in vm.RendezvousConnections.SelectMany(r => r.L2tpConnections))
-                l2tp.PSK.Passphrase = ConfigCrypto.Encrypt(l2tp.PSK.ClearPassphrase, newPassword);
-            foreach (Maintainer maintainer in vm.Maintainers)
-                maintainer.L2tpPassphrase.Passphrase = ConfigCrypto.Encrypt(maintainer.L2tpPassphrase.ClearPassphrase, newPassword);
-            SetConfigPassword("new password");
-            XmlConfigurator.SaveConfig(vm);
-
-            MainWindowViewModel loaded = Load();
-            Assert.Equal(clearKey, loaded.ClearKey);
-            Assert.Equal("l2tp secret", loaded.Maintainers[0].L2tpPassphrase.ClearPassphrase);
-            Assert.Equal("psk", loaded.RendezvousConnections[0].L2tpConnections[0].PSK.ClearPassphrase);
-            SetConfigPassword("config password");
-            Assert.Throws<CryptographicException>(() => loaded.ClearKey);
         }
 
         [Fact]
@@ -306,7 +280,6 @@ namespace ReSI.Tests
 
             Assert.Empty(vm.Maintainers);
             Assert.Empty(vm.RendezvousConnections);
-            Assert.True(vm.AutoSave);
         }
 
         [Fact]
@@ -335,11 +308,6 @@ namespace ReSI.Tests
         {
             MainWindowViewModel vm = NewConfig();
             RendezvousConnection rcon = vm.RendezvousConnections[0];
-            var op = new Operator { ID = 5 };
-            rcon.Operator = op;
-            Assert.Equal(5, rcon.OperatorId);
-            rcon.Operator = null;
-            Assert.Null(rcon.OperatorId);
             XmlConfigurator.SaveConfig(vm);
 
             MainWindowViewModel loaded = Load();

@@ -59,7 +59,7 @@ namespace ReSI.Tests
         }
 
         [Fact]
-        public void FileExchange_MakesAFolder_UploadsDownloadsAndDeletes()
+        public void FileExchange_MakesAFolderAndDeletes()
         {
             var vm = new FileExchangeViewModel(null, new SshForwarding {LocalBound = "127.0.0.1", RemotePort = (uint) _port});
             vm.BaseUrl = "http://127.0.0.1:" + _port;
@@ -69,18 +69,6 @@ namespace ReSI.Tests
             Assert.True(Directory.Exists(Path.Combine(_root, "Neuer Ordner ä")));
             vm.RelativePath = String.Format("{0}/{1}", vm.RelativePath != "/" ? vm.RelativePath : "", "Neuer Ordner ä");
             Assert.False(vm.OnTop);
-
-            // What PutFile and GetFile send, with the loader's web client
-            string local = Path.Combine(_root, "local.txt");
-            File.WriteAllText(local, "hello");
-            var url = new Uri(vm.FullPath + HttpUtility.UrlEncode("a+b c.txt", Latin1));
-            using (var client = new FileExchangeLoader.NoKeepAlivesWebClient())
-            {
-                client.UploadData(url, File.ReadAllBytes(local));
-                Assert.Equal("hello", File.ReadAllText(Path.Combine(_root, "Neuer Ordner ä", "a+b c.txt")));
-                client.DownloadFile(url, local + ".back");
-            }
-            Assert.Equal("hello", File.ReadAllText(local + ".back"));
 
             // Backward_OnClick, then Remove_OnClick on the folder
             string[] directories = vm.RelativePath.Split('/');

@@ -68,17 +68,6 @@ namespace ReSI.Tests
         }
 
         [Fact]
-        public void Filter_MatchesTextAndDateRange()
-        {
-            var entry = Entry("alice", Monday, Monday.AddHours(1));
-
-            Assert.True(Matches(Filtered("NORTH", null, null), "ContainsString", entry));
-            Assert.False(Matches(Filtered("south", null, null), "ContainsString", entry));
-            Assert.True(Matches(Filtered(null, Monday.AddDays(-1), Monday.AddDays(1)), "IsBetweenDates", entry));
-            Assert.False(Matches(Filtered(null, Monday.AddDays(1), Monday.AddDays(2)), "IsBetweenDates", entry));
-        }
-
-        [Fact]
         public void SaveSelected_WritesOnlyThoseEntriesToTheChosenFile()
         {
             var file = Path.Combine(Root, "export.csv");

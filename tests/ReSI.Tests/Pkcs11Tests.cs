@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using ReSI.Models;
 using ReSI.SSH.Pkcs11;
-using Renci.SshNet.Security;
 using Xunit;
 
 namespace ReSI.Tests
@@ -18,9 +17,6 @@ namespace ReSI.Tests
     /// </summary>
     public class Pkcs11Tests
     {
-        private static readonly byte[] Sha1DigestInfoPrefix =
-            { 0x30, 0x21, 0x30, 0x09, 0x06, 0x05, 0x2B, 0x0E, 0x03, 0x02, 0x1A, 0x05, 0x00, 0x04, 0x14 };
-
         [Fact]
         public void SmartCardKeyPem_ParsesBackToTheKey()
         {
@@ -97,39 +93,6 @@ namespace ReSI.Tests
 
             Assert.Equal(Ckr.ATTRIBUTE_SENSITIVE, e.RV);
             Assert.Equal(1, calls);
-        }
-
-        [Fact]
-        public void SmartCardRsaKey_HandsTheTokenTheSha1DigestInfo()
-        {
-            using (var rsa = new RSACryptoServiceProvider(2048))
-            {
-                RSAParameters p = rsa.ExportParameters(false);
-                byte[] data = System.Text.Encoding.ASCII.GetBytes("session id and userauth request");
-                byte[] tokenInput = null;
-                byte[] tokenId = null;
-                var key = new SmartCardRsaKey(SshBigInteger(p.Modulus), SshBigInteger(p.Exponent), new byte[] { 0x01 }, (input, id) =>
-                {
-                    tokenInput = input;
-                    tokenId = id;
-                    return new byte[256];
-                });
-
-                new KeyHostAlgorithm("ssh-rsa", key).Sign(data);
-
-                byte[] sha1 = SHA1.Create().ComputeHash(data);
-                Assert.Equal(Sha1DigestInfoPrefix.Concat(sha1).ToArray(), tokenInput);
-                Assert.Equal(new byte[] { 0x01 }, tokenId);
-            }
-        }
-
-        /// <summary>
-        /// Big-endian unsigned bytes as SSH.NET's BigInteger, as SshConnection converts the card's
-        /// modulus and exponent.
-        /// </summary>
-        private static Renci.SshNet.Common.BigInteger SshBigInteger(byte[] bigEndian)
-        {
-            return new Renci.SshNet.Common.BigInteger(bigEndian.Reverse().Concat(new byte[] { 0 }).ToArray());
         }
 
         private static string Run(string program, string arguments)

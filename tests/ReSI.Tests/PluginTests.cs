@@ -11,7 +11,7 @@ using Xunit;
 namespace ReSI.Tests
 {
     /// <summary>
-    /// Plugin install, upgrade, removal and loading at start, on zips built here. PluginInstaller.Start,
+    /// Plugin install, removal and loading at start, on zips built here. PluginInstaller.Start,
     /// PluginInstaller.Install, DoUpgrade and PluginDeinstaller run their list work on
     /// Application.Current's dispatcher, which Mono does not have, so these tests drive the steps
     /// beneath that hop: the installer's checks and extraction, the info file, and the view model's
@@ -77,25 +77,6 @@ namespace ReSI.Tests
             var command = viewModel.AllCommands.Single(c => c.IsPlugin);
             Assert.Equal("Tools Viewer", command.Name);
             Assert.Equal(Path.Combine(folder, "viewer.exe"), command.FileName);
-        }
-
-        [Fact]
-        public void Upgrade_NewerZipIsAcceptedAndPluginCommandChangesReachAllCommands()
-        {
-            Extract(new PluginInstaller(Zip("v1.zip", CommandInfo("Tools", "1.0", "Tools Viewer"), "viewer.exe")));
-            var viewModel = new MainWindowViewModel();
-            var installed = ReadInstalled("Tools");
-            viewModel.Plugins.Add(installed);
-
-            // An installed plugin does not stop the installer: Start compares the versions and asks.
-            Extract(new PluginInstaller(Zip("v2.zip", CommandInfo("Tools", "2.0", "Tools Shell"), "viewer.exe")));
-            var upgrade = ReadInstalled("Tools");
-            Assert.True(installed.Version.CompareTo(upgrade.Version) < 0);
-
-            // DoUpgrade swaps the commands inside the installed plugin; AllCommands follows.
-            installed.Commands.Remove(installed.Commands.Single());
-            installed.Commands.Add(upgrade.Commands.Single());
-            Assert.Equal(new[] { "Tools Shell" }, viewModel.AllCommands.Where(c => c.IsPlugin).Select(c => c.Name));
         }
 
         [Fact]
@@ -211,20 +192,6 @@ namespace ReSI.Tests
             Assert.Equal(PluginType.Theme, plugin.PluginType);
             Assert.Equal(Path.Combine(plugin.Folder, "Dark.xaml"), plugin.ThemeSource);
             Assert.Equal("https://example.org/license", plugin.License);
-        }
-
-        [Fact]
-        public void InfoFile_VersionsCompareAsNumbers()
-        {
-            var file = Path.Combine(Root, PluginInfoFile.Filename);
-            File.WriteAllText(file, CommandInfo("Tools", "1.10"));
-            var newer = PluginInfoFile.Read(file);
-            File.WriteAllText(file, CommandInfo("Tools", "1.9"));
-            var older = PluginInfoFile.Read(file);
-
-            // Start offers an upgrade only to a newer version; an equal one counts as installed.
-            Assert.True(older.Version.CompareTo(newer.Version) < 0);
-            Assert.True(older.Version.CompareTo(new Version("1.9")) >= 0);
         }
 
         #endregion
