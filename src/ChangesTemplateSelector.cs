@@ -41,7 +41,7 @@ namespace ReSI
             // Recognized arrays are [rendezvous, maintainer], [rendezvous, ssh connection] and
             // [rendezvous, ssh connection, forwarding].
             if (!(objects[0] is Models.RendezvousConnection)) return base.SelectTemplate(item, container);
-            if (objects[1] is Models.Maintainer) return RendezvousConnectionItemTemplate;
+            if (objects[1] is Models.Maintainer) return RendezvousConnectionMaintainerItemTemplate;
             if (!(objects[1] is SSH.SshConnection)) return base.SelectTemplate(item, container);
 
             // SSH-Connection after Rendezvous Connection

@@ -112,12 +112,12 @@ namespace ReSI
         }
 
         /// <summary>
-        /// Returns null when the object's type has no public property of that name.
+        /// Returns null when the object is null or its type has no public property of that name.
         /// </summary>
         private static object GetPropertyValue<T>(T @object, string property)
         {
             // get object (includes value)
-            var prop = @object.GetType().GetProperty(property);
+            var prop = @object != null ? @object.GetType().GetProperty(property) : null;
             // return value
             return prop != null ? prop.GetValue(@object, null) : null;
         }

@@ -234,7 +234,7 @@ namespace ReSI.Config {
 						nameNode2.AppendChild(doc.CreateCDataSection(sshForwarding.FuserName));
 						sshNode.AppendChild(nameNode2);
 
-						XmlElement descNode = doc.CreateElement("desc");
+						XmlElement descNode = doc.CreateElement("fuserdesc");
 						descNode.AppendChild(doc.CreateCDataSection(sshForwarding.FuserDescription));
 						sshNode.AppendChild(descNode);
 

@@ -169,7 +169,7 @@ namespace ReSI.Config {
                 // One operator is created lazily, only when at least one servicebox exists, and is
                 // shared by all servicebox connections.
                 if (op == null) {
-                    op = new Operator {ID = viewmodel.GetFreeOperatorId(), Loginname = maintainer.Loginname, Name = maintainer.Name, PrivateKey = maintainer.PrivateKey, IsLdap = maintainer.IsLdap};
+                    op = new Operator {ID = viewmodel.GetFreeOperatorId(), Loginname = maintainer.Loginname, Name = maintainer.Name, PrivateKey = new SshPrivateKey {Key = maintainer.PrivateKey.Key}, IsLdap = maintainer.IsLdap};
                 }
                 XElement addr = servicebox.Element("addr");
                 if (addr == null) {
@@ -460,8 +460,7 @@ namespace ReSI.Config {
                                 target.FuserName = fuserName.Value;
                             }
                             // When a connection with this address already exists, the target is
-                            // added there and, further down, also to a second connection with the
-                            // same address.
+                            // added there.
                             if (rendezvousConnection.L2tpConnections.Any(s => s.Address == addr.Value) && target != null) {
                                 rendezvousConnection.L2tpConnections.First(s => s.Address == addr.Value).Targets.Add(target);
                             }
@@ -471,6 +470,9 @@ namespace ReSI.Config {
                         Logging.Debug("InvalidTarget");
                     }
 
+                    if (rendezvousConnection.L2tpConnections.Any(s => s.Address == addr.Value)) {
+                        continue;
+                    }
                     // The ID is the connection's position in the list before it is added, so IDs
                     // run 0, 1, 2 within one rendezvous connection. The name combines rendezvous
                     // name, rendezvous ID and this ID, e.g. "Plant-L2TP-4-0".

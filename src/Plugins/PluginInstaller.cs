@@ -182,7 +182,7 @@ namespace ReSI.Plugins
                     // strictly newer version leads to the upgrade prompt.
                     if (compareResult >= 0)
                     {
-                        Logging.Error(string.Format(ReSI_Resources.Properties.Resources.PluginAlreadyInstalled, _plugin.Name, compareResult), true);
+                        Logging.Error(string.Format(ReSI_Resources.Properties.Resources.PluginAlreadyInstalled, _plugin.Name, oldPlugin.Version), true);
                         RaiseInstallCancel(new EventArgs());
                         return;
                     }

@@ -457,6 +457,7 @@ namespace ReSI.ViewModels
                                 {
                                     AllCommands.Remove(command);
                                 }
+                                ResolveCommandIds();
                                 break;
                             case PluginType.Theme:
                                 // If the removed plugin supplies the active theme, switch to the

@@ -185,7 +185,8 @@ namespace ReSI.Views
 
             if (res.VerificationChecked.HasValue)
             {
-                if (res.VerificationChecked.Value)
+                // Only the two USB answers have a marker; "No" saves none.
+                if (res.VerificationChecked.Value && res.CommandButtonResult.Value != 2)
                 {
                     //Save as Usbstick
                     var filepath = Path.Combine(curDir, readOnly ? ".usb_read_only" : ".usb");

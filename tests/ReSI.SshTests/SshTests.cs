@@ -312,6 +312,30 @@ namespace ReSI.SshTests
             terminal.Close();
         }
 
+        [Fact]
+        public void ExportImport_ForwardingKeepsItsDescription()
+        {
+            SshConnection connection = Site(KeyMaintainer(_server.ClientKey));
+            connection.Forwardings[0].FuserDescription = "Panel PC";
+            string file = Path.Combine(_server.Dir, "Site.resi");
+            var password = ConfigCrypto.ToSecureString("export password");
+            using (var exporter = new Config.Exporter())
+            {
+                exporter.PasswordNeeded += (s, e) => e.Passphrase = password;
+                Assert.True(exporter.Export(file, connection.ParentConnection, _vm.KnownHostsFile));
+            }
+
+            var imported = new MainWindowViewModel {KnownHostsFile = _vm.KnownHostsFile};
+            using (var importer = new Config.Importer())
+            {
+                importer.PasswordNeeded += (s, e) => e.Passphrase = password;
+                importer.Import(file, imported);
+            }
+
+            SshForwarding forwarding = imported.RendezvousConnections.Single().SshConnections.SelectMany(c => c.Forwardings).First(f => f.CenterID == "11");
+            Assert.Equal("Panel PC", forwarding.FuserDescription);
+        }
+
         #region Rules
 
         [Theory]

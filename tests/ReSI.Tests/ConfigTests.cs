@@ -151,7 +151,9 @@ namespace ReSI.Tests
         [Fact]
         public void Import_AddsRoleSiteAndCommandsWithSecretsUnderTheConfigPassword()
         {
-            string file = Export(NewConfig().RendezvousConnections[0], "export password");
+            RendezvousConnection site = NewConfig().RendezvousConnections[0];
+            site.L2tpConnections[0].Targets.Add(new L2tpTarget { Address = "10.0.0.6", Port = 5900, Name = "Panel" });
+            string file = Export(site, "export password");
             SetConfigPassword("other installation");
             var vm = new MainWindowViewModel();
 
@@ -165,7 +167,8 @@ namespace ReSI.Tests
             Assert.Equal(maintainer.ID, rcon.MaintainerId);
             L2tpConnection l2tp = Assert.Single(rcon.L2tpConnections);
             Assert.Equal("psk", l2tp.PSK.ClearPassphrase);
-            Assert.Equal("/v:%HOST%:%PORT%", Assert.Single(l2tp.Targets).Command.Arguments);
+            Assert.Equal(new[] { "HMI", "Panel" }, l2tp.Targets.Select(t => t.Name));
+            Assert.Equal("/v:%HOST%:%PORT%", l2tp.Targets[0].Command.Arguments);
             Assert.Same(l2tp.Targets[0].Command, Assert.Single(vm.Commands));
         }
 

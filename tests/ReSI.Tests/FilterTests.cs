@@ -1,11 +1,13 @@
+using ReSI.L2TP;
 using ReSI.Models;
 using Xunit;
 
 namespace ReSI.Tests
 {
     /// <summary>
-    /// FilterHelper as the connection list (property "Name") and the operator's site list (a
-    /// child list through "Fusers/Maintainer.Name") call it.
+    /// FilterHelper as the connection list (property "Name"), a connection's targets (a path
+    /// through "Command.Name") and the operator's site list (a child list through
+    /// "Fusers/Maintainer.Name") call it.
     /// </summary>
     public class FilterTests
     {
@@ -19,6 +21,10 @@ namespace ReSI.Tests
             Assert.True(FilterHelper.Filter(rcon, ListProperties, "NORTH"));
             Assert.True(FilterHelper.Filter(rcon, ListProperties, "^plant.*h$"));
             Assert.False(FilterHelper.Filter(rcon, ListProperties, "south"));
+
+            // A connection view's row without a command: its "Command.Name" has no value.
+            var target = new L2tpTarget { Name = "S7" };
+            Assert.True(FilterHelper.Filter(target, new[] { "Address", "Name", "Description", "Command.Name" }, "S7"));
         }
 
         [Fact]

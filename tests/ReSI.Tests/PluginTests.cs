@@ -87,10 +87,17 @@ namespace ReSI.Tests
             var plugin = ReadInstalled("Tools");
             viewModel.Plugins.Add(plugin);
             Assert.Equal(2, viewModel.AllCommands.Count(c => c.IsPlugin));
+            var target = new L2TP.L2tpTarget { Command = plugin.Commands[0] };
+            var l2tp = new L2TP.L2tpConnection();
+            l2tp.Targets.Add(target);
+            var rcon = new RendezvousConnection();
+            rcon.L2tpConnections.Add(l2tp);
+            viewModel.RendezvousConnections.Add(rcon);
 
             viewModel.Plugins.Remove(plugin);
 
             Assert.DoesNotContain(viewModel.AllCommands, c => c.IsPlugin);
+            Assert.Null(target.Command);
         }
 
         [Fact]
