@@ -8,25 +8,20 @@ using System.Collections.Specialized;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Media;
+using Xceed.Wpf.AvalonDock.Controls;
 using Xceed.Wpf.AvalonDock.Layout;
 
 namespace Xceed.Wpf.AvalonDock
 {
     /// <summary>
     /// Shows each item of DocumentsSource and AnchorablesSource through the DataTemplate whose
-    /// DataType is the item's type, found in the resources as usual.
-    /// The root element of an item's template names the item with the attached properties
-    /// DockingManager.ContentId (the name in a saved layout) and DockingManager.Title (its header).
+    /// DataType is the item's type, found in the resources as usual. Each item gets a LayoutItem
+    /// whose style, chosen by LayoutItemContainerStyleSelector, sets its Title (the header) and
+    /// ContentId (the name in a saved layout).
     /// </summary>
-    /// <example>
-    /// <code>
-    /// &lt;DataTemplate DataType="{x:Type vm:LoggingViewModel}"&gt;
-    ///     &lt;uc:LoggingView xcad:DockingManager.ContentId="Logging" xcad:DockingManager.Title="{Binding Title}" /&gt;
-    /// &lt;/DataTemplate&gt;
-    /// </code>
-    /// </example>
     public class DockingManager : Control
     {
         #region Dependency properties
@@ -44,19 +39,9 @@ namespace Xceed.Wpf.AvalonDock
                                         new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
                                                                       OnActiveContentChanged));
 
-        /// <summary>
-        /// Set on the root element of an item's template: the item's name in a saved layout.
-        /// </summary>
-        public static readonly DependencyProperty ContentIdProperty =
-            DependencyProperty.RegisterAttached("ContentId", typeof(string), typeof(DockingManager),
-                                                new FrameworkPropertyMetadata(null));
-
-        /// <summary>
-        /// Set on the root element of an item's template: the text of the item's header.
-        /// </summary>
-        public static readonly DependencyProperty TitleProperty =
-            DependencyProperty.RegisterAttached("Title", typeof(string), typeof(DockingManager),
-                                                new FrameworkPropertyMetadata(null));
+        public static readonly DependencyProperty LayoutItemContainerStyleSelectorProperty =
+            DependencyProperty.Register("LayoutItemContainerStyleSelector", typeof(StyleSelector), typeof(DockingManager),
+                                        new FrameworkPropertyMetadata(null));
 
         /// <summary>The items shown as closable tabs.</summary>
         public IEnumerable DocumentsSource
@@ -73,8 +58,8 @@ namespace Xceed.Wpf.AvalonDock
         }
 
         /// <summary>
-        /// The item the user works in: the selected tab, or the item that holds the keyboard focus.
-        /// Setting it selects that item's tab.
+        /// The item the user works in: the item of the selected tab. Setting it to a document
+        /// selects that item's tab.
         /// </summary>
         public object ActiveContent
         {
@@ -82,24 +67,11 @@ namespace Xceed.Wpf.AvalonDock
             set { SetValue(ActiveContentProperty, value); }
         }
 
-        public static string GetContentId(DependencyObject element)
+        /// <summary>Chooses the style of each item's LayoutItem from the item of the source.</summary>
+        public StyleSelector LayoutItemContainerStyleSelector
         {
-            return (string)element.GetValue(ContentIdProperty);
-        }
-
-        public static void SetContentId(DependencyObject element, string value)
-        {
-            element.SetValue(ContentIdProperty, value);
-        }
-
-        public static string GetTitle(DependencyObject element)
-        {
-            return (string)element.GetValue(TitleProperty);
-        }
-
-        public static void SetTitle(DependencyObject element, string value)
-        {
-            element.SetValue(TitleProperty, value);
+            get { return (StyleSelector)GetValue(LayoutItemContainerStyleSelectorProperty); }
+            set { SetValue(LayoutItemContainerStyleSelectorProperty, value); }
         }
 
         #endregion
@@ -113,7 +85,7 @@ namespace Xceed.Wpf.AvalonDock
         #region Fields
 
         private readonly Grid _root = new Grid();
-        private readonly Grid _anchorablesPanel = new Grid();
+        private readonly UniformGrid _anchorablesPanel = new UniformGrid { Columns = 1 };
         private readonly TabControl _documentTabs = new TabControl();
         private readonly List<ItemHost> _documents = new List<ItemHost>();
         private readonly List<ItemHost> _anchorables = new List<ItemHost>();
@@ -149,12 +121,6 @@ namespace Xceed.Wpf.AvalonDock
 
             AddLogicalChild(_root);
             AddVisualChild(_root);
-
-            Loaded += (sender, args) =>
-            {
-                foreach (ItemHost host in _documents.Concat(_anchorables))
-                    Realize(host);
-            };
         }
 
         #region Visual and logical tree
@@ -230,8 +196,8 @@ namespace Xceed.Wpf.AvalonDock
         }
 
         /// <summary>
-        /// Makes the tabs follow DocumentsSource: new items get a tab, removed items lose theirs,
-        /// and the tabs keep the order of the source.
+        /// Makes the tabs follow DocumentsSource: removed items lose their tab, new items get one
+        /// at the end.
         /// </summary>
         private void SyncDocuments()
         {
@@ -240,15 +206,10 @@ namespace Xceed.Wpf.AvalonDock
             try
             {
                 activeRemoved = Sync(DocumentsSource, _documents, () => new LayoutDocument());
-                for (int i = 0; i < _documents.Count; i++)
-                {
-                    if (i < _documentTabs.Items.Count && ReferenceEquals(_documentTabs.Items[i], _documents[i].Container))
-                        continue;
-                    _documentTabs.Items.Remove(_documents[i].Container);
-                    _documentTabs.Items.Insert(i, _documents[i].Container);
-                }
-                while (_documentTabs.Items.Count > _documents.Count)
-                    _documentTabs.Items.RemoveAt(_documentTabs.Items.Count - 1);
+                foreach (object tab in _documentTabs.Items.Cast<object>().Where(t => !_documents.Any(h => ReferenceEquals(h.Container, t))).ToList())
+                    _documentTabs.Items.Remove(tab);
+                foreach (ItemHost host in _documents.Where(h => !_documentTabs.Items.Contains(h.Container)))
+                    _documentTabs.Items.Add(host.Container);
             }
             finally
             {
@@ -267,26 +228,8 @@ namespace Xceed.Wpf.AvalonDock
             if (!before.SequenceEqual(_anchorables))
             {
                 _anchorablesPanel.Children.Clear();
-                _anchorablesPanel.RowDefinitions.Clear();
-                for (int i = 0; i < _anchorables.Count; i++)
-                {
-                    if (i > 0)
-                    {
-                        _anchorablesPanel.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-                        var splitter = new GridSplitter
-                        {
-                            Height = 5,
-                            HorizontalAlignment = HorizontalAlignment.Stretch,
-                            ResizeDirection = GridResizeDirection.Rows,
-                            ResizeBehavior = GridResizeBehavior.PreviousAndNext
-                        };
-                        Grid.SetRow(splitter, _anchorablesPanel.RowDefinitions.Count - 1);
-                        _anchorablesPanel.Children.Add(splitter);
-                    }
-                    _anchorablesPanel.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-                    Grid.SetRow(_anchorables[i].Container, _anchorablesPanel.RowDefinitions.Count - 1);
-                    _anchorablesPanel.Children.Add(_anchorables[i].Container);
-                }
+                foreach (ItemHost host in _anchorables)
+                    _anchorablesPanel.Children.Add(host.Container);
             }
             AfterSync(activeRemoved);
         }
@@ -331,12 +274,6 @@ namespace Xceed.Wpf.AvalonDock
             {
                 SelectActive();
             }
-
-            if (IsLoaded)
-            {
-                foreach (ItemHost host in _documents.Concat(_anchorables))
-                    Realize(host);
-            }
         }
 
         #endregion
@@ -344,24 +281,26 @@ namespace Xceed.Wpf.AvalonDock
         #region Items
 
         /// <summary>
-        /// The shown parts of one item: its layout entry, the presenter of its template, its header
-        /// and the element that holds both (a TabItem for a document).
+        /// The parts of one item: its layout entry, its LayoutItem (title and ContentId) and the
+        /// element that shows its header and content (a TabItem for a document).
         /// </summary>
         private sealed class ItemHost
         {
             public LayoutContent Model;
-            public ContentPresenter Presenter;
-            public TextBlock Header;
+            public LayoutItem Item;
             public FrameworkElement Container;
-            public DependencyObject Root;
         }
 
         private ItemHost CreateHost(LayoutContent model)
         {
-            var host = new ItemHost { Model = model, Header = new TextBlock { VerticalAlignment = VerticalAlignment.Center } };
+            var host = new ItemHost { Model = model, Item = new LayoutItem(model.Content) };
+            StyleSelector selector = LayoutItemContainerStyleSelector;
+            if (selector != null)
+                host.Item.Style = selector.SelectStyle(model.Content, host.Item);
 
-            host.Presenter = new ContentPresenter { Content = model.Content };
-            host.Presenter.Loaded += (sender, args) => Realize(host);
+            var title = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+            title.SetBinding(TextBlock.TextProperty, new Binding("Title") { Source = host.Item });
+            var presenter = new ContentPresenter { Content = model.Content };
 
             if (model is LayoutDocument)
             {
@@ -377,9 +316,9 @@ namespace Xceed.Wpf.AvalonDock
                 };
                 close.Click += (sender, args) => CloseDocument(host);
                 var header = new StackPanel { Orientation = Orientation.Horizontal };
-                header.Children.Add(host.Header);
+                header.Children.Add(title);
                 header.Children.Add(close);
-                host.Container = new TabItem { Header = header, Content = host.Presenter };
+                host.Container = new TabItem { Header = header, Content = presenter };
             }
             else
             {
@@ -387,39 +326,16 @@ namespace Xceed.Wpf.AvalonDock
                 {
                     Background = SystemColors.ControlBrush,
                     Padding = new Thickness(4, 2, 4, 2),
-                    Child = host.Header
+                    Child = title
                 };
-                host.Header.FontWeight = FontWeights.SemiBold;
+                title.FontWeight = FontWeights.SemiBold;
                 DockPanel.SetDock(header, Dock.Top);
                 var panel = new DockPanel();
                 panel.Children.Add(header);
-                panel.Children.Add(host.Presenter);
+                panel.Children.Add(presenter);
                 host.Container = panel;
             }
-
-            // The item whose content gets the keyboard focus becomes the active one.
-            host.Presenter.IsKeyboardFocusWithinChanged += (sender, args) =>
-            {
-                if ((bool)args.NewValue && !_syncing)
-                    ActiveContent = host.Model.Content;
-            };
             return host;
-        }
-
-        /// <summary>
-        /// Builds the item's template now, also for tabs not shown, so that its header and
-        /// ContentId are known.
-        /// </summary>
-        private void Realize(ItemHost host)
-        {
-            host.Presenter.ApplyTemplate();
-            DependencyObject root = VisualTreeHelper.GetChildrenCount(host.Presenter) > 0
-                                        ? VisualTreeHelper.GetChild(host.Presenter, 0)
-                                        : null;
-            if (root == null || ReferenceEquals(root, host.Root))
-                return;
-            host.Root = root;
-            host.Header.SetBinding(TextBlock.TextProperty, new Binding { Source = root, Path = new PropertyPath(TitleProperty) });
         }
 
         private void CloseDocument(ItemHost host)
@@ -446,17 +362,13 @@ namespace Xceed.Wpf.AvalonDock
         }
 
         /// <summary>
-        /// The layout entries of all open items, documents first, with ContentId and Title read
-        /// from their templates.
+        /// The layout entries of all open items, documents first, with the ContentId of their
+        /// LayoutItem.
         /// </summary>
         internal IEnumerable<LayoutContent> GetLayoutContents()
         {
             foreach (ItemHost host in _documents.Concat(_anchorables))
-            {
-                Realize(host);
-                host.Model.ContentId = host.Root == null ? null : GetContentId(host.Root);
-                host.Model.Title = host.Root == null ? null : GetTitle(host.Root);
-            }
+                host.Model.ContentId = host.Item.ContentId;
             return _documents.Concat(_anchorables).Select(h => h.Model).ToList();
         }
 

@@ -3,8 +3,8 @@
 namespace Xceed.Wpf.AvalonDock.Layout
 {
     /// <summary>
-    /// One item in the layout: its content (the item of DocumentsSource or AnchorablesSource), the
-    /// ContentId that names it in a saved layout, and its title.
+    /// One item in the layout: its content (the item of DocumentsSource or AnchorablesSource) and
+    /// the ContentId that names it in a saved layout.
     /// </summary>
     public abstract class LayoutContent
     {
@@ -13,9 +13,6 @@ namespace Xceed.Wpf.AvalonDock.Layout
 
         /// <summary>The name of the item in a saved layout.</summary>
         public string ContentId { get; set; }
-
-        /// <summary>The text of the item's header.</summary>
-        public string Title { get; set; }
     }
 
     /// <summary>

@@ -1,5 +1,5 @@
 // Stand-in for Xceed.Wpf.AvalonDock.Layout.Serialization.XmlLayoutSerializer (Extended WPF Toolkit):
-// the saved layout is only the list of open items (their ContentIds, kind and which one was active).
+// the saved layout is only the list of open items (their ContentIds and kind).
 using System;
 using System.IO;
 using System.Linq;
@@ -18,14 +18,14 @@ namespace Xceed.Wpf.AvalonDock.Layout.Serialization
         private const string DocumentName = "LayoutDocument";
         private const string AnchorableName = "LayoutAnchorable";
 
+        private readonly DockingManager _manager;
+
         public XmlLayoutSerializer(DockingManager manager)
         {
             if (manager == null)
                 throw new ArgumentNullException("manager");
-            Manager = manager;
+            _manager = manager;
         }
-
-        public DockingManager Manager { get; private set; }
 
         /// <summary>
         /// Raised for each entry read by Deserialize.
@@ -38,23 +38,17 @@ namespace Xceed.Wpf.AvalonDock.Layout.Serialization
         public void Serialize(TextWriter writer)
         {
             var root = new XElement(RootName);
-            foreach (LayoutContent content in Manager.GetLayoutContents().Where(c => !string.IsNullOrEmpty(c.ContentId)))
+            foreach (LayoutContent content in _manager.GetLayoutContents().Where(c => !string.IsNullOrEmpty(c.ContentId)))
             {
-                var element = new XElement(content is LayoutDocument ? DocumentName : AnchorableName,
-                                           new XAttribute("ContentId", content.ContentId));
-                if (!string.IsNullOrEmpty(content.Title))
-                    element.Add(new XAttribute("Title", content.Title));
-                if (content.Content != null && Equals(content.Content, Manager.ActiveContent))
-                    element.Add(new XAttribute("IsActive", true));
-                root.Add(element);
+                root.Add(new XElement(content is LayoutDocument ? DocumentName : AnchorableName,
+                                      new XAttribute("ContentId", content.ContentId)));
             }
             new XDocument(root).Save(writer);
         }
 
         /// <summary>
         /// Reads the entries in their saved order (at any depth below the root) and raises
-        /// LayoutSerializationCallback for each. The entry that was active becomes the manager's
-        /// ActiveContent again, unless cancelled.
+        /// LayoutSerializationCallback for each.
         /// </summary>
         public void Deserialize(TextReader reader)
         {
@@ -62,7 +56,6 @@ namespace Xceed.Wpf.AvalonDock.Layout.Serialization
             if (document.Root == null || document.Root.Name != RootName)
                 throw new InvalidDataException("Not a layout: the root element must be " + RootName + ".");
 
-            object active = null;
             foreach (XElement element in document.Root.Descendants())
             {
                 LayoutContent model;
@@ -74,22 +67,12 @@ namespace Xceed.Wpf.AvalonDock.Layout.Serialization
                     continue;
 
                 model.ContentId = (string)element.Attribute("ContentId");
-                model.Title = (string)element.Attribute("Title");
 
                 var args = new LayoutSerializationCallbackEventArgs(model, null);
                 var handler = LayoutSerializationCallback;
                 if (handler != null)
                     handler(this, args);
-                if (args.Cancel)
-                    continue;
-
-                model.Content = args.Content;
-                if (args.Content != null && ((bool?)element.Attribute("IsActive") ?? false))
-                    active = args.Content;
             }
-
-            if (active != null)
-                Manager.ActiveContent = active;
         }
     }
 }
