@@ -79,34 +79,6 @@ namespace Hardcodet.Wpf.TaskbarNotification
             remove { RemoveHandler(TrayMouseDoubleClickEvent, value); }
         }
 
-        public static void AddToolTipOpenedHandler(DependencyObject element, RoutedEventHandler handler)
-        {
-            var uiElement = element as UIElement;
-            if (uiElement != null)
-                uiElement.AddHandler(ToolTipOpenedEvent, handler);
-        }
-
-        public static void RemoveToolTipOpenedHandler(DependencyObject element, RoutedEventHandler handler)
-        {
-            var uiElement = element as UIElement;
-            if (uiElement != null)
-                uiElement.RemoveHandler(ToolTipOpenedEvent, handler);
-        }
-
-        public static void AddToolTipCloseHandler(DependencyObject element, RoutedEventHandler handler)
-        {
-            var uiElement = element as UIElement;
-            if (uiElement != null)
-                uiElement.AddHandler(ToolTipCloseEvent, handler);
-        }
-
-        public static void RemoveToolTipCloseHandler(DependencyObject element, RoutedEventHandler handler)
-        {
-            var uiElement = element as UIElement;
-            if (uiElement != null)
-                uiElement.RemoveHandler(ToolTipCloseEvent, handler);
-        }
-
         /// <summary>
         /// The TaskbarIcon that shows the balloon <paramref name="element"/> is (or is inside of); null otherwise.
         /// </summary>

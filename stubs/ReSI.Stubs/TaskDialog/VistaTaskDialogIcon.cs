@@ -7,7 +7,6 @@ namespace TaskDialogInterop
     /// </summary>
     public enum VistaTaskDialogIcon
     {
-        None,
         Warning,
         Error,
         Information,

@@ -14,10 +14,6 @@ namespace WPFLocalizeExtension.Extensions
     [MarkupExtensionReturnType(typeof(string))]
     public class LocExtension : MarkupExtension
     {
-        public LocExtension()
-        {
-        }
-
         public LocExtension(string key)
         {
             Key = key;

@@ -213,23 +213,10 @@ namespace System.Windows.Threading
         {
         }
 
-        public DispatcherTimer(DispatcherPriority priority)
-            : this(priority, Dispatcher.CurrentDispatcher)
-        {
-        }
-
         public DispatcherTimer(DispatcherPriority priority, Dispatcher dispatcher)
         {
             Dispatcher = dispatcher;
             _timer = new Timer(state => Dispatcher.BeginInvoke(new Action(RaiseTick)));
-        }
-
-        public DispatcherTimer(TimeSpan interval, DispatcherPriority priority, EventHandler callback, Dispatcher dispatcher)
-            : this(priority, dispatcher)
-        {
-            Interval = interval;
-            Tick += callback;
-            Start();
         }
 
         public event EventHandler Tick;
@@ -248,8 +235,6 @@ namespace System.Windows.Threading
                     Start();
             }
         }
-
-        public object Tag { get; set; }
 
         public void Start()
         {
