@@ -290,7 +290,7 @@ namespace ReSI.SSH
             //get RendezvousConnections of Maintainer
             var localconnections = vm.RendezvousConnections.Where(
                 rcon => rcon.SshConnections.Any(sshcon => sshcon.Address == sshConnection.Address && sshcon.Port == sshConnection.Port) &&
-                        rcon.Maintainer.Loginname == sshConnection.ParentConnection.Maintainer.Loginname).ToArray();
+                        rcon.Maintainer != null && rcon.Maintainer.Loginname == sshConnection.ParentConnection.Maintainer.Loginname).ToArray();
 
             // All maintainers must be locked before anything is compared; if one lock fails, those
             // already taken are released so no lock is left held.
@@ -334,7 +334,7 @@ namespace ReSI.SSH
                     // otherwise only this SSH connection is detached from it.
                     if (rendezvousConnection.SshConnections.Count() == 1)
                     {
-                        if (vm.RendezvousConnections.Any(r => r.MaintainerId == rendezvousConnection.MaintainerId))
+                        if (vm.RendezvousConnections.Any(r => r != rendezvousConnection && r.MaintainerId == rendezvousConnection.MaintainerId))
                         {
                             remotechanges.Add(rendezvousConnection, SshChangeAction.Remove);
                         }

@@ -267,15 +267,24 @@ namespace ReSI.SshTests
         public void StatusChange_WhileConnected_RaisesChangedWithTheActions()
         {
             SshConnection connection = Site(KeyMaintainer(_server.ClientKey));
+            // An operator's connection to the same server, as a .resi with <servicebox> gives.
+            var box = new RendezvousConnection {ID = _nextId++, Name = "Box", Operator = new Operator {ID = 1}};
+            box.SshConnections.Add(new SshConnection("127.0.0.1", _server.Port));
+            _vm.RendezvousConnections.Add(box);
             Dictionary<object, SshChangeAction> changes = null;
             connection.Changed += (s, c) => changes = c;
             Start(connection, connection.ParentConnection.Maintainer);
+            // A site the server does not list, whose maintainer nothing else uses.
+            var gone = new RendezvousConnection {ID = _nextId++, Name = "Site 2", CenterID = "2", Maintainer = new Maintainer {ID = 2, Loginname = "root"}};
+            gone.SshConnections.Add(new SshConnection("127.0.0.1", _server.Port));
+            _vm.RendezvousConnections.Add(gone);
 
             _server.WriteStatus(Status("7.3", Socks("12", "Panel", _server.SocksPort, _server.EchoPort), Forwarding("13", "Web", 8080)));
             WaitUntil(() => changes != null);
 
-            var removed = (object[]) changes.Single(c => c.Value == SshChangeAction.Remove).Key;
-            Assert.Same(connection.Forwardings[0], removed[2]);
+            var removed = changes.Where(c => c.Value == SshChangeAction.Remove).Select(c => c.Key as object[]).ToArray();
+            Assert.Same(connection.Forwardings[0], removed.Single(k => k != null && k.Length == 3)[2]);
+            Assert.Equal(new object[] {gone, gone.Maintainer}, removed.Single(k => k == null || k.Length == 2));
             var added = (object[]) changes.Single(c => c.Value == SshChangeAction.Add).Key;
             Assert.Equal(new object[] {connection.ParentConnection, connection}, added.Take(2));
             Assert.Equal(8080u, ((SshForwarding) added[2]).RemotePort);
