@@ -1083,7 +1083,7 @@ namespace ReSI.SSH
             // logs at debug level only, and the result then differs from the stored hash.
             string newSha1 = down.DownloadBlocking().Replace("\n", String.Empty);
             Logging.Debug("Remote Sha1: {0} | Our SHA1: {1}", newSha1, _lastSha1);
-            return newSha1 != _lastSha1;
+            return newSha1 == String.Empty || newSha1 != _lastSha1;
         }
 
         public XDocument GetXml(bool setsha)

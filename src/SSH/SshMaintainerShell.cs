@@ -45,8 +45,11 @@ namespace ReSI.SSH
 
                 if (xml == null || xml.Root == null)
                 {
-                    // An empty result on a connection that has already gone away returns quietly;
-                    // only a live connection logs the error and is stopped.
+                    // The initial parse fails the start. Later, an empty result on a connection
+                    // that has already gone away returns quietly; only a live connection logs the
+                    // error and is stopped.
+                    if (isinital)
+                        throw new SshException(string.Format(Resources.UnableToGetXmlData, "RendezvousBox"));
                     if (!sshConnection.IsConnected || sshConnection.SshClient == null)
                         return;
 

@@ -382,7 +382,7 @@ namespace ReSI.SshTests
         }
 
         [Fact]
-        public void Start_WithHealthCheckWhereSecurityCenterIsAbsent_Fails()
+        public void Start_WithHealthCheckWhereSecurityCenterIsAbsent_OrWhereStatusFails_Fails()
         {
             _server.WriteStatus("<FBZCONF VERSION=\"7.3\"><HEALTHCHECK>true</HEALTHCHECK><FBZ ID=\"1\"><NAME>Site 1</NAME></FBZ></FBZCONF>");
             SshConnection connection = Site(KeyMaintainer(_server.ClientKey));
@@ -391,6 +391,21 @@ namespace ReSI.SshTests
 
             Assert.False(connection.IsConnected);
             Assert.Contains(String.Format(Resources.HealthError, WscApiHelper.ErrorString()), _errors);
+
+            // The status answers the version read, then fails ("status sha1" too).
+            EventHandler<Logging.LoggingEventArgs> fail = (s, e) =>
+                {
+                    if (e.Message.StartsWith("API-Version"))
+                        File.Delete(Path.Combine(_server.StateDir, "status.xml"));
+                };
+            Logging.SetLogLevel("Debug");
+            Logging.EntryAdded += fail;
+            Start(connection, connection.ParentConnection.Maintainer);
+            Logging.EntryAdded -= fail;
+            Logging.SetLogLevel("Info");
+
+            Assert.False(connection.IsConnected);
+            Assert.Contains(String.Format(Resources.UnableToGetXmlData, "RendezvousBox"), _errors);
         }
 
         [Fact]
