@@ -1182,11 +1182,11 @@ namespace ReSI.SSH
 
             var down = new SshDownloader(this, command);
 
-            down.Completed += delegate
+            down.Completed += delegate(object sender, SshDownloader.DownloadEventArgs args)
                 {
                     fbz.IsConnecting = false;
                     ConnectionStatusEventHandler connectionStatusChanged = ConnectionStatusChanged;
-                    if (connectionStatusChanged != null)
+                    if (connectionStatusChanged != null && args.ExitCode == 0)
                         connectionStatusChanged(fbz, new ConnectionStatusEventArgs(_role, reason, null, DateTime.Now));
                 };
 

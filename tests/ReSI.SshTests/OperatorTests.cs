@@ -392,10 +392,13 @@ namespace ReSI.SshTests
             WaitUntil(() => _errors.Any(e => e.Contains("unknown forwarding 77")));
             Assert.Equal("view-only", alice.Access);
 
-            // Stopping a site without a session.
+            // Stopping a site without a session: no status change is reported.
+            bool reported = false;
+            connection.ConnectionStatusChanged += (s, e) => reported = true;
             connection.StopRendezvousConnection(fbz, "");
             WaitUntil(() => _errors.Any(e => e.Contains("FBZ 7 is not connected")));
             Assert.False(fbz.IsConnecting);
+            Assert.False(reported);
         }
 
         #endregion
