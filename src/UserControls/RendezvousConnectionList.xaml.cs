@@ -111,14 +111,17 @@ namespace ReSI.UserControls
 
         private void RendezvousConnectionList_OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
+            if (e.OldValue is MainWindowViewModel oldViewModel)
+            {
+                oldViewModel.PropertyChanged -= viewModel_PropertyChanged;
+            }
             if (!(DataContext is MainWindowViewModel viewModel))
             {
                 return;
             }
             Logging.Debug("Attaching to Properties");
-            // Subscribed on every DataContext change and never unsubscribed, so switching view
-            // models leaves earlier ones attached, and setting the same one again adds a second
-            // handler.
+            // Subscribed on every DataContext change; the previous view model's handler is removed
+            // above, so each view model holds at most one.
             viewModel.PropertyChanged += viewModel_PropertyChanged;
         }
 
@@ -214,7 +217,7 @@ namespace ReSI.UserControls
                                 }
                                 // Names the operator in preference to the maintainer, matching the
                                 // prompt text.
-                                Logging.Info(string.Format(ReSI_Resources.Properties.Resources.Removed, ReSI_Resources.Properties.Resources.Role, rendezvousConnection.Operator != null ? rendezvousConnection.Operator.Name : rendezvousConnection.Maintainer.Name));
+                                Logging.Info(string.Format(ReSI_Resources.Properties.Resources.Removed, ReSI_Resources.Properties.Resources.Role, rendezvousConnection.Operator != null ? rendezvousConnection.Operator.Name : rendezvousConnection.Maintainer != null ? rendezvousConnection.Maintainer.Name : "Unknown"));
                             }
                         }
                     }
