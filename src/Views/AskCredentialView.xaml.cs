@@ -80,6 +80,9 @@ namespace ReSI.Views
 
         private void Cancel_Click(object sender, RoutedEventArgs e)
         {
+            var viewmodel = DataContext as AskCredentialsViewModel;
+            if (viewmodel != null)
+                viewmodel.Cancel = true;
             DialogResult = false;
             Close();
         }
