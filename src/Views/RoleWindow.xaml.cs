@@ -39,13 +39,6 @@ namespace ReSI.Views
 
             try
             {
-                // force a binding to update its source
-                foreach (var textBox in _checkboxes.Select(textBox => textBox.GetBindingExpression(ToggleButton.IsCheckedProperty)))
-                {
-                    // A checkbox without a binding ends Save at once, and the window stays open.
-                    if (textBox == null) return;
-                    textBox.UpdateSource();
-                }
                 foreach (var textBox in _boxes)
                 {
                     var memberBining = textBox.GetBindingExpression(TextBox.TextProperty);
@@ -90,10 +83,17 @@ namespace ReSI.Views
                 }
 
 
-                // Text values are written only once all of them pass, so the Role never takes part
-                // of an edit.
+                // Checkbox and text values are written only once all text values pass, so the Role
+                // never takes part of an edit.
                 if (!error)
                 {
+                    // force a binding to update its source
+                    foreach (var textBox in _checkboxes.Select(textBox => textBox.GetBindingExpression(ToggleButton.IsCheckedProperty)))
+                    {
+                        // A checkbox without a binding ends Save at once, and the window stays open.
+                        if (textBox == null) return;
+                        textBox.UpdateSource();
+                    }
                     // force a binding to update its source
                     foreach (var textBox in _boxes.Select(textBox => textBox.GetBindingExpression(TextBox.TextProperty)))
                     {
