@@ -788,7 +788,7 @@ namespace ReSI.Views
                         var l2tpConnection = sender as L2tpConnection;
 
                         //find the Rendezvousconnection and set Client Con:
-                        RendezvousConnection rconn = viewModel.RendezvousConnections.First(r =>
+                        RendezvousConnection rconn = viewModel.RendezvousConnections.FirstOrDefault(r =>
                         {
                             return r.L2tpConnections.Any(l => l == l2tpConnection);
                         });
@@ -801,7 +801,7 @@ namespace ReSI.Views
                         SshConnection sshConnection = (sender as SshConnection);
 
                         //find the Rendezvousconnection and set Client Con:
-                        RendezvousConnection rconn = viewModel.RendezvousConnections.First(r =>
+                        RendezvousConnection rconn = viewModel.RendezvousConnections.FirstOrDefault(r =>
                         {
                             return r.SshConnections.Any(s => s == sshConnection);
                         });
