@@ -100,11 +100,11 @@ namespace ReSI.Views
                 // actual connection (blocking)
                 remoteDesktop.ConnectComplete += (o, args) =>
                                                     {
-                                                        // Example: a 1024x768 desktop in a 1280x800 control
-                                                        // gives Scaled = true, because it is smaller in
+                                                        // Example: a 1280x800 desktop in a 1024x768 control
+                                                        // gives Scaled = true, because it is larger in
                                                         // either dimension.
-                                                        viewmodel.Scaled = args.DesktopHeight < remoteDesktop.Height ||
-                                                                            args.DesktopWidth < remoteDesktop.Width;
+                                                        viewmodel.Scaled = args.DesktopHeight > remoteDesktop.Height ||
+                                                                            args.DesktopWidth > remoteDesktop.Width;
                                                     };
                 viewmodel.RemoteDesktop = remoteDesktop;
                 // Both ConnectComplete handlers are attached before Connect so the event cannot
