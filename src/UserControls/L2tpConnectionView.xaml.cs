@@ -56,8 +56,9 @@ namespace ReSI.UserControls
             // back through L2tpPskBox_SavePassword.
             L2tpPskBox.Password = vm.L2tpConnection.PSK.ClearPassphrase;
 
-            // Subscribed on every Loaded and never removed, so reloading the control adds another
-            // handler.
+            // Subscribed on every Loaded; the handler is removed first, so reloading the control
+            // does not add another one.
+            vm.PropertyChanged -= vm_PropertyChanged;
             vm.PropertyChanged += vm_PropertyChanged;
         }
 

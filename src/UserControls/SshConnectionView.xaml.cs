@@ -23,13 +23,14 @@ namespace ReSI.UserControls
 
 
         /// <summary>
-        /// Subscribes on every Loaded event. A control that is loaded again adds another handler,
-        /// so the filter is rebuilt once per subscription.
+        /// Subscribes on every Loaded event. The handler is removed first, so a control that is
+        /// loaded again keeps a single subscription.
         /// </summary>
         private void SshConnectionView_Loaded(object sender, RoutedEventArgs e)
         {
             var viewModel = DataContext as SshConnectionViewModel;
             if (viewModel == null) return;
+            viewModel.PropertyChanged -= vm_PropertyChanged;
             viewModel.PropertyChanged += vm_PropertyChanged;
         }
 
@@ -195,8 +196,10 @@ namespace ReSI.UserControls
             };
 
             // Ties the file exchange window to the owner's lifetime, so it closes when the owner
-            // closes.
-            win.Closing += (o, args) => view.Close();
+            // closes; the tie is undone when the window closes first.
+            CancelEventHandler closeView = (o, args) => view.Close();
+            win.Closing += closeView;
+            view.Closed += (o, args) => win.Closing -= closeView;
             view.Show();
         }
 

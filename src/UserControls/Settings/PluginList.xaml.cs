@@ -171,6 +171,10 @@ namespace ReSI.UserControls.Settings
 
         private void PluginList_OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
+            var oldVm = e.OldValue as PluginsViewModel;
+            if (oldVm != null)
+                oldVm.PropertyChanged -= viewModel_PropertyChanged;
+
             var vm = this.DataContext as PluginsViewModel;
 
             if (vm == null)
@@ -178,8 +182,8 @@ namespace ReSI.UserControls.Settings
 
             Logging.Debug("Attaching to Properties");
 
-            // Added on every DataContext change with no removal, so reusing a view model doubles
-            // the handler.
+            // Added on every DataContext change; the previous view model's handler is removed
+            // above, so each view model holds at most one.
             vm.PropertyChanged += viewModel_PropertyChanged;
         }
 
