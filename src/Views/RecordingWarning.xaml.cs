@@ -76,12 +76,21 @@ namespace ReSI.Views
                 // Invalid base64 throws before anything is written, so no file is left behind. The
                 // error is logged below.
                 File.WriteAllBytes(tempfile, Convert.FromBase64String(viewmodel.CustomData));
-                var proc = new Process { StartInfo = new ProcessStartInfo(tempfile) };
+                var proc = new Process { StartInfo = new ProcessStartInfo(tempfile), EnableRaisingEvents = true };
+                // Exited runs on a pool thread, where an exception (e.g. the file still open
+                // elsewhere) would end the program, so a failed delete is only logged.
                 proc.Exited += (o, args) =>
                 {
-                    if (File.Exists(tempfile))
+                    try
                     {
-                        File.Delete(tempfile);
+                        if (File.Exists(tempfile))
+                        {
+                            File.Delete(tempfile);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Logging.Error(ex);
                     }
                 };
                 proc.Start();
