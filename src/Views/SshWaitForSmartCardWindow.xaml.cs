@@ -15,6 +15,10 @@ namespace ReSI.Views
     /// </summary>
     public partial class SshWaitForSmartCardWindow : OwnWindow
     {
+        // The done handlers attached below, kept so that closing can detach them again.
+        private SmartCardSettingsViewModel.WaitForSmartCardHandler _settingsDone;
+        private SshConnection.WaitForSmartCardHandler _connectionDone;
+
         public SshWaitForSmartCardWindow()
         {
             InitializeComponent();
@@ -52,7 +56,7 @@ namespace ReSI.Views
             if (viewmodel.SmartCardSettingsViewModel != null)
             {
                 Logging.Debug("SshWaitForSmartCardWindow -> SmartCardSettingsViewModel");
-                viewmodel.SmartCardSettingsViewModel.WaitForSmartCardDone += (o, args) =>
+                viewmodel.SmartCardSettingsViewModel.WaitForSmartCardDone += _settingsDone = (o, args) =>
                 {
                     // If this event is called from the SshConnection, the SslConnection.Dispatcher will be not the MainWindow and the main window can't update the GUI.
                     Logging.Debug("WaitForSmartCard Done");
@@ -63,7 +67,7 @@ namespace ReSI.Views
             else
             {
                 Logging.Debug("SshWaitForSmartCardWindow -> SshConnection");
-                viewmodel.SshConnection.WaitForSmartCardDone += (o, args) =>
+                viewmodel.SshConnection.WaitForSmartCardDone += _connectionDone = (o, args) =>
                                                                 {
                                                                     // If this event is called from the SshConnection, the SslConnection.Dispatcher will be not the MainWindow and the main window can't update the GUI.
                                                                     Logging.Debug("WaitForSmartCard Done");
@@ -75,6 +79,9 @@ namespace ReSI.Views
         void SshWaitForSmartCardWindow_OnClosing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             Logging.Debug("SshWaitForSmartCardWindow Closing...");
+            var viewmodel = DataContext as SshWaitForSmartCardViewModel;
+            if (viewmodel != null && _settingsDone != null) viewmodel.SmartCardSettingsViewModel.WaitForSmartCardDone -= _settingsDone;
+            if (viewmodel != null && _connectionDone != null) viewmodel.SshConnection.WaitForSmartCardDone -= _connectionDone;
             var dockingManager = UIHelper.FindChild<DockingManager>(Application.Current.MainWindow, "DockingManager");
             if (dockingManager != null) dockingManager.Opacity = 1.0d;
         }
