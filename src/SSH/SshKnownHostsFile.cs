@@ -74,6 +74,9 @@ namespace ReSI.SSH
 					using(var sr = new StreamReader(stream))
 						while(!sr.EndOfStream)
 							file.Add(sr.ReadLine());
+					// The file is read anew after each change, so the entries read before are
+					// replaced by it.
+					KnownHostsEntries.Clear();
 					foreach(var line in file.Select(l => l.Trim()))
 					{
 						if(line == string.Empty || line.StartsWith("#"))
@@ -95,8 +98,6 @@ namespace ReSI.SSH
 						          		KeyType = elements[1],
 						          		Key = elements[2]
 						          	};
-						// Entries are appended and never cleared, so each re-read after a change
-						// adds the existing lines again.
 						KnownHostsEntries.Add(e);
 						Logging.Debug(string.Format("Read new Entry: {0} {1} {2}", string.Join(", ", e.Hostnames), e.KeyType, e.Key));
 					}

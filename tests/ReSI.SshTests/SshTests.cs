@@ -222,6 +222,20 @@ namespace ReSI.SshTests
         }
 
         [Fact]
+        public void HostKey_TwoNewHosts_AreEachListedOnce()
+        {
+            SshKnownHostsFile file = _vm.KnownHostsFile;
+            Func<string, int> listed = host => file.KnownHostsEntries.ToList().Count(k => k.Hostnames.Contains(host));
+            foreach (string host in new[] {"[first.invalid]:2222", "[second.invalid]:2222"})
+            {
+                file.AddNewKnownHostsEntry(new SshKnownHostsFileEntry {Hostnames = new[] {host}, KeyType = "ssh-ed25519", Key = _server.HostKey});
+                WaitUntil(() => listed(host) > 0);
+            }
+
+            WaitUntil(() => listed("[first.invalid]:2222") == 1 && listed("[second.invalid]:2222") == 1);
+        }
+
+        [Fact]
         public void HostKey_Changed_IsRefusedWithoutAsking()
         {
             SshConnection connection = Site(KeyMaintainer(_server.ClientKey), "localhost");
