@@ -658,9 +658,10 @@ namespace ReSI.SSH
                         // a cancelled PIN or key prompt.
                         IsConnecting = false;
 
-                        // With StopOnSmartcardRemove set, the watcher task above still uses
-                        // _pkcs11, so it must not be disposed here. Stop disposes it in that case.
-                        if (role.UseSmartCard && !role.StopOnSmartcardRemove)
+                        // With StopOnSmartcardRemove set on a connected start, the watcher task
+                        // above still uses _pkcs11, so it must not be disposed here. Stop disposes
+                        // it in that case.
+                        if (role.UseSmartCard && (!role.StopOnSmartcardRemove || !IsConnected))
                         {
                             Logging.Debug("Cleaning up PKCS11");
                             if (_pkcs11Session != null)
@@ -989,9 +990,9 @@ namespace ReSI.SSH
                                                                                       _endTime));
                         }
 
-                        // Stop assumes Start set _role. With StopOnSmartcardRemove this is the
-                        // only place the PKCS#11 library and session are released.
-                        if (_role.UseSmartCard)
+                        // _role is null until a Start has connected. With StopOnSmartcardRemove
+                        // this is the only place the PKCS#11 library and session are released.
+                        if (_role != null && _role.UseSmartCard)
                         {
                             Logging.Debug("Cleaning up PKCS11");
                             if (_pkcs11Session != null)
