@@ -348,10 +348,10 @@ namespace ReSI.SSH
         /// </summary>
         private void ReadFromStream(IAsyncResult ar)
         {
+            var status = ar.AsyncState as AsyncStatus;
+
             try
             {
-                var status = ar.AsyncState as AsyncStatus;
-
                 if (status == null)
                 {
                     var exception = new SshException("Async status is null");
@@ -516,10 +516,14 @@ namespace ReSI.SSH
             {
                 Logging.Debug(exception);
 
+                if (status != null)
+                    CleanUp(status);
                 RaiseCompleted(new DownloadEventArgs(0));
             }
             catch (Exception exception)
             {
+                if (status != null)
+                    CleanUp(status);
                 RaiseExceptionOccured(exception);
                 RaiseCompleted(new DownloadEventArgs(1));
             }
@@ -552,19 +556,25 @@ namespace ReSI.SSH
         }
 
         /// <summary>
-        /// Stops progress reporting and closes the writers. The remote command is cancelled only if
-        /// it is still running and the connection is up.
+        /// Stops progress reporting, disposes the command and closes the writers. The remote command
+        /// is cancelled only if it is still running and the connection is up.
         /// </summary>
         private void CleanUp(AsyncStatus status)
         {
             _dispatcherTimer.Stop();
             _stopwatch.Stop();
 
-            if (_client.SshClient.IsConnected && !status.CommandAsyncResult.IsCompleted)
+            try
             {
-                status.Command.CancelAsync();
-                status.Command.Dispose();
+                if (_client.SshClient.IsConnected && !status.CommandAsyncResult.IsCompleted)
+                    status.Command.CancelAsync();
             }
+            catch (ObjectDisposedException exception)
+            {
+                // A stopped connection has disposed the client, and its channels with it.
+                Logging.Debug(exception);
+            }
+            status.Command.Dispose();
 
             if (status.Writer != null)
             {

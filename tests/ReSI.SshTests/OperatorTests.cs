@@ -282,6 +282,36 @@ namespace ReSI.SshTests
         }
 
         [Fact]
+        public void Download_ToAFullDisk_FailsAndStopsReportingProgress()
+        {
+            SshConnection connection = Connect();
+            string dir = Path.Combine(_server.Dir, "full");
+            Directory.CreateDirectory(dir);
+            Run("mount", "-t tmpfs -o size=4k tmpfs " + dir);
+            try
+            {
+                File.WriteAllBytes(Path.Combine(dir, "filler"), new byte[4096]);
+                SshDownloader downloader = null;
+                _server.OnUiThread(() => downloader = new SshDownloader(connection, "getxfer t1", Path.Combine(dir, "t1"), 7));
+                int exitCode = -1, progress = 0;
+                downloader.Completed += (s, e) => exitCode = e.ExitCode;
+                downloader.ProgressChanged += (s, e) => progress++;
+
+                downloader.DownloadAsync();
+                WaitUntil(() => exitCode != -1);
+                int reported = progress;
+                Thread.Sleep(2500);
+
+                Assert.Equal(1, exitCode);
+                Assert.Equal(reported, progress);
+            }
+            finally
+            {
+                Run("umount", "-l " + dir);
+            }
+        }
+
+        [Fact]
         public void AccessControl_SwitchesOneMaintainer_AndAllAtOnce()
         {
             SshConnection connection = Connect();

@@ -241,7 +241,7 @@ namespace ReSI.SshTests
             throw new DirectoryNotFoundException(relative);
         }
 
-        private static void Run(string file, string arguments)
+        public static void Run(string file, string arguments)
         {
             using (Process process = Process.Start(new ProcessStartInfo(file, arguments) {UseShellExecute = false}))
             {
