@@ -143,12 +143,6 @@ namespace ReSI.SSH
                     return;
                 }
 
-                var command = _client.SshClient.CreateCommand(_source);
-                // The command starts before the destination file is touched, so any exception
-                // after this point leaves the command running.
-                var asyncCommand = command.BeginExecute();
-                var buffer = new byte[Buffersize];
-
                 // The old file is deleted first so leftover bytes from a longer earlier file
                 // cannot remain after OpenOrCreate.
                 if (File.Exists(_destination))
@@ -158,6 +152,12 @@ namespace ReSI.SSH
 
                 var fileStream = new FileStream(_destination, FileMode.OpenOrCreate, FileAccess.Write);
                 var binaryWriter = new BinaryWriter(fileStream);
+
+                // The command starts only after the destination is open, so a destination that
+                // cannot be opened leaves no command running.
+                var command = _client.SshClient.CreateCommand(_source);
+                var asyncCommand = command.BeginExecute();
+                var buffer = new byte[Buffersize];
 
                 _dispatcherTimer.Start();
                 _stopwatch.Reset();
