@@ -44,6 +44,7 @@ namespace ReSI.SSH
         private DateTime _startDateTime;
         private Stopwatch _stopwatch;
         private ulong? _totalreadbytes;
+        private Decoder _decoder;
         private TimeSpan? _timeOut;
 
         public ulong? FileSize
@@ -210,6 +211,7 @@ namespace ReSI.SSH
                 // Text is written into stringvalue through this writer. AsyncStatus gets no file
                 // stream in this mode.
                 var stringWriter = new StringWriter(stringvalue);
+                _decoder = _client.SshClient.ConnectionInfo.Encoding.GetDecoder();
 
                 _dispatcherTimer.Start();
                 _stopwatch.Reset();
@@ -410,9 +412,11 @@ namespace ReSI.SSH
 
                     if (status.StringWriter != null)
                     {
-                        // Decoding uses the connection's encoding per chunk. A multi-byte
-                        // character split across two reads is decoded in two separate pieces.
-                        status.StringWriter.Write(_client.SshClient.ConnectionInfo.Encoding.GetString(goodbytes));
+                        // Decoding uses the connection's encoding. The decoder keeps the start of
+                        // a multi-byte character split across two reads until the rest arrives.
+                        var chars = new char[_decoder.GetCharCount(goodbytes, 0, readbytes)];
+                        _decoder.GetChars(goodbytes, 0, readbytes, chars, 0);
+                        status.StringWriter.Write(chars);
                         status.StringWriter.Flush();
                     }
                 }
