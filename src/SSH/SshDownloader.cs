@@ -244,22 +244,24 @@ namespace ReSI.SSH
             var done = false;
             var error = false;
 
-            // These handlers are added on every call and never removed, so calling this method
-            // twice on one instance stacks them.
-            Completed += (sender, args) =>
+            // These handlers are removed again once the download is done, so calling this
+            // method twice on one instance does not stack them.
+            DownloadEventHandler completed = (sender, args) =>
             {
                 Logging.Debug("DownloadBlocking Completed");
                 done = true;
                 error = args.ExitCode != 0;
             };
+            Completed += completed;
 
-            ExceptionOccured += (sender, args) =>
+            DownloadEventHandler exceptionOccured = (sender, args) =>
             {
                 Logging.Debug("DownloadBlocking ExceptionOccured");
 
                 done = true;
                 error = true;
             };
+            ExceptionOccured += exceptionOccured;
 
             StringBuilder str;
             Download(out str);
@@ -276,6 +278,8 @@ namespace ReSI.SSH
             {
                 error = true;
             }
+            Completed -= completed;
+            ExceptionOccured -= exceptionOccured;
 
             return !error ? str.ToString() : "";
         }
