@@ -198,11 +198,11 @@ namespace ReSI.Config {
 					addrNode.InnerText = l2tpConnection.Address;
 					fuNode.AppendChild(addrNode);
 
-					// Unlike the per-target branch, this one writes "psk" without checking for
-					// null or empty.
+					// Unlike the per-target branch, this one always writes "psk", empty for a
+					// null or empty PSK.
 					XmlElement pskNode = doc.CreateElement("psk");
 					pskNode.InnerText =
-						ConfigCrypto.Encrypt(l2tpConnection.PSK.ClearPassphrase,
+						ConfigCrypto.Encrypt(l2tpConnection.PSK != null ? l2tpConnection.PSK.ClearPassphrase : null,
 						                     _secret.Passphrase);
 					fuNode.AppendChild(pskNode);
 				}

@@ -176,6 +176,10 @@ namespace ReSI.Config {
                     Logging.Error(Resources.ServiceBoxNoAddr, true);
                     return;
                 }
+                if (servicebox.Element("name") == null) {
+                    Logging.Error(Resources.FbzNoName, true);
+                    return;
+                }
                 int port = SshConnection.DefaultPort;
                 XElement sshport = servicebox.Element("sshport");
                 if (sshport != null) {
@@ -429,10 +433,10 @@ namespace ReSI.Config {
                         pSK = ConfigCrypto.Decrypt(psk.Value, Secret, true);
                     }
                     L2tpTarget target = null;
-                    // Every parsable targetport builds a new L2tpTarget, but only the last one
-                    // survives in target for the new connection below. Earlier ones are kept only
-                    // if a connection with the same address already exists on this rendezvous
-                    // connection.
+                    var targets = new List<L2tpTarget>();
+                    // Every parsable targetport builds a new L2tpTarget. All of them go to the new
+                    // connection below, or to the connection with the same address that already
+                    // exists on this rendezvous connection.
                     if (targetAddr != null && tport.Any()) {
                         foreach (XElement p in tport) {
                             uint port;
@@ -459,6 +463,7 @@ namespace ReSI.Config {
                             if (fuserName != null) {
                                 target.FuserName = fuserName.Value;
                             }
+                            targets.Add(target);
                             // When a connection with this address already exists, the target is
                             // added there.
                             if (rendezvousConnection.L2tpConnections.Any(s => s.Address == addr.Value) && target != null) {
@@ -482,8 +487,8 @@ namespace ReSI.Config {
                         PSK = new L2tpPsk {ClearPassphrase = pSK}
                     };
                     l2tpconn.Name = String.Format("{0}-L2TP-{1}-{2}", rendezvousConnection.Name, rendezvousConnection.ID, l2tpconn.ID);
-                    if (target != null) {
-                        l2tpconn.Targets.Add(target);
+                    foreach (L2tpTarget t in targets) {
+                        l2tpconn.Targets.Add(t);
                     }
                     if (id != null) {
                         l2tpconn.CenterID = id.Value;

@@ -307,6 +307,23 @@ namespace ReSI.Tests
         }
 
         [Fact]
+        public void ExportImport_L2tpWithoutTargetsOrPsk_AndAnElementWithSeveralTargetPorts()
+        {
+            RendezvousConnection site = NewConfig().RendezvousConnections[0];
+            site.L2tpConnections[0].Targets.RemoveAt(0);
+            site.L2tpConnections[0].PSK = null;
+            Assert.Null(XDocument.Load(Export(site, "pw")).Root.Element("fbzs").Element("fbz").Element("l2tp").Element("targetport"));
+
+            string file = Export(NewConfig().RendezvousConnections[0], "pw");
+            XDocument doc = XDocument.Load(file);
+            doc.Root.Element("fbzs").Element("fbz").Element("l2tp").Element("targetport").AddAfterSelf(new XElement("targetport", "5900"));
+            doc.Save(file);
+            var vm = new MainWindowViewModel();
+            Import(file, vm, "pw");
+            Assert.Equal(new uint[] { 3389, 5900 }, vm.RendezvousConnections.Single().L2tpConnections.Single().Targets.Select(t => t.Port));
+        }
+
+        [Fact]
         public void Reload_IdsResolveToTheLoadedRolesAndCommands()
         {
             MainWindowViewModel vm = NewConfig();
