@@ -50,8 +50,8 @@ namespace ReSI.Plugins
             get { return _done; }
             set
             {
-                // Setting Done to true raises DeinstallDone on every such assignment, so a failure
-                // path that sets it and then rethrows still signals completion.
+                // Setting Done to true raises DeinstallDone on every such assignment, so it is set
+                // once: by a failure before ErrorOccured, else at the end of the removal.
                 Set(ref _done, value, true);
                 if (_done)
                 {
@@ -133,20 +133,18 @@ namespace ReSI.Plugins
                 }
                 catch (Exception e)
                 {
-                    // Done is set before rethrowing so listeners get DeinstallDone as well as
-                    // ErrorOccured; the rethrow then propagates out of Invoke onto the worker
-                    // thread.
+                    // Done is set first so listeners get DeinstallDone as well as ErrorOccured,
+                    // and the error shown last.
                     Done = true;
                     RaiseErrorOccured(e);
-                    throw;
                 }
             }));
 
 
 
 
-            // set done property last
-            Done = true;
+            // set done property last, unless a failure has already set it
+            if (!Done) Done = true;
         }
 
         /// <summary>

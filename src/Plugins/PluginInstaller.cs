@@ -146,6 +146,7 @@ namespace ReSI.Plugins
                 // a PluginException carrying the original message.
                 Done = true;
                 RaiseErrorOccured(exception);
+                if (ZipFile != null) ZipFile.Dispose();
                 throw new PluginException(exception.Message, exception);
             }
             finally
@@ -183,6 +184,7 @@ namespace ReSI.Plugins
                     if (compareResult >= 0)
                     {
                         Logging.Error(string.Format(ReSI_Resources.Properties.Resources.PluginAlreadyInstalled, _plugin.Name, oldPlugin.Version), true);
+                        ZipFile.Dispose();
                         RaiseInstallCancel(new EventArgs());
                         return;
                     }
@@ -199,6 +201,7 @@ namespace ReSI.Plugins
                     RaisePluginUpgrade(pluginUpgradeEventArgs);
                     if (!pluginUpgradeEventArgs.DoUpgrade)
                     {
+                        ZipFile.Dispose();
                         RaiseInstallCancel(new EventArgs());
                         return;
                     }
@@ -261,6 +264,9 @@ namespace ReSI.Plugins
                     Directory.Delete(_plugin.Folder, true);
 
                 DoExtract();
+
+                // check if canceled; the old folder is gone, the list keeps the old version
+                if (_cancel) return;
 
                 // run on UI thread to change plugin properties
                 Application.Current.Dispatcher.Invoke((Action) (() =>

@@ -1,14 +1,18 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using Ionic.Zip;
+using ReSI.Models;
 using ReSI.Plugins;
 using Xunit;
 
 namespace ReSI.SshTests
 {
     /// <summary>
-    /// Loading the installed plugins at start, as MainWindow calls PluginFolder.ScanAndImport: it
-    /// adds each plugin to the running program's view model on the UI thread, which only this
-    /// project's application stand-in has under Mono.
+    /// Loading the installed plugins at start, as MainWindow calls PluginFolder.ScanAndImport, and
+    /// a plugin upgrade: both change the running program's view model on the UI thread, which only
+    /// this project's application stand-in has under Mono.
     /// </summary>
     [Collection("SshServer")]
     public class PluginStartTests
@@ -45,6 +49,33 @@ namespace ReSI.SshTests
                         _server.ViewModel.Plugins.Remove(plugin);
                 });
                 Directory.Delete(plugins, true);
+            }
+        }
+
+        [Fact]
+        public void Upgrade_CancelledDuringExtraction_KeepsTheOldVersion()
+        {
+            string zip = Path.Combine(_server.Dir, "tools.zip");
+            using (var file = new ZipFile())
+            {
+                file.AddEntry(PluginInfoFile.Filename, "<plugin name=\"Tools\" version=\"2.0\" type=\"commands\" />");
+                file.Save(zip);
+            }
+            var installer = new PluginInstaller(zip);
+            var old = new Plugin { Name = "Tools", PluginType = PluginType.Command, Version = new Version(1, 0) };
+            _server.OnUiThread(() => _server.ViewModel.Plugins.Add(old));
+            try
+            {
+                // PluginUpgrade answered yes, then the progress window's Cancel.
+                installer.Cancel();
+                typeof(PluginInstaller).GetMethod("DoUpgrade", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(installer, null);
+
+                Assert.Equal(new Version(1, 0), old.Version);
+            }
+            finally
+            {
+                _server.OnUiThread(() => _server.ViewModel.Plugins.Remove(old));
+                Directory.Delete(PluginFolder.PluginsFolder(), true);
             }
         }
     }
