@@ -43,7 +43,7 @@ namespace ReSI
             try
             {
                 // do a simple regex for the filterstring
-                re = new Regex(filterstring.ToLower(), RegexOptions.IgnoreCase);
+                re = new Regex(filterstring, RegexOptions.IgnoreCase);
             }
             // return filter true if creation of the regex throws an exception
             catch (Exception)
