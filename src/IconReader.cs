@@ -66,7 +66,9 @@ namespace ReSI
 
             var stream = new MemoryStream();
             // The icon is saved as PNG so its transparency carries over into WPF.
-            icon.ToBitmap().Save(stream, ImageFormat.Png);
+            using (var bitmap = icon.ToBitmap())
+                bitmap.Save(stream, ImageFormat.Png);
+            icon.Dispose();
             
             // imagestream -> memorystream -> bitmapsource
             var bitmapImage = new BitmapImage();
@@ -121,7 +123,10 @@ namespace ReSI
             var ILD_TRANSPARENT = 1;
             iml.GetIcon(icon_index, ILD_TRANSPARENT, ref hIcon);
 
-            return (Icon)Icon.FromHandle(hIcon).Clone(); // Get the Icon object from the handle
+            var icon = (Icon)Icon.FromHandle(hIcon).Clone(); // Get the Icon object from the handle
+            DestroyIcon(hIcon);
+            DestroyIcon(shfi.hIcon);
+            return icon;
 
         }
 
@@ -162,11 +167,18 @@ namespace ReSI
             var ILD_TRANSPARENT = 1;
             iml.GetIcon(icon_index, ILD_TRANSPARENT, ref hIcon);
 
-            return (Icon)Icon.FromHandle(hIcon).Clone(); // Get the Icon object from the handle
+            var icon = (Icon)Icon.FromHandle(hIcon).Clone(); // Get the Icon object from the handle
+            DestroyIcon(hIcon);
+            DestroyIcon(shfi.hIcon);
+            return icon;
         }
 
         #endregion
 
-       
+        /// <summary>
+        /// Frees an icon handle that SHGetFileInfo or IImageList.GetIcon created.
+        /// </summary>
+        [DllImport("user32.dll")]
+        private static extern bool DestroyIcon(System.IntPtr hIcon);
     }
 }

@@ -158,7 +158,8 @@ namespace ReSI.Models
               if (ProgressPercentage == args.ProgressPercentage)
                 return;
 
-              ProgressPercentage = args.ProgressPercentage;
+              // A report of 100 comes before the transfer has ended; only completion sets 100.
+              ProgressPercentage = Math.Min(args.ProgressPercentage, 99);
               Done = args.BytesReceived;
               Total = args.TotalBytesToReceive;
             };
@@ -217,7 +218,7 @@ namespace ReSI.Models
               if (ProgressPercentage == args.ProgressPercentage)
                 return;
 
-              ProgressPercentage = args.ProgressPercentage;
+              ProgressPercentage = Math.Min(args.ProgressPercentage, 99);
               Done = args.BytesSent;
               Total = args.TotalBytesToSend;
             };
