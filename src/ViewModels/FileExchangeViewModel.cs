@@ -77,8 +77,8 @@ namespace ReSI.ViewModels
         }
 
         /// <summary>
-        /// The encoded path built in the loop is not what gets returned; the result is BaseUrl plus
-        /// RelativePath exactly as it is.
+        /// BaseUrl plus RelativePath with each folder name URL-encoded in ISO-8859-1, as the
+        /// listing sends the names; the loop's slash after the last, empty part is left off.
         /// </summary>
         public string FullPath
         {
@@ -91,7 +91,7 @@ namespace ReSI.ViewModels
                     path.Append(HttpUtility.UrlEncode(dir, Encoding.GetEncoding("iso-8859-1")) + "/");
                 }
 
-                return BaseUrl + RelativePath;
+                return BaseUrl + path.ToString(0, path.Length - 1);
             }
         }
 

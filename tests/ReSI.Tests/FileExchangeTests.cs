@@ -79,6 +79,19 @@ namespace ReSI.Tests
         }
 
         [Fact]
+        public void FileExchange_ListsAFolderWithReservedCharactersInItsName()
+        {
+            Directory.CreateDirectory(Path.Combine(_root, "C# + 50% ä", "x"));
+            var vm = new FileExchangeViewModel(null, new SshForwarding {LocalBound = "127.0.0.1", RemotePort = (uint) _port});
+            vm.BaseUrl = "http://127.0.0.1:" + _port;
+
+            // ChangeDirectory into the folder, then Refresh
+            vm.RelativePath = "/C# + 50% ä";
+            using (var client = new FileExchangeLoader.NoKeepAlivesWebClient())
+                Assert.Contains("<NAME>x</NAME>", client.DownloadString(new Uri(vm.FullPath)));
+        }
+
+        [Fact]
         public void CreateDirectoryAndDelete_LogTheServicesRefusal_InsteadOfThrowing()
         {
             var errors = new System.Collections.Generic.List<Exception>();
