@@ -168,6 +168,12 @@ namespace ReSI.ViewModels
         /// </returns>
         private bool ContainsString(HistoryEntry entry)
         {
+            // No text filter: nothing is filtered out
+            if (string.IsNullOrEmpty(Filter))
+            {
+                return true;
+            }
+
             // Where
             if (!string.IsNullOrEmpty(entry.Where) && entry.Where.ToLower().Contains(Filter.ToLower()))
             {

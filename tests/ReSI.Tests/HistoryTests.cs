@@ -123,6 +123,8 @@ namespace ReSI.Tests
             Assert.True(Matches(Filtered("10:00", null, null), "ContainsString", entry));
             Assert.True(Matches(Filtered("01:00:00", null, null), "ContainsString", entry));
             Assert.False(Matches(Filtered("bob", null, null), "ContainsString", entry));
+            // An entry without times, after only a date was picked
+            Assert.True(Matches(Filtered(null, Monday, null), "ContainsString", Entry("alice", null, null)));
         }
 
         [Fact]
