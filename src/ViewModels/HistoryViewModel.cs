@@ -199,13 +199,13 @@ namespace ReSI.ViewModels
             }
 
             // Start time
-            if (entry.StartTime.HasValue && entry.StartTime.Value.ToString().Contains(Filter.ToLower()))
+            if (entry.StartTime.HasValue && entry.StartTime.Value.ToString().ToLower().Contains(Filter.ToLower()))
             {
                 return true;
             }
 
             // End time
-            if (entry.EndTime.HasValue && entry.EndTime.Value.ToString().Contains(Filter.ToLower()))
+            if (entry.EndTime.HasValue && entry.EndTime.Value.ToString().ToLower().Contains(Filter.ToLower()))
             {
                 return true;
             }
