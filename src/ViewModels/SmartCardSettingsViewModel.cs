@@ -104,8 +104,14 @@ namespace ReSI.ViewModels
                             if (tokenInfo.TokenFlags.ProtectedAuthenticationPath)
                             {
                                 RaiseWaitForSmartCard(true);
-                                session.Login(Cku.User, null);
-                                RaiseWaitForSmartCardDone();
+                                try
+                                {
+                                    session.Login(Cku.User, null);
+                                }
+                                finally
+                                {
+                                    RaiseWaitForSmartCardDone();
+                                }
                             }
                             else
                             {
