@@ -183,6 +183,7 @@ namespace ReSI.ViewModels
                     }
                 }
             });
+            _refreshTask.ContinueWith(t => Logging.Error(t.Exception.InnerException), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         private SshCredentialsEventArgs RaiseSmartCardPinNeeded()

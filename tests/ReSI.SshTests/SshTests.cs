@@ -336,6 +336,17 @@ namespace ReSI.SshTests
         }
 
         [Fact]
+        public void SmartCardSettingsRefresh_ReportsALibraryThatDoesNotLoad()
+        {
+            var smartCard = new SmartCardSettingsViewModel(_vm);
+
+            smartCard.Refresh();
+
+            WaitUntil(() => _errors.Count > 0);
+            Assert.Empty(smartCard.Keys);
+        }
+
+        [Fact]
         public void ExportImport_ForwardingKeepsItsDescription()
         {
             SshConnection connection = Site(KeyMaintainer(_server.ClientKey));
