@@ -209,7 +209,7 @@ namespace ReSI.ViewModels
             Logging.Debug("RaiseWaitForSmartCardDone");
             WaitForSmartCardHandler handler = WaitForSmartCardDone;
             if (handler != null)
-                handler(true, new SshWaitForSmartcardEventArgs(false));
+                handler(this, new SshWaitForSmartcardEventArgs(false));
         }
 
         private string ByteArrayToHexString(byte[] bytes)
