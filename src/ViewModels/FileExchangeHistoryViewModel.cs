@@ -157,7 +157,7 @@ namespace ReSI.ViewModels
         private void UpdateTransfers(List<TransferEntry> newlist)
         {
             // Merge by ID: new entries are added, existing ones are updated in place, which keeps
-            // the bound rows and their selection. State is not copied to existing entries.
+            // the bound rows and their selection.
             foreach (TransferEntry transfer in newlist)
             {
                 if (Transfers.All(t => t.ID != transfer.ID))
@@ -165,6 +165,7 @@ namespace ReSI.ViewModels
                     Transfers.Add(transfer);
                 }
                 TransferEntry transfer1 = Transfers.First(t => t.ID == transfer.ID);
+                transfer1.State = transfer.State;
                 transfer1.Date = transfer.Date;
                 transfer1.Filename = transfer.Filename;
                 transfer1.Operation = transfer.Operation;

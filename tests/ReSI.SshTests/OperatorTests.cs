@@ -269,6 +269,12 @@ namespace ReSI.SshTests
             Assert.Equal("upload", entry.Operation);
             Assert.Equal(new DateTime(2023, 11, 14, 22, 23, 20, DateTimeKind.Utc).ToLocalTime(), entry.Date);
 
+            // The auto-reload after the transfer's state changed
+            File.WriteAllText(StateFile, File.ReadAllText(StateFile).Replace("\"done\"", "\"failed\""));
+            vm.Refresh();
+            WaitUntil(() => !vm.Busy);
+            Assert.Equal("failed", entry.State);
+
             // FileExchangeHistoryWindow.Download_Click and Remove_Click
             string file = TempFile();
             entry.Downloader = new SshDownloader(connection, "getxfer " + entry.ID, file, entry.Size);
