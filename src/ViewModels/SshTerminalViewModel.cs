@@ -190,6 +190,7 @@ namespace ReSI.ViewModels
 
 		internal void Close()
 		{
+			Connection.PropertyChanged -= Connection_PropertyChanged;
 			if (_shell != null)
 				_shell.Dispose();
 		}

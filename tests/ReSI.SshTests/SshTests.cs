@@ -333,6 +333,11 @@ namespace ReSI.SshTests
 
             WaitUntil(() => terminal.Lines.Contains(sha1));
             terminal.Close();
+
+            // A closed terminal no longer follows the connection.
+            connection.Stop();
+            Wait(connection);
+            Assert.DoesNotContain("Disconnected", terminal.Lines);
         }
 
         [Fact]
