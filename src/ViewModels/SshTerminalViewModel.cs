@@ -52,7 +52,6 @@ namespace ReSI.ViewModels
 
 		#region Constructors
 		ShellStream _shell;
-		private readonly byte[] _data = new byte[2048];
 
 		public SshTerminalViewModel(SshConnection connection)
 		{
@@ -158,13 +157,14 @@ namespace ReSI.ViewModels
 		}
 
 		/// <summary>
-		/// Each DataReceived starts one read of up to 2048 bytes into the shared buffer.
+		/// Each DataReceived starts one read of up to 2048 bytes into a buffer of its own.
 		/// </summary>
 		void StartAsyncRead(object sender, EventArgs e)
 		{
 			try
 			{
-				_shell.BeginRead(_data, 0, _data.Length, OnReadCompletion, new MyAsyncInfo(_data, _shell));
+				byte[] data = new byte[2048];
+				_shell.BeginRead(data, 0, data.Length, OnReadCompletion, new MyAsyncInfo(data, _shell));
 			}
 			catch (Exception ex)
 			{
