@@ -421,6 +421,11 @@ namespace ReSI.ViewModels
             });
         }
 
+        private void PluginCommands_CollectionChanged(object sender, NotifyCollectionChangedEventArgs args)
+        {
+            AddRemoveCommand(args);
+        }
+
         private void Plugins_CollectionChanged(object sender, NotifyCollectionChangedEventArgs args)
         {
             switch (args.Action)
@@ -437,9 +442,8 @@ namespace ReSI.ViewModels
                                 }
 
                                 // Later changes to a plugin's own command list are mirrored into
-                                // AllCommands; the handler is not detached when the plugin is
-                                // removed.
-                                plugin.Commands.CollectionChanged += (o, eventArgs) => AddRemoveCommand(eventArgs);
+                                // AllCommands until the plugin is removed.
+                                plugin.Commands.CollectionChanged += PluginCommands_CollectionChanged;
                                 break;
                             case PluginType.Theme:
                                 this.Themes.Add(plugin.Theme);
@@ -453,6 +457,7 @@ namespace ReSI.ViewModels
                         switch (plugin.PluginType)
                         {
                             case PluginType.Command:
+                                plugin.Commands.CollectionChanged -= PluginCommands_CollectionChanged;
                                 foreach (Command command in plugin.Commands)
                                 {
                                     AllCommands.Remove(command);
