@@ -756,12 +756,12 @@ namespace ReSI.ViewModels
                     {
                         if (classes != null)
                         {
-                            if (classes.OpenSubKey(@".resi") != null)
+                            if (classes.GetSubKeyNames().Contains(@".resi", StringComparer.OrdinalIgnoreCase))
                             {
                                 classes.DeleteSubKeyTree(@".resi");
                                 refresh = true;
                             }
-                            if (classes.OpenSubKey(@"ReSI") != null)
+                            if (classes.GetSubKeyNames().Contains(@"ReSI", StringComparer.OrdinalIgnoreCase))
                             {
                                 classes.DeleteSubKeyTree(@"ReSI");
                                 refresh = true;
