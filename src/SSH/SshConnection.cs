@@ -285,8 +285,14 @@ namespace ReSI.SSH
                                 if (tokenInfo.TokenFlags.ProtectedAuthenticationPath)
                                 {
                                     RaiseWaitForSmartCard(true);
-                                    _pkcs11Session.Login(Cku.User, null);
-                                    RaiseWaitForSmartCardDone();
+                                    try
+                                    {
+                                        _pkcs11Session.Login(Cku.User, null);
+                                    }
+                                    finally
+                                    {
+                                        RaiseWaitForSmartCardDone();
+                                    }
                                 }
                                 else
                                 {
