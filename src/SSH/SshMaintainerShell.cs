@@ -321,195 +321,200 @@ namespace ReSI.SSH
                 return;
             }
 
-            var xmlfbzarray = xml.Root.Descendants("FBZ").ToArray();
-            foreach (var rendezvousConnection in localconnections)
+            try
             {
-                Logging.Debug("Checking Local RCON: {0}", rendezvousConnection.Name);
-
-                //check if fbz exists
-                var xmlfbz = xmlfbzarray.FirstOrDefault(fbz => fbz.Attribute("ID").Value == rendezvousConnection.CenterID);
-
-                //fbz doesnt exists anymore, remove it
-                if(xmlfbz == null)
+                var xmlfbzarray = xml.Root.Descendants("FBZ").ToArray();
+                foreach (var rendezvousConnection in localconnections)
                 {
-                    Logging.Debug("REMOVABLE FBZ/SshConnection: {0}", rendezvousConnection.Name);
-                    // When this is the site's only SSH connection the whole site is removed;
-                    // otherwise only this SSH connection is detached from it.
-                    if (rendezvousConnection.SshConnections.Count() == 1)
+                    Logging.Debug("Checking Local RCON: {0}", rendezvousConnection.Name);
+
+                    //check if fbz exists
+                    var xmlfbz = xmlfbzarray.FirstOrDefault(fbz => fbz.Attribute("ID").Value == rendezvousConnection.CenterID);
+
+                    //fbz doesnt exists anymore, remove it
+                    if(xmlfbz == null)
                     {
-                        if (vm.RendezvousConnections.Any(r => r != rendezvousConnection && r.MaintainerId == rendezvousConnection.MaintainerId))
+                        Logging.Debug("REMOVABLE FBZ/SshConnection: {0}", rendezvousConnection.Name);
+                        // When this is the site's only SSH connection the whole site is removed;
+                        // otherwise only this SSH connection is detached from it.
+                        if (rendezvousConnection.SshConnections.Count() == 1)
                         {
-                            remotechanges.Add(rendezvousConnection, SshChangeAction.Remove);
+                            if (vm.RendezvousConnections.Any(r => r != rendezvousConnection && r.MaintainerId == rendezvousConnection.MaintainerId))
+                            {
+                                remotechanges.Add(rendezvousConnection, SshChangeAction.Remove);
+                            }
+                            else
+                            {
+                                // The maintainer is included in the key when no other connection in
+                                // the list carries this MaintainerId, so it is removed as well.
+                                remotechanges.Add(new object[] { rendezvousConnection, rendezvousConnection.Maintainer }, SshChangeAction.Remove);
+                            }
                         }
                         else
                         {
-                            // The maintainer is included in the key when no other connection in
-                            // the list carries this MaintainerId, so it is removed as well.
-                            remotechanges.Add(new object[] { rendezvousConnection, rendezvousConnection.Maintainer }, SshChangeAction.Remove);
-                        }
+                            var sshcon = rendezvousConnection.SshConnections.First(s => s.Address == sshConnection.Address && s.Port == sshConnection.Port);
+
+                            remotechanges.Add(new object[] { rendezvousConnection, sshcon }, SshChangeAction.Remove);
+                        }                    
                     }
-                    else
-                    {
+
+                    else{
                         var sshcon = rendezvousConnection.SshConnections.First(s => s.Address == sshConnection.Address && s.Port == sshConnection.Port);
-
-                        remotechanges.Add(new object[] { rendezvousConnection, sshcon }, SshChangeAction.Remove);
-                    }                    
-                }
-
-                else{
-                    var sshcon = rendezvousConnection.SshConnections.First(s => s.Address == sshConnection.Address && s.Port == sshConnection.Port);
-                    var xmlforwardingarray = xmlfbz.Descendants("FORWARDING").ToArray();
-                    var removeableForwardings = new List<SshForwarding>();
-                    //Search for removed forwardings
-                    foreach (var sshForwarding in sshcon.Forwardings)
-                    {
-                        Logging.Debug("Checking Local sshForwarding: {0} {1} {2}",rendezvousConnection.Name, sshForwarding.CenterID, sshForwarding.RemotePort);
-
-                        var xmlmatch = xmlforwardingarray.FirstOrDefault(xmlfw => xmlfw.Attribute("ID").Value == sshForwarding.CenterID);
-                        
-                        if (sshForwarding.IsSocks)
+                        var xmlforwardingarray = xmlfbz.Descendants("FORWARDING").ToArray();
+                        var removeableForwardings = new List<SshForwarding>();
+                        //Search for removed forwardings
+                        foreach (var sshForwarding in sshcon.Forwardings)
                         {
-                            // A SOCKS entry survives only if its site forwarding is still present
-                            // and one DYNAMIC element still lists its target port.
-                            if (xmlmatch == null || xmlmatch.Descendants("DYNAMIC").All(xmlsocks => uint.Parse(xmlsocks.Value) != sshForwarding.TargetPort))
+                            Logging.Debug("Checking Local sshForwarding: {0} {1} {2}",rendezvousConnection.Name, sshForwarding.CenterID, sshForwarding.RemotePort);
+
+                            var xmlmatch = xmlforwardingarray.FirstOrDefault(xmlfw => xmlfw.Attribute("ID").Value == sshForwarding.CenterID);
+                        
+                            if (sshForwarding.IsSocks)
                             {
-                                Logging.Debug("REMOVABLE SOCKS FORWARDING:  {0} {1} {2}",rendezvousConnection.Name, sshForwarding.CenterID, sshForwarding.TargetPort);
-                                remotechanges.Add(new object[] { rendezvousConnection, sshcon , sshForwarding }, SshChangeAction.Remove);
+                                // A SOCKS entry survives only if its site forwarding is still present
+                                // and one DYNAMIC element still lists its target port.
+                                if (xmlmatch == null || xmlmatch.Descendants("DYNAMIC").All(xmlsocks => uint.Parse(xmlsocks.Value) != sshForwarding.TargetPort))
+                                {
+                                    Logging.Debug("REMOVABLE SOCKS FORWARDING:  {0} {1} {2}",rendezvousConnection.Name, sshForwarding.CenterID, sshForwarding.TargetPort);
+                                    remotechanges.Add(new object[] { rendezvousConnection, sshcon , sshForwarding }, SshChangeAction.Remove);
+                                    removeableForwardings.Add(sshForwarding);
+                                }
+                            }
+                            else if (xmlmatch == null)
+                            {
+
+                                Logging.Debug("REMOVABLE FORWARDING:  {0} {1} {2}", rendezvousConnection.Name, sshForwarding.CenterID, sshForwarding.RemotePort);
+                                remotechanges.Add(new object[] { rendezvousConnection, sshcon, sshForwarding }, SshChangeAction.Remove);
                                 removeableForwardings.Add(sshForwarding);
                             }
                         }
-                        else if (xmlmatch == null)
-                        {
-
-                            Logging.Debug("REMOVABLE FORWARDING:  {0} {1} {2}", rendezvousConnection.Name, sshForwarding.CenterID, sshForwarding.RemotePort);
-                            remotechanges.Add(new object[] { rendezvousConnection, sshcon, sshForwarding }, SshChangeAction.Remove);
-                            removeableForwardings.Add(sshForwarding);
-                        }
-                    }
                     
 
-                    //Search for new Forwardings or changes in SocksForwardings
-                    foreach (var xmlforwarding in xmlforwardingarray)
-                    {
-                        var centerid = xmlforwarding.Attribute("ID");
-                        Logging.Debug("Checking XML sshForwarding: {0}",centerid.Value);
-                        
-                        // Forwardings already marked for removal are excluded, so a forwarding
-                        // whose SOCKS ports all changed is treated as new.
-                        var matchingsshfw = sshcon.Forwardings.Where(
-                            f => f.CenterID == centerid.Value &&
-                                removeableForwardings.All(rf => rf.CenterID != f.CenterID))
-                        .ToArray();
-
-                        //forwarding is new 
-                        if (!matchingsshfw.Any())
+                        //Search for new Forwardings or changes in SocksForwardings
+                        foreach (var xmlforwarding in xmlforwardingarray)
                         {
-                            Logging.Debug("NEW FORWARDING: {0}",centerid.Value);
-                            // FromXml can yield several forwardings per XML node; any already
-                            // present with the same ID and target port is skipped to avoid
-                            // duplicates.
-                            foreach (var newfw in SshForwarding.FromXml(xmlforwarding).Where(newfw => !sshcon.Forwardings.Any(fw => fw.CenterID == newfw.CenterID && fw.TargetPort == newfw.TargetPort)))
+                            var centerid = xmlforwarding.Attribute("ID");
+                            Logging.Debug("Checking XML sshForwarding: {0}",centerid.Value);
+                        
+                            // Forwardings already marked for removal are excluded, so a forwarding
+                            // whose SOCKS ports all changed is treated as new.
+                            var matchingsshfw = sshcon.Forwardings.Where(
+                                f => f.CenterID == centerid.Value &&
+                                    removeableForwardings.All(rf => rf.CenterID != f.CenterID))
+                            .ToArray();
+
+                            //forwarding is new 
+                            if (!matchingsshfw.Any())
                             {
-                                Logging.Debug("Adding new Forwarding to Config: {0} {1} ({2})", newfw.CenterID, newfw.RemotePort, newfw.TargetPort);
-                                remotechanges.Add(new object[] { rendezvousConnection, sshcon, newfw }, SshChangeAction.Add);
+                                Logging.Debug("NEW FORWARDING: {0}",centerid.Value);
+                                // FromXml can yield several forwardings per XML node; any already
+                                // present with the same ID and target port is skipped to avoid
+                                // duplicates.
+                                foreach (var newfw in SshForwarding.FromXml(xmlforwarding).Where(newfw => !sshcon.Forwardings.Any(fw => fw.CenterID == newfw.CenterID && fw.TargetPort == newfw.TargetPort)))
+                                {
+                                    Logging.Debug("Adding new Forwarding to Config: {0} {1} ({2})", newfw.CenterID, newfw.RemotePort, newfw.TargetPort);
+                                    remotechanges.Add(new object[] { rendezvousConnection, sshcon, newfw }, SshChangeAction.Add);
+                                }
                             }
+                            else
+                            {
+                                //check if socks forwarding contains new ports
+                                foreach (var dynamic in xmlforwarding.Descendants("DYNAMIC").ToArray())
+                                {
+                                    uint sport = uint.Parse(dynamic.Value);
+
+                                    //fw isnt a socks in our list but in the xml it is
+                                    var match = matchingsshfw.FirstOrDefault(fw => !fw.IsSocks && fw.CenterID == centerid.Value);
+                                    if (match != null)
+                                    {
+                                        Logging.Debug("Changing Forwarding to SOCKS");
+                                        // The removal is recorded only once, since each DYNAMIC port
+                                        // in the loop would otherwise add the same key again.
+                                        if (!removeableForwardings.Contains(match))
+                                        {
+                                            remotechanges.Add(new object[] { rendezvousConnection, sshcon, match }, SshChangeAction.Remove);
+                                            removeableForwardings.Add(match);
+                                        }
+
+                                        var newsocks = SshForwarding.FromXml(xmlforwarding).First(fw => fw.TargetPort == sport);
+                                        newsocks.Command = match.Command;
+                                        remotechanges.Add(new object[] { rendezvousConnection, sshcon, newsocks }, SshChangeAction.Add);
+                                    }
+
+                                    //socks port is not yet in the list, so add it
+                                    else if(matchingsshfw.All(fw => fw.TargetPort != sport))
+                                    {
+                                        Logging.Debug("NEW SOCKS FORWARDING:  {0} {1} {2}", rendezvousConnection.Name, centerid.Value, sport);
+                                        var newsocks = SshForwarding.FromXml(xmlforwarding).First(fw => fw.TargetPort == sport);
+                                        remotechanges.Add(new object[] { rendezvousConnection, sshcon, newsocks }, SshChangeAction.Add);
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+            
+            
+                //check for new fbz or new Sshconnections
+                var newrcons = new List<RendezvousConnection>();
+                foreach (var xmlfbz in xmlfbzarray)
+                {
+                    var xmlfbzid = xmlfbz.Attribute("ID").Value;
+                    Logging.Debug("Checking XMLFBZ: {0}", xmlfbzid);
+                    //we dont have this fbz
+                    if (localconnections.All(rcon => rcon.CenterID != xmlfbzid))
+                    {
+                        Logging.Debug("NEW FBZ: {0}",xmlfbzid);
+                        var ssh = new SshConnection(sshConnection.Address, sshConnection.Port);
+                        foreach (var xmlForwardingNode in xmlfbz.Descendants("FORWARDING"))
+                        {
+                            foreach (var swfw in SshForwarding.FromXml(xmlForwardingNode))
+                            {
+                                ssh.Forwardings.Add(swfw);
+                            }
+                        }
+
+                        var existingRcon =
+                            vm.RendezvousConnections.FirstOrDefault(rcon => rcon.CenterID == xmlfbzid);
+                        if (existingRcon == null)
+                        {
+                            var rcon = new RendezvousConnection
+                                                  {
+                                                      ID = vm.GetFreeRendezvousId(newrcons),
+                                                      Name = xmlfbz.Element("NAME").Value,
+                                                      CenterID = xmlfbz.Attribute("ID").Value,
+                                                      Maintainer = sshConnection.ParentConnection.Maintainer
+                                                  };
+                        
+                            Logging.Debug("Adding a brand new FBZ: {0} ({1})", rcon.Name, rcon.CenterID);
+
+                            rcon.SshConnections.Add(ssh);
+
+                            remotechanges.Add(rcon, SshChangeAction.Add);
+                            newrcons.Add(rcon);
                         }
                         else
                         {
-                            //check if socks forwarding contains new ports
-                            foreach (var dynamic in xmlforwarding.Descendants("DYNAMIC").ToArray())
-                            {
-                                uint sport = uint.Parse(dynamic.Value);
-
-                                //fw isnt a socks in our list but in the xml it is
-                                var match = matchingsshfw.FirstOrDefault(fw => !fw.IsSocks && fw.CenterID == centerid.Value);
-                                if (match != null)
-                                {
-                                    Logging.Debug("Changing Forwarding to SOCKS");
-                                    // The removal is recorded only once, since each DYNAMIC port
-                                    // in the loop would otherwise add the same key again.
-                                    if (!removeableForwardings.Contains(match))
-                                    {
-                                        remotechanges.Add(new object[] { rendezvousConnection, sshcon, match }, SshChangeAction.Remove);
-                                        removeableForwardings.Add(match);
-                                    }
-
-                                    var newsocks = SshForwarding.FromXml(xmlforwarding).First(fw => fw.TargetPort == sport);
-                                    newsocks.Command = match.Command;
-                                    remotechanges.Add(new object[] { rendezvousConnection, sshcon, newsocks }, SshChangeAction.Add);
-                                }
-
-                                //socks port is not yet in the list, so add it
-                                else if(matchingsshfw.All(fw => fw.TargetPort != sport))
-                                {
-                                    Logging.Debug("NEW SOCKS FORWARDING:  {0} {1} {2}", rendezvousConnection.Name, centerid.Value, sport);
-                                    var newsocks = SshForwarding.FromXml(xmlforwarding).First(fw => fw.TargetPort == sport);
-                                    remotechanges.Add(new object[] { rendezvousConnection, sshcon, newsocks }, SshChangeAction.Add);
-                                }
-                            }
+                            Logging.Debug("Adding a new Sshconnection ({0}:{1}) to {2} ({3})", ssh.Address, ssh.Port, existingRcon.Name, existingRcon.CenterID);
+                            existingRcon.Name = xmlfbz.Element("NAME").Value;
+                            remotechanges.Add(new object[] { existingRcon, ssh }, SshChangeAction.Add);
                         }
                     }
                 }
-            }
-            
-            
-            //check for new fbz or new Sshconnections
-            var newrcons = new List<RendezvousConnection>();
-            foreach (var xmlfbz in xmlfbzarray)
-            {
-                var xmlfbzid = xmlfbz.Attribute("ID").Value;
-                Logging.Debug("Checking XMLFBZ: {0}", xmlfbzid);
-                //we dont have this fbz
-                if (localconnections.All(rcon => rcon.CenterID != xmlfbzid))
+
+                if (remotechanges.Count != 0)
                 {
-                    Logging.Debug("NEW FBZ: {0}",xmlfbzid);
-                    var ssh = new SshConnection(sshConnection.Address, sshConnection.Port);
-                    foreach (var xmlForwardingNode in xmlfbz.Descendants("FORWARDING"))
-                    {
-                        foreach (var swfw in SshForwarding.FromXml(xmlForwardingNode))
-                        {
-                            ssh.Forwardings.Add(swfw);
-                        }
-                    }
-
-                    var existingRcon =
-                        vm.RendezvousConnections.FirstOrDefault(rcon => rcon.CenterID == xmlfbzid);
-                    if (existingRcon == null)
-                    {
-                        var rcon = new RendezvousConnection
-                                              {
-                                                  ID = vm.GetFreeRendezvousId(newrcons),
-                                                  Name = xmlfbz.Element("NAME").Value,
-                                                  CenterID = xmlfbz.Attribute("ID").Value,
-                                                  Maintainer = sshConnection.ParentConnection.Maintainer
-                                              };
-                        
-                        Logging.Debug("Adding a brand new FBZ: {0} ({1})", rcon.Name, rcon.CenterID);
-
-                        rcon.SshConnections.Add(ssh);
-
-                        remotechanges.Add(rcon, SshChangeAction.Add);
-                        newrcons.Add(rcon);
-                    }
-                    else
-                    {
-                        Logging.Debug("Adding a new Sshconnection ({0}:{1}) to {2} ({3})", ssh.Address, ssh.Port, existingRcon.Name, existingRcon.CenterID);
-                        existingRcon.Name = xmlfbz.Element("NAME").Value;
-                        remotechanges.Add(new object[] { existingRcon, ssh }, SshChangeAction.Add);
-                    }
+                    sshConnection.RaiseChanged(remotechanges);
                 }
             }
-
-            if (remotechanges.Count != 0)
+            finally
             {
-                sshConnection.RaiseChanged(remotechanges);
-            }
-
-            // Locks are held until after RaiseChanged so no other writer touches the configuration
-            // while the changes are applied.
-            foreach (var maintainer in locked)
-            {
-                XmlConfigurator.ReleaseLock(maintainer);
+                // Locks are held until after RaiseChanged so no other writer touches the configuration
+                // while the changes are applied.
+                foreach (var maintainer in locked)
+                {
+                    XmlConfigurator.ReleaseLock(maintainer);
+                }
             }
             Logging.Debug("Checking for Changes Done");
         }

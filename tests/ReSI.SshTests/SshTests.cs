@@ -305,6 +305,27 @@ namespace ReSI.SshTests
         }
 
         [Fact]
+        public void StatusChange_AfterAStatusWithASiteWithoutName_IsStillApplied()
+        {
+            SshConnection connection = Site(KeyMaintainer(_server.ClientKey));
+            Dictionary<object, SshChangeAction> changes = null;
+            connection.Changed += (s, c) => changes = c;
+            connection.NoShellParsing = true; // the test runs the parses, not the timer
+            Start(connection, connection.ParentConnection.Maintainer);
+
+            // A new site without NAME fails the parse.
+            _server.WriteStatus(Status("7.3", Forwarding("11", "Echo", _server.EchoPort)).Replace("</FBZCONF>", "<FBZ ID=\"3\"/></FBZCONF>"));
+            Assert.ThrowsAny<Exception>(() => SshMaintainerShell.Parse(connection, true));
+
+            // The next parse, on another thread as the timer's are, still takes the maintainer's lock.
+            _server.WriteStatus(Status("7.3", Forwarding("11", "Echo", _server.EchoPort), Forwarding("13", "Web", 8080)));
+            var parse = new Thread(() => SshMaintainerShell.Parse(connection, true));
+            parse.Start();
+            parse.Join();
+            Assert.NotNull(changes);
+        }
+
+        [Fact]
         public void Start_ThroughRedirectionAndConfiguredProxy()
         {
             _vm.RedirectionHost = "127.0.0.1";
