@@ -53,6 +53,15 @@ namespace ReSI.SSH
                     proxyobj.Port = int.Parse(parts[2]);
                     break;
                 case 2:
+                    // "user:pass@host" has credentials but no port, so the default port applies.
+                    if (parts[1].Contains("@"))
+                    {
+                        proxyobj.Username = parts[0];
+                        proxyobj.Password = parts[1].Split('@')[0];
+                        proxyobj.Host = parts[1].Split('@')[1];
+                        proxyobj.Port = 80;
+                        break;
+                    }
                     proxyobj.Host = parts[0];
                     proxyobj.Port = int.Parse(parts[1]);
                     break;

@@ -412,6 +412,14 @@ namespace ReSI.SshTests
         }
 
         [Fact]
+        public void ProxyString_WithCredentialsAndWithoutPort_UsesPort80()
+        {
+            SshProxy proxy = SshProxy.ParseProxyString("http://user:secret@proxy.example");
+
+            Assert.Equal(new object[] {"user", "secret", "proxy.example", 80}, new object[] {proxy.Username, proxy.Password, proxy.Host, proxy.Port});
+        }
+
+        [Fact]
         public void Parse_ReadsRecordingFromAccessFromApiV3AndFromRecordingBefore()
         {
             SshConnection connection = Site(KeyMaintainer(_server.ClientKey));
