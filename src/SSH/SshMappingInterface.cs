@@ -118,13 +118,17 @@ namespace ReSI.SSH
         public static string GetMappingInterfaceNetShId()
         {
             var query = "SELECT * FROM Win32_NetworkAdapter";
-            var searcher = new ManagementObjectSearcher { Query = new ObjectQuery(query) };
-            var interfaces = searcher.Get().Cast<ManagementObject>();
-            var list = interfaces.Select(o => new MappingInterface
+            List<MappingInterface> list;
+            using (var searcher = new ManagementObjectSearcher { Query = new ObjectQuery(query) })
+            using (var results = searcher.Get())
             {
-                Id = (uint)o["InterfaceIndex"],
-                NetConnectionID = (string)o["NetConnectionID"],
-            }).ToList();
+                var interfaces = results.Cast<ManagementObject>();
+                list = interfaces.Select(o => new MappingInterface
+                {
+                    Id = (uint)o["InterfaceIndex"],
+                    NetConnectionID = (string)o["NetConnectionID"],
+                }).ToList();
+            }
             var mapinterface = GetMappingInterface();
             // Matches WMI NetConnectionID against the adapter Name; this throws if no mapping
             // interface is configured, since mapinterface is then null.
@@ -151,12 +155,11 @@ namespace ReSI.SSH
         public static void Cleanup()
         {
             Logging.Debug("Cleanup SshMappingInterface");
-            // Entries are not removed from SetAddresses here, so AnyAddressSet stays true after
-            // Cleanup.
             foreach (var address in SetAddresses)
             {
                 RemoveUnicastAddress(address);
             }
+            SetAddresses.Clear();
         }
 
         private static bool AddressUsable(string address)

@@ -20,11 +20,13 @@ namespace ReSI.SSH
             };
 
             Logging.Info("Running '{0}' '{1}'", p.FileName, p.Arguments);
-            var e = new Process {StartInfo = p};
-            e.Start();
-            e.WaitForExit();
-            Logging.Info("ExitCode of '{0}' '{1}': {2}", p.FileName, p.Arguments, e.ExitCode);
-            return e.ExitCode;
+            using (var e = new Process {StartInfo = p})
+            {
+                e.Start();
+                e.WaitForExit();
+                Logging.Info("ExitCode of '{0}' '{1}': {2}", p.FileName, p.Arguments, e.ExitCode);
+                return e.ExitCode;
+            }
         }
     }
 }
