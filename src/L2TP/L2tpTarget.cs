@@ -82,6 +82,8 @@ namespace ReSI.L2TP
 			}
 			set
 			{
+				if (_command != null)
+					_command.ObjectChanged -= RaiseObjectChanged;
 				Set(ref _command, value, true);
 				// Plugin commands are stored by PluginName with CommandId cleared, and regular
 				// commands by CommandId with PluginName cleared, so at most one of the two

@@ -105,6 +105,8 @@ namespace ReSI.SSH
 			{
 				// A plugin command is stored by PluginName and a normal command by CommandId;
 				// exactly one of the two is set, or neither when Command is null.
+				if(_command != null)
+					_command.ObjectChanged -= RaiseObjectChanged;
 				Set(ref _command, value, true);
 				if(_command != null && _command.IsPlugin)
 				{
@@ -513,7 +515,10 @@ namespace ReSI.SSH
 								return;
 							var proc = vm.LiveViewCommand.Start(fw);
 							if(proc == null)
+							{
+								sshConnection.StopForwarding(fw, false);
 								return;
+							}
 							proc.Exited += (a,b) =>
 							{
 								Logging.Debug("Process Exited");
