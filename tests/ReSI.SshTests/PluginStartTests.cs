@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
+using System.Threading;
 using Ionic.Zip;
 using ReSI.Models;
 using ReSI.Plugins;
@@ -10,9 +10,9 @@ using Xunit;
 namespace ReSI.SshTests
 {
     /// <summary>
-    /// Loading the installed plugins at start, as MainWindow calls PluginFolder.ScanAndImport, and
-    /// a plugin upgrade: both change the running program's view model on the UI thread, which only
-    /// this project's application stand-in has under Mono.
+    /// Loading the installed plugins at start, as MainWindow calls PluginFolder.ScanAndImport, a
+    /// plugin removal and a plugin upgrade: all run on the UI thread, which only this project's
+    /// application stand-in has under Mono.
     /// </summary>
     [Collection("SshServer")]
     public class PluginStartTests
@@ -53,6 +53,40 @@ namespace ReSI.SshTests
         }
 
         [Fact]
+        public void Remove_AFolderThatCannotBeDeleted_ReportsTheErrorAndEndsOnce()
+        {
+            var plugin = new Plugin { Name = "Tools", PluginType = PluginType.Command, Version = new Version(1, 0) };
+            Directory.CreateDirectory(plugin.Folder);
+            File.WriteAllText(Path.Combine(plugin.Folder, "viewer.exe"), "");
+            // A read-only mount stands in for a file in use: the folder cannot be deleted.
+            SshServerFixture.Run("mount", "--bind -o ro " + plugin.Folder + " " + plugin.Folder);
+            int unhandled = 0;
+            UnhandledExceptionEventHandler count = (s, e) => unhandled++;
+            AppDomain.CurrentDomain.UnhandledException += count;
+            try
+            {
+                var deinstaller = new PluginDeinstaller(plugin);
+                int done = 0;
+                Exception error = null;
+                deinstaller.DeinstallDone += (s, e) => done++;
+                deinstaller.ErrorOccured += (s, e) => error = e.Exception;
+
+                deinstaller.Start();
+                SshServerFixture.WaitUntil(() => error != null);
+                Thread.Sleep(500);
+
+                Assert.Equal(1, done);
+                Assert.Equal(0, unhandled);
+            }
+            finally
+            {
+                AppDomain.CurrentDomain.UnhandledException -= count;
+                SshServerFixture.Run("umount", "-l " + plugin.Folder);
+                Directory.Delete(PluginFolder.PluginsFolder(), true);
+            }
+        }
+
+        [Fact]
         public void Upgrade_CancelledDuringExtraction_KeepsTheOldVersion()
         {
             string zip = Path.Combine(_server.Dir, "tools.zip");
@@ -62,13 +96,18 @@ namespace ReSI.SshTests
                 file.Save(zip);
             }
             var installer = new PluginInstaller(zip);
+            // The upgrade is confirmed, then the progress window's Cancel is pressed.
+            installer.PluginUpgrade += (s, e) => { e.DoUpgrade = true; installer.Cancel(); };
+            bool done = false;
+            installer.InstallDone += (s, e) => done = true;
             var old = new Plugin { Name = "Tools", PluginType = PluginType.Command, Version = new Version(1, 0) };
             _server.OnUiThread(() => _server.ViewModel.Plugins.Add(old));
             try
             {
-                // PluginUpgrade answered yes, then the progress window's Cancel.
-                installer.Cancel();
-                typeof(PluginInstaller).GetMethod("DoUpgrade", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(installer, null);
+                installer.Start();
+                SshServerFixture.WaitUntil(() => done);
+                Thread.Sleep(500);
+                _server.OnUiThread(() => { });
 
                 Assert.Equal(new Version(1, 0), old.Version);
             }
