@@ -156,9 +156,9 @@ namespace ReSI.Config {
 						addrNode.InnerText = l2tpConnection.Address;
 						fuNode.AppendChild(addrNode);
 
-						XmlElement nameNode2 = doc.CreateElement("name");
-						nameNode2.AppendChild(doc.CreateCDataSection(target.Name));
-						fuNode.AppendChild(nameNode2);
+						XmlElement targetNameNode = doc.CreateElement("name");
+						targetNameNode.AppendChild(doc.CreateCDataSection(target.Name));
+						fuNode.AppendChild(targetNameNode);
 
 						XmlElement fusernameNode = doc.CreateElement("fusername");
 						// The target name is written both as "name" and as "fusername". CDATA
@@ -230,9 +230,9 @@ namespace ReSI.Config {
 						addrNode.InnerText = sshConnection.Address;
 						sshNode.AppendChild(addrNode);
 
-						XmlElement nameNode2 = doc.CreateElement("name");
-						nameNode2.AppendChild(doc.CreateCDataSection(sshForwarding.FuserName));
-						sshNode.AppendChild(nameNode2);
+						XmlElement forwardingNameNode = doc.CreateElement("name");
+						forwardingNameNode.AppendChild(doc.CreateCDataSection(sshForwarding.FuserName));
+						sshNode.AppendChild(forwardingNameNode);
 
 						XmlElement descNode = doc.CreateElement("fuserdesc");
 						descNode.AppendChild(doc.CreateCDataSection(sshForwarding.FuserDescription));
@@ -271,9 +271,9 @@ namespace ReSI.Config {
 						}
 
 						if(sshConnection.Port != SshConnection.DefaultPort) {
-							XmlElement portNode2 = doc.CreateElement("sshport");
-							portNode2.InnerText = sshConnection.Port.ToString(CultureInfo.InvariantCulture);
-							sshNode.AppendChild(portNode2);
+							XmlElement sshPortNode = doc.CreateElement("sshport");
+							sshPortNode.InnerText = sshConnection.Port.ToString(CultureInfo.InvariantCulture);
+							sshNode.AppendChild(sshPortNode);
 						}
 
 						// For S7 forwardings, the local bind address and port are exported as

@@ -102,11 +102,11 @@ namespace ReSI.Models
       List<String> whitelist = ThemeKeysWhitelist;
 
       // %PLUGINFOLDER% lets theme XAML refer to the plugin's own files by absolute path.
-      string xaml2 = System.IO.File.ReadAllText(ThemeSource).Replace("%PLUGINFOLDER%", Folder);
-      Logging.Debug("XAML:\n{0}", xaml2);
+      string xaml = System.IO.File.ReadAllText(ThemeSource).Replace("%PLUGINFOLDER%", Folder);
+      Logging.Debug("XAML:\n{0}", xaml);
 
       // The cast throws if the theme file's root element is not a ResourceDictionary.
-      System.Windows.ResourceDictionary dict = (System.Windows.ResourceDictionary)System.Windows.Markup.XamlReader.Parse(xaml2);
+      System.Windows.ResourceDictionary dict = (System.Windows.ResourceDictionary)System.Windows.Markup.XamlReader.Parse(xaml);
 
       // Keys not found in the application's own theme and icon dictionaries are removed, so a
       // plugin can only override known resources. Cast<string> throws if any key is not a string.
