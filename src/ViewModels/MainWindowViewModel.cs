@@ -772,10 +772,10 @@ namespace ReSI.ViewModels
                     //-------------------- Fileextension ---------------
                     if (value == true)
                     {
-                        RegistryKey rkEmpire;
+                        RegistryKey extensionKey;
 
-                        rkEmpire = Registry.CurrentUser.OpenSubKey(@"Software\Classes\.resi");
-                        if (rkEmpire != null && (rkEmpire.GetValue(null).ToString() == "ReSI"))
+                        extensionKey = Registry.CurrentUser.OpenSubKey(@"Software\Classes\.resi");
+                        if (extensionKey != null && (extensionKey.GetValue(null).ToString() == "ReSI"))
                         {
                             Logging.Debug("Already registered file exentsion");
                             _associateFileExtension = true;
