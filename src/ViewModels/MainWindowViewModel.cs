@@ -48,7 +48,7 @@ namespace ReSI.ViewModels
         private string _statusText;
         private string _tabtitle;
         private string _theme;
-        private Command _command;
+        private Command _liveViewCommand;
         private bool _useOwnVnc;
         private string _title;
         private string _version;        
@@ -842,22 +842,22 @@ namespace ReSI.ViewModels
         [XmlIgnore]
         public Command LiveViewCommand
         {
-            get { return _command; }
+            get { return _liveViewCommand; }
             // Stores either a plugin name or a command ID in the settings, never both. A null
             // command clears both and switches to the built-in VNC viewer.
             set
             {
-                Set(ref _command, value);
-                if (_command != null && _command.IsPlugin)
+                Set(ref _liveViewCommand, value);
+                if (_liveViewCommand != null && _liveViewCommand.IsPlugin)
                 {
-                    Properties.Settings.Default.LiveViewCommandPluginName = _command.Name;
+                    Properties.Settings.Default.LiveViewCommandPluginName = _liveViewCommand.Name;
                     Properties.Settings.Default.LiveViewCommandId = null;
                     Properties.Settings.Default.Save();
                 }
                 else
                 {
                     Properties.Settings.Default.LiveViewCommandPluginName = null;
-                    if (_command == null)
+                    if (_liveViewCommand == null)
                     {
                         Properties.Settings.Default.LiveViewCommandId = null;
                         Properties.Settings.Default.Save();
@@ -865,9 +865,9 @@ namespace ReSI.ViewModels
                     }
                     else
                     {
-                        _command.ObjectChanged -= RaiseObjectChanged;
-                        _command.ObjectChanged += RaiseObjectChanged;
-                        Properties.Settings.Default.LiveViewCommandId = _command.ID;
+                        _liveViewCommand.ObjectChanged -= RaiseObjectChanged;
+                        _liveViewCommand.ObjectChanged += RaiseObjectChanged;
+                        Properties.Settings.Default.LiveViewCommandId = _liveViewCommand.ID;
                         Properties.Settings.Default.Save();
                     }
                 }
