@@ -164,12 +164,12 @@ namespace ReSI.ViewModels
                 {
                     Transfers.Add(transfer);
                 }
-                TransferEntry transfer1 = Transfers.First(t => t.ID == transfer.ID);
-                transfer1.State = transfer.State;
-                transfer1.Date = transfer.Date;
-                transfer1.Filename = transfer.Filename;
-                transfer1.Operation = transfer.Operation;
-                transfer1.Size = transfer.Size;
+                TransferEntry existing = Transfers.First(t => t.ID == transfer.ID);
+                existing.State = transfer.State;
+                existing.Date = transfer.Date;
+                existing.Filename = transfer.Filename;
+                existing.Operation = transfer.Operation;
+                existing.Size = transfer.Size;
             }
 
             // ToList takes a snapshot first so removal does not change the collection while it is
