@@ -304,12 +304,12 @@ namespace ReSI.ViewModels
                     {
                         // An unparsable date becomes DateTime.MinValue, and an unparsable size
                         // becomes 0.
-                        entry.Date = DateTime.TryParse(date.Value, out var temp) ? temp : default(DateTime);
+                        entry.Date = DateTime.TryParse(date.Value, out var parsedDate) ? parsedDate : default(DateTime);
                     }
 
                     if(size != null)
                     {
-                        entry.Size = ulong.TryParse(size.Value, out var temp1) ? temp1 : 0;
+                        entry.Size = ulong.TryParse(size.Value, out var parsedSize) ? parsedSize : 0;
                     }
                     
                     // Load image
