@@ -20,7 +20,7 @@ namespace ReSI.ViewModels
         private SshConnection _sshConnection;
         private int _refreshInterval;
         private SshDownloader _listloader;
-        private StringBuilder _sb;
+        private StringBuilder _listXml;
         private readonly DispatcherTimer _reloadTimer;
         #endregion
 
@@ -82,7 +82,7 @@ namespace ReSI.ViewModels
             _listloader.Completed += listloader_Completed;
             _listloader.ExceptionOccured += loader_ExceptionOccured;
             Busy = true;
-            _listloader.Download(out _sb);
+            _listloader.Download(out _listXml);
 
         }
 
@@ -93,10 +93,10 @@ namespace ReSI.ViewModels
         /// <param name="e">The <see cref="DownloadEventArgs"/> instance containing the event data.</param>
         private void listloader_Completed(object sender, SshDownloader.DownloadEventArgs e)
         {
-            Logging.Debug("Completed: " + _sb);
+            Logging.Debug("Completed: " + _listXml);
             // An empty reply or a reported exception clears Busy without touching the current
             // list.
-            if (e.Exception != null || String.IsNullOrEmpty(_sb.ToString()))
+            if (e.Exception != null || String.IsNullOrEmpty(_listXml.ToString()))
             {
                 Logging.Debug("Skipping List-Parsing", e.Exception);
                 Busy = false;
@@ -107,7 +107,7 @@ namespace ReSI.ViewModels
 
             try
             {
-                var xdoc = XDocument.Parse(_sb.ToString());
+                var xdoc = XDocument.Parse(_listXml.ToString());
                 if (xdoc.Root == null)
                 {
                     Logging.Error(ReSI_Resources.Properties.Resources.NoRootElement);

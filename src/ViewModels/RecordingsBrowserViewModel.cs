@@ -29,7 +29,7 @@ namespace ReSI.ViewModels
 		private FBZ _fbz;
 		private SshConnection _sshConnection;
 		private int _refreshInterval;
-		private StringBuilder _sb;
+		private StringBuilder _listXml;
 		readonly DispatcherTimer _reloadTimer;
 		private SshDownloader _listloader;
 
@@ -117,9 +117,9 @@ namespace ReSI.ViewModels
 		/// </summary>
 		void listloader_Completed(object sender, SshDownloader.DownloadEventArgs e)
 		{
-			Logging.Debug("Completed: " + _sb);
+			Logging.Debug("Completed: " + _listXml);
 
-			if (e.Exception != null || String.IsNullOrEmpty(_sb.ToString()))
+			if (e.Exception != null || String.IsNullOrEmpty(_listXml.ToString()))
 			{
 				Logging.Debug("Skipping List-Parsing", e.Exception);
 				Busy = false;
@@ -130,7 +130,7 @@ namespace ReSI.ViewModels
 
 			try
 			{
-				var xdoc = XDocument.Parse(_sb.ToString());
+				var xdoc = XDocument.Parse(_listXml.ToString());
 				if (xdoc.Root == null)
 				{
 					Logging.Error(ReSI_Resources.Properties.Resources.NoRootElement);
@@ -248,7 +248,7 @@ namespace ReSI.ViewModels
 			_listloader.ExceptionOccured += loader_ExceptionOccured;
 			// Busy is set before Download so a Completed raised during the call still clears it.
 			Busy = true;
-			_listloader.Download(out _sb);
+			_listloader.Download(out _listXml);
 		}
 
 		/// <summary>
