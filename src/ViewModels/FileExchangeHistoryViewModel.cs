@@ -125,7 +125,7 @@ namespace ReSI.ViewModels
                         transfer =>
                         new TransferEntry
                             {
-                                ID = transfer.Attribute("ID").Value.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                                ID = transfer.Attribute("ID").Value,
                                 State = transfer.GetStringFromXml("STATE"),
                                 Size = transfer.GetUInt64FromXml("SIZE"),
                                 Date = transfer.GetDateTimeFromXml("DATE", version >= ApiVersion.V1),

@@ -147,7 +147,7 @@ namespace ReSI.ViewModels
 
 				reclist.AddRange(listRecordings.Select(recording => new Recording
 				{
-					ID = recording.Attribute("ID").Value.ToString(),
+					ID = recording.Attribute("ID").Value,
 					State = XmlHelper.GetStringFromXml(recording, "STATE"),
 					StartTime = XmlHelper.GetDateTimeFromXml(recording, "START", (apiversion >= ApiVersion.version_1_8_14)),
 					EndTime = XmlHelper.GetDateTimeFromXml(recording, "STOP", (apiversion >= ApiVersion.version_1_8_14)),
