@@ -82,7 +82,7 @@ namespace ReSI.ViewModels
                                                 };
 
             // Completion forces Progress to 100 even if the last extract event fell short of it.
-            _installer.InstallDone += delegate(object a, System.EventArgs b)
+            _installer.InstallDone += delegate(object sender, System.EventArgs args)
                                     {
                                       IsIndeterminate= false;
                                       Progress= 100;
@@ -108,7 +108,7 @@ namespace ReSI.ViewModels
             CanCancel = false;
             _deinstaller = deinstaller;
 
-            _deinstaller.DeinstallDone += delegate(object a, System.EventArgs b)
+            _deinstaller.DeinstallDone += delegate(object sender, System.EventArgs args)
                                         {
                                             Title = Resources.DeinstallingComplete;
                                             Text = Resources.DeinstallingComplete;
