@@ -24,8 +24,8 @@ namespace ReSI.ViewModels
 		{
 			PhoneBook = new RasPhoneBook();
 			// In read-only mode the temp folder is used instead of the ReSI folder.
-			var pb = Path.Combine(AppEnvironment.IsReadOnly() ? Path.GetTempPath() : MainWindowViewModel.ReSIFolder(), "ReSI-Phonebook");
-			PhoneBook.Open(pb);
+			var phoneBookPath = Path.Combine(AppEnvironment.IsReadOnly() ? Path.GetTempPath() : MainWindowViewModel.ReSIFolder(), "ReSI-Phonebook");
+			PhoneBook.Open(phoneBookPath);
 		}
 
 		#endregion Constructors
