@@ -77,7 +77,7 @@ namespace ReSI.ViewModels
                                         {
                                             // The remote command takes "full"/"view", but the
                                             // stored Access strings are "full access"/"view-only",
-                                            // and line 73 compares against the latter.
+                                            // and the mode choice above compares against the latter.
                                             if (args.ExitCode == 0)
                                                 fuser.Access = (mode == "view") ? "view-only" : "full access";
                                             downloader_Completed(sender, args);

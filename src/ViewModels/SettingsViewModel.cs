@@ -31,7 +31,7 @@ namespace ReSI.ViewModels
 		public MainWindowViewModel MainWindowViewModel { get; set; }
 
 		/// <summary>
-		/// Gets or sets SettingsList.
+		/// Gets or sets ReSISettings.
 		/// </summary>
 		public ObservableCollection<AppSetting> ReSISettings { get; set; }
 
