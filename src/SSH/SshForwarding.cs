@@ -489,9 +489,9 @@ namespace ReSI.SSH
 						return;
 					if(sshConnection == null)
 						sshConnection = vm.RendezvousConnections.SelectMany(rendezvousConnection => rendezvousConnection.SshConnections).FirstOrDefault(s => s.Forwardings.Any(h => h == this));
-					// Operators on API version 3 or higher connect to a separate VNC bound;
+					// Operators on API version 5.4 or higher connect to a separate VNC bound;
 					// everyone else uses the default remote bound.
-					RemoteBound = isOperator && (int)sshConnection.ApiVersion >= 3 ? SshConnection.DefaultVncOperatorBound : SshConnection.DefaultRemoteBound;
+					RemoteBound = isOperator && sshConnection.ApiVersion >= ApiVersion.Version54 ? SshConnection.DefaultVncOperatorBound : SshConnection.DefaultRemoteBound;
 					if(!AskRecordingApproval(isOperator, sshConnection))
 					{
 						Logging.Info("Recording was not approved!");
@@ -702,10 +702,10 @@ namespace ReSI.SSH
 				};
 
 			var customDataSha = string.Empty;
-			// From API version 10 the server supplies a disclaimer text, data and MIME type, read
+			// From API version 7.3 the server supplies a disclaimer text, data and MIME type, read
 			// in three blocking calls; the SHA-256 of the three, as lower-case hex, ties a
 			// remembered approval to that exact content.
-			if((int)sshConnection.ApiVersion >= 10)
+			if(sshConnection.ApiVersion >= ApiVersion.Version73)
 			{
 				var id = sshConnection.ParentConnection.CenterID;
 				if(isOperator)
