@@ -62,12 +62,11 @@ namespace ReSI.SSH
                     .Where(
                         d =>
                         {
-                            var idnode = d.Element("NAME");
-                            var namenode = d.Attribute("ID");
-                            // The lambda's names are swapped: idnode holds the NAME element and
-                            // namenode the ID attribute. A site matches on ID equal to CenterID,
-                            // or on NAME equal to the parent connection's Name.
-                            return (namenode != null && namenode.Value == sshConnection.ParentConnection.CenterID) || (idnode != null && idnode.Value == sshConnection.ParentConnection.Name);
+                            var namenode = d.Element("NAME");
+                            var idnode = d.Attribute("ID");
+                            // A site matches on ID equal to CenterID, or on NAME equal to the
+                            // parent connection's Name.
+                            return (idnode != null && idnode.Value == sshConnection.ParentConnection.CenterID) || (namenode != null && namenode.Value == sshConnection.ParentConnection.Name);
                         })
                     .FirstOrDefault();
 
@@ -118,7 +117,7 @@ namespace ReSI.SSH
                     var fusernamenode = forwardingNode.Element("FUSERNAME");
                     var fuserdescnode = forwardingNode.Element("FUSERDESC");
                     var s7remotenode = forwardingNode.Element("S7ADDR");
-                    var s7ports7localnode = forwardingNode.Element("S7PORT");
+                    var s7portnode = forwardingNode.Element("S7PORT");
                     var accessnode = forwardingNode.Element("ACCESS");
                     var remoteaddrnode = forwardingNode.Element("ADDR");
                     var centerid = forwardingNode.Attribute("ID");
@@ -219,14 +218,14 @@ namespace ReSI.SSH
                             
                             // A SOCKS forwarding keeps its own local port; S7PORT only applies to
                             // plain forwardings.
-                            if (s7ports7localnode != null && !forwarding.IsSocks)
+                            if (s7portnode != null && !forwarding.IsSocks)
                             {
-                                forwarding.LocalPort = uint.Parse(s7ports7localnode.Value);
+                                forwarding.LocalPort = uint.Parse(s7portnode.Value);
                             }
 
                             // The S7 flag is recomputed on every parse, so dropping both S7
                             // elements on the server clears it.
-                            forwarding.IsS7 = s7remotenode != null || s7ports7localnode != null;
+                            forwarding.IsS7 = s7remotenode != null || s7portnode != null;
 
                             if (remoteaddrnode != null)
                             {
@@ -251,8 +250,8 @@ namespace ReSI.SSH
 
                 Logging.Error(ex);
 
-                foreach (var forwardingNode in sshConnection.Forwardings)
-                    forwardingNode.RemoteStatus = null;
+                foreach (var forwarding in sshConnection.Forwardings)
+                    forwarding.RemoteStatus = null;
 
                 sshConnection.Stop();
             }
@@ -299,14 +298,14 @@ namespace ReSI.SSH
             // already taken are released so no lock is left held.
             var locked = new List<Maintainer>();
             var success = true;
-            foreach (var rendezvousConnection in localconnections.Select(r => r.Maintainer))
+            foreach (var maintainer in localconnections.Select(r => r.Maintainer))
             {
-                if (!XmlConfigurator.GetLock(rendezvousConnection))
+                if (!XmlConfigurator.GetLock(maintainer))
                 {
                     success = false;
                     break;
                 }
-                locked.Add(rendezvousConnection);
+                locked.Add(maintainer);
             }
 
             Logging.Debug("Alllocked: {0}", success);
@@ -468,9 +467,9 @@ namespace ReSI.SSH
                         var ssh = new SshConnection(sshConnection.Address, sshConnection.Port);
                         foreach (var xmlForwardingNode in xmlfbz.Descendants("FORWARDING"))
                         {
-                            foreach (var swfw in SshForwarding.FromXml(xmlForwardingNode))
+                            foreach (var forwarding in SshForwarding.FromXml(xmlForwardingNode))
                             {
-                                ssh.Forwardings.Add(swfw);
+                                ssh.Forwardings.Add(forwarding);
                             }
                         }
 
