@@ -66,7 +66,7 @@ namespace ReSI.SSH
 
         private bool _cancelSearch;
         private GCHandle _gHandle;
-        private IntPtr _regHandler;
+        private IntPtr _regHandle;
 
         public SshConnection() : this(null, DefaultPort) { }
 
@@ -76,7 +76,7 @@ namespace ReSI.SSH
         {
             Port = port;
             Address = address;
-            _regHandler = IntPtr.Zero;
+            _regHandle = IntPtr.Zero;
 
             Forwardings = new ObservableCollection<SshForwarding>();
             Forwardings.CollectionChanged += UpdateListEvents<SshForwarding>;
@@ -87,14 +87,14 @@ namespace ReSI.SSH
             Stopwatch = new Stopwatch();
             ServiceBox = new ServiceBox();
 
-            var t = new DispatcherTimer(DispatcherPriority.Normal, Application.Current.Dispatcher)
+            var stopwatchTimer = new DispatcherTimer(DispatcherPriority.Normal, Application.Current.Dispatcher)
             {
                 Interval = TimeSpan.FromSeconds(1)
             };
             // This keeps running for the object's lifetime. It resets and restarts the stopwatch
             // on every new connection and freezes it on disconnect, so it shows the length of the
             // current or last session.
-            t.Tick += delegate
+            stopwatchTimer.Tick += delegate
             {
                 if (!IsConnected && Stopwatch.IsRunning)
                     Stopwatch.Stop();
@@ -106,7 +106,7 @@ namespace ReSI.SSH
                 if (Stopwatch.IsRunning)
                     RaisePropertyChanged("Stopwatch");
             };
-            t.Start();
+            stopwatchTimer.Start();
 
             _timer = new DispatcherTimer(DispatcherPriority.Normal, Application.Current.Dispatcher)
             {
@@ -306,9 +306,9 @@ namespace ReSI.SSH
                             }
 
                             var keys = new List<KeyHostAlgorithm>();
-                            var searchTemplate1 = new List<Pkcs11ObjectAttribute>
+                            var certificateTemplate = new List<Pkcs11ObjectAttribute>
                                 {new Pkcs11ObjectAttribute(Cka.Class, Cko.Certificate)};
-                            foreach (Pkcs11Object certificateObject in _pkcs11Session.FindAllObjects(searchTemplate1))
+                            foreach (Pkcs11Object certificateObject in _pkcs11Session.FindAllObjects(certificateTemplate))
                             {
                                 List<Pkcs11ObjectAttribute> attributes = _pkcs11Session.GetAttributeValue(certificateObject,
                                     new List<Cka> {Cka.Id, Cka.Value, Cka.Label});
@@ -333,7 +333,7 @@ namespace ReSI.SSH
                                 var exp = new Renci.SshNet.Common.BigInteger(par.Exponent.Reverse().Concat(new byte[] {0}).ToArray());
                                 var mod = new Renci.SshNet.Common.BigInteger(par.Modulus.Reverse().Concat(new byte[] {0}).ToArray());
 
-                                var searchTemplate2 = new List<Pkcs11ObjectAttribute>
+                                var privateKeyTemplate = new List<Pkcs11ObjectAttribute>
                                     {
                                         new Pkcs11ObjectAttribute(Cka.Class, Cko.PrivateKey),
                                         new Pkcs11ObjectAttribute(Cka.Id, certId),
@@ -342,7 +342,7 @@ namespace ReSI.SSH
                                 // A certificate is usable only if the token holds a private key
                                 // with the same CKA_ID that may sign. Otherwise the server would
                                 // accept the public key but no signature could be produced.
-                                if (_pkcs11Session.FindAllObjects(searchTemplate2).FirstOrDefault() == null)
+                                if (_pkcs11Session.FindAllObjects(privateKeyTemplate).FirstOrDefault() == null)
                                 {
                                     Logging.Debug("No Matching PrivateKey to Certificate with ID '{0}' and Label '{1}' found. Continuing...", certIdAsHex, certLabel);
                                     continue;
@@ -362,11 +362,11 @@ namespace ReSI.SSH
                             // Bare public key objects are collected as well, so a key with no
                             // certificate can still sign in. A key that has both a certificate and
                             // a public key object is added twice.
-                            var searchTemplate = new List<Pkcs11ObjectAttribute>
+                            var publicKeyTemplate = new List<Pkcs11ObjectAttribute>
                                 {
                                     new Pkcs11ObjectAttribute(Cka.Class, Cko.PublicKey)
                                 };
-                            foreach (Pkcs11Object pubKeyObject in _pkcs11Session.FindAllObjects(searchTemplate))
+                            foreach (Pkcs11Object pubKeyObject in _pkcs11Session.FindAllObjects(publicKeyTemplate))
                             {
                                 List<Pkcs11ObjectAttribute> attributes = _pkcs11Session.GetAttributeValue(pubKeyObject,
                                     new List<Cka> {Cka.Id, Cka.PublicExponent, Cka.Modulus});
@@ -378,13 +378,13 @@ namespace ReSI.SSH
                                 var pubMod = new Renci.SshNet.Common.BigInteger(attributes[2].GetValueAsByteArray().Reverse().Concat(new byte[] {0}).ToArray());
                                 string idAsHex = ByteArrayToHexString(id);
 
-                                var searchTemplate2 = new List<Pkcs11ObjectAttribute>
+                                var privateKeyTemplate = new List<Pkcs11ObjectAttribute>
                                     {
                                         new Pkcs11ObjectAttribute(Cka.Class, Cko.PrivateKey),
                                         new Pkcs11ObjectAttribute(Cka.Id, id),
                                         new Pkcs11ObjectAttribute(Cka.Sign, true)
                                     };
-                                if (_pkcs11Session.FindAllObjects(searchTemplate2).FirstOrDefault() == null)
+                                if (_pkcs11Session.FindAllObjects(privateKeyTemplate).FirstOrDefault() == null)
                                 {
                                     Logging.Debug("No Matching PrivateKey to PublicKey with ID {0} found. Continuing...",
                                         idAsHex);
@@ -518,7 +518,7 @@ namespace ReSI.SSH
                                 // The health-check callback is registered only when shell parsing
                                 // runs. Stop always unregisters it with whatever handles are
                                 // stored.
-                                WscApiHelper.RegisterForWscChange(WscStatusChangedHandler, out _gHandle, out _regHandler);
+                                WscApiHelper.RegisterForWscChange(WscStatusChangedHandler, out _gHandle, out _regHandle);
                                 Logging.Debug("Registered Wsc Callback");
                             }
                             Logging.Debug("Initial Parsing... Done");
@@ -1013,7 +1013,7 @@ namespace ReSI.SSH
                             }
                         }
 
-                        WscApiHelper.UnRegisterForWscChange(_gHandle, _regHandler);
+                        WscApiHelper.UnRegisterForWscChange(_gHandle, _regHandle);
                     }
                     catch (Exception e)
                     {
@@ -1107,16 +1107,16 @@ namespace ReSI.SSH
             if (String.IsNullOrEmpty(ret))
                 return null;
 
-            XDocument x = XDocument.Parse(ret);
+            XDocument xml = XDocument.Parse(ret);
 
-            if (x.Root != null)
+            if (xml.Root != null)
             {
                 // The hash is stored as lowercase hex without separators, matching the remote
                 // form. BitConverter gives "A1-B2", which becomes "a1b2". The hash covers the raw
                 // text, not the parsed XML.
                 if (setsha)
                     _lastSha1 = BitConverter.ToString(SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(ret))).Replace("-", String.Empty).ToLower();
-                return x;
+                return xml;
             }
 
             // A document without a root clears the stored hash, so the next XmlChanged reports a
@@ -1139,10 +1139,10 @@ namespace ReSI.SSH
             if (String.IsNullOrEmpty(ret))
                 return null;
 
-            XDocument x = XDocument.Parse(ret);
+            XDocument xml = XDocument.Parse(ret);
 
-            if (x.Root != null)
-                return x;
+            if (xml.Root != null)
+                return xml;
 
             Logging.Debug("XmlRootIsNull");
             return null;
@@ -1219,16 +1219,16 @@ namespace ReSI.SSH
 
             // A match needs both the hostname and the key type. A host known only under another
             // key algorithm is treated as new.
-            SshKnownHostsFileEntry hostFile =
+            SshKnownHostsFileEntry knownHost =
                 _knownHostFile.KnownHostsEntries.FirstOrDefault(
                     k => k.Hostnames.Contains(hostname) && k.KeyType == e.HostKeyName);
 
-            if (hostFile != null)
+            if (knownHost != null)
             {
                 Logging.Debug("Is a kown Host: " + hostname);
                 // Keys are compared in their base64 form as stored in known_hosts. A mismatch
                 // rejects the connection without asking the user.
-                if (hostFile.Key == Convert.ToBase64String(e.HostKey))
+                if (knownHost.Key == Convert.ToBase64String(e.HostKey))
                 {
                     Logging.Debug("HostKey is OK");
                     Logging.Info(Resources.HostKeyOk, SshKnownHostsFile.KnownHostsFile);
@@ -1246,8 +1246,8 @@ namespace ReSI.SSH
             if (!e.CanTrust)
                 return;
 
-            hostFile = new SshKnownHostsFileEntry {Hostnames = new[] {hostname}, KeyType = e.HostKeyName, Key = Convert.ToBase64String(e.HostKey) };
-            _knownHostFile.AddNewKnownHostsEntry(hostFile);
+            knownHost = new SshKnownHostsFileEntry {Hostnames = new[] {hostname}, KeyType = e.HostKeyName, Key = Convert.ToBase64String(e.HostKey) };
+            _knownHostFile.AddNewKnownHostsEntry(knownHost);
             Logging.Info(Resources.AddedHostKey, hostname);
         }
 
@@ -1266,63 +1266,63 @@ namespace ReSI.SSH
         private string RaiseYubiKeyNeeded(string username)
         {
             Logging.Debug("RaiseYubiKeyNeeded");
-            var a = new SshCredentialsEventArgs(this, username, true, false);
+            var args = new SshCredentialsEventArgs(this, username, true, false);
             CredentialsEventHandler loginPassphraseNeeded = LoginPassphraseNeeded;
             if (loginPassphraseNeeded != null)
-                loginPassphraseNeeded(this, a);
+                loginPassphraseNeeded(this, args);
             // The handler is expected to fill Passphrase. With no subscriber this reads whatever
             // the event args hold by default.
-            return a.Passphrase.ToInsecureString();
+            return args.Passphrase.ToInsecureString();
         }
 
         private string RaiseLoginPassphraseNeeded(string username)
         {
             Logging.Debug("RaiseLoginPassphraseNeeded");
-            var a = new SshCredentialsEventArgs(this, username, false, false);
+            var args = new SshCredentialsEventArgs(this, username, false, false);
             CredentialsEventHandler loginPassphraseNeeded = LoginPassphraseNeeded;
             if (loginPassphraseNeeded != null)
-                loginPassphraseNeeded(this, a);
-            return a.Passphrase.ToInsecureString();
+                loginPassphraseNeeded(this, args);
+            return args.Passphrase.ToInsecureString();
         }
 
         private string RaiseLoginLdapPassphraseNeeded(string username)
         {
             Logging.Debug("RaiseLoginPassphraseNeeded");
-            var a = new SshCredentialsEventArgs(this, username, false, true);
+            var args = new SshCredentialsEventArgs(this, username, false, true);
             CredentialsEventHandler loginPassphraseNeeded = LoginPassphraseNeeded;
             if (loginPassphraseNeeded != null)
-                loginPassphraseNeeded(this, a);
-            return a.Passphrase.ToInsecureString();
+                loginPassphraseNeeded(this, args);
+            return args.Passphrase.ToInsecureString();
         }
 
         private string RaiseLoginPromptPassphraseNeeded(string username, string prompt)
         {
             Logging.Debug("RaiseLoginPromptPassphraseNeeded");
-            var a = new SshCredentialsEventArgs(this, username, false, false, prompt);
+            var args = new SshCredentialsEventArgs(this, username, false, false, prompt);
             CredentialsEventHandler loginPassphraseNeeded = LoginPassphraseNeeded;
             if (loginPassphraseNeeded != null)
-                loginPassphraseNeeded(this, a);
-            return a.Passphrase.ToInsecureString();
+                loginPassphraseNeeded(this, args);
+            return args.Passphrase.ToInsecureString();
         }
 
         private SshCredentialsEventArgs RaiseSmartCardPinNeeded(string username)
         {
             Logging.Debug("RaiseSmartCardPinNeeded");
-            var a = new SshCredentialsEventArgs(this, username, false, false);
+            var args = new SshCredentialsEventArgs(this, username, false, false);
             CredentialsEventHandler smartCardPinNeeded = SmartCardPinNeeded;
             if (smartCardPinNeeded != null)
-                smartCardPinNeeded(this, a);
-            return a;
+                smartCardPinNeeded(this, args);
+            return args;
         }
 
         private string RaisePrivateKeyPassphraseNeeded(string username)
         {
             Logging.Debug("RaisePrivateKeyPassphraseNeeded");
-            var a = new SshCredentialsEventArgs(this, username, false, false);
+            var args = new SshCredentialsEventArgs(this, username, false, false);
             CredentialsEventHandler privateKeyPassphraseNeeded = PrivateKeyPassphraseNeeded;
             if (privateKeyPassphraseNeeded != null)
-                privateKeyPassphraseNeeded(this, a);
-            return a.Passphrase.ToInsecureString();
+                privateKeyPassphraseNeeded(this, args);
+            return args.Passphrase.ToInsecureString();
         }
 
         public void RaiseChanged(Dictionary<object, SshChangeAction> changes)
