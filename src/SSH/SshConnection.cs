@@ -741,7 +741,6 @@ namespace ReSI.SSH
         private byte[] SignCallback(byte[] bytes, byte[] id)
         {
             Logging.Debug("SignCallback Called for Key with ID '{0}'", ByteArrayToHexString(id));
-            byte[] sig;
             using (var mechanism = new Pkcs11Mechanism(Ckm.RsaPkcs))
             {
                 var searchTemplate = new List<Pkcs11ObjectAttribute>
@@ -755,9 +754,8 @@ namespace ReSI.SSH
                     throw new SshException(String.Format("Unable to find private key with ID '{0}'", ByteArrayToHexString(id)));
 
                 // Sign Data
-                sig = _pkcs11Session.Sign(mechanism, privateKeyObject, bytes);
+                return _pkcs11Session.Sign(mechanism, privateKeyObject, bytes);
             }
-            return sig;
         }
 
         private PrivateKeyFile GetPrivateKey(Role role)
