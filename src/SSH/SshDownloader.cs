@@ -26,7 +26,7 @@ namespace ReSI.SSH
         /// stream.
         /// </summary>
         private const int Buffersize = 65536;
-        private readonly SshConnection _client;
+        private readonly SshConnection _connection;
         private readonly string _destination;
         private readonly string _source;
         private bool _canceltoken;
@@ -71,18 +71,18 @@ namespace ReSI.SSH
             set { Set(ref _speed, value); }
         }
 
-        public SshDownloader(SshConnection client, string source)
+        public SshDownloader(SshConnection connection, string source)
         {
-            _client = client;
+            _connection = connection;
             _source = source;
             FileSize = null;
 
             Init();
         }
 
-        public SshDownloader(SshConnection client, string source, string destination)
+        public SshDownloader(SshConnection connection, string source, string destination)
         {
-            _client = client;
+            _connection = connection;
             _source = source;
             _destination = destination;
             FileSize = null;
@@ -90,9 +90,9 @@ namespace ReSI.SSH
             Init();
         }
 
-        public SshDownloader(SshConnection client, string source, string destination, ulong? filesize)
+        public SshDownloader(SshConnection connection, string source, string destination, ulong? filesize)
         {
-            _client = client;
+            _connection = connection;
             _source = source;
             _destination = destination;
             FileSize = filesize;
@@ -135,7 +135,7 @@ namespace ReSI.SSH
             {
                 Logging.Debug($"DownloadAsync: {_source}");
 
-                if (!_client.SshClient.IsConnected)
+                if (!_connection.SshClient.IsConnected)
                 {
                     var exception = new SshException("Client not connected");
 
@@ -156,7 +156,7 @@ namespace ReSI.SSH
 
                 // The command starts only after the destination is open, so a destination that
                 // cannot be opened leaves no command running.
-                var command = _client.SshClient.CreateCommand(_source);
+                var command = _connection.SshClient.CreateCommand(_source);
                 var asyncCommand = command.BeginExecute();
                 var buffer = new byte[Buffersize];
 
@@ -196,7 +196,7 @@ namespace ReSI.SSH
 
             try
             {
-                if (!_client.SshClient.IsConnected)
+                if (!_connection.SshClient.IsConnected)
                 {
                     var exception = new SshException("Client not connected");
 
@@ -205,13 +205,13 @@ namespace ReSI.SSH
                     return;
                 }
 
-                var command = _client.SshClient.CreateCommand(_source);
+                var command = _connection.SshClient.CreateCommand(_source);
                 var asyncCommand = command.BeginExecute();
                 var buffer = new byte[Buffersize];
                 // Text is written into stringvalue through this writer. AsyncStatus gets no file
                 // stream in this mode.
                 var stringWriter = new StringWriter(stringvalue);
-                _decoder = _client.SshClient.ConnectionInfo.Encoding.GetDecoder();
+                _decoder = _connection.SshClient.ConnectionInfo.Encoding.GetDecoder();
 
                 _dispatcherTimer.Start();
                 _stopwatch.Reset();
@@ -268,7 +268,7 @@ namespace ReSI.SSH
 
             try
             {
-                while (!done && _client.SshClient.IsConnected)
+                while (!done && _connection.SshClient.IsConnected)
                 {
                     Logging.Debug("Waiting for done: " + _source);
                     Thread.Sleep(100);
@@ -367,7 +367,7 @@ namespace ReSI.SSH
                     return;
                 }
 
-                if (!_client.SshClient.IsConnected)
+                if (!_connection.SshClient.IsConnected)
                 {
                     CleanUp(status);
 
@@ -450,7 +450,7 @@ namespace ReSI.SSH
                     {
                         // Polls every 200 ms until data arrives or the command ends, still
                         // honouring timeout and cancel, before issuing the next read.
-                        while (status.Stream.Length == 0 && _client.SshClient.IsConnected && !_canceltoken &&
+                        while (status.Stream.Length == 0 && _connection.SshClient.IsConnected && !_canceltoken &&
                                !status.CommandAsyncResult.IsCompleted)
                         {
                             Logging.Debug("Waiting for Data...");
@@ -487,7 +487,7 @@ namespace ReSI.SSH
                 }
                 else
                 {
-                    while (status.Stream.Length == 0 && _client.SshClient.IsConnected && !_canceltoken &&
+                    while (status.Stream.Length == 0 && _connection.SshClient.IsConnected && !_canceltoken &&
                            !status.CommandAsyncResult.IsCompleted)
                     {
                         Logging.Debug("Waiting for Data...");
@@ -574,7 +574,7 @@ namespace ReSI.SSH
 
             try
             {
-                if (_client.SshClient.IsConnected && !status.CommandAsyncResult.IsCompleted)
+                if (_connection.SshClient.IsConnected && !status.CommandAsyncResult.IsCompleted)
                     status.Command.CancelAsync();
             }
             catch (ObjectDisposedException exception)
