@@ -535,7 +535,7 @@ namespace ReSI.SSH
 						// The built-in viewer runs on its own STA thread with its own dispatcher
 						// so it does not block the main window; closing the window shuts that
 						// dispatcher down and ends the thread.
-						var t = new Thread(() =>
+						var viewerThread = new Thread(() =>
 															{
 																SynchronizationContext.SetSynchronizationContext(new DispatcherSynchronizationContext(Dispatcher.CurrentDispatcher));
 																VncWindow liveView;
@@ -564,10 +564,10 @@ namespace ReSI.SSH
 																System.Windows.Threading.Dispatcher.Run();
 															});
 
-						t.SetApartmentState(ApartmentState.STA);
-						t.IsBackground = true;
+						viewerThread.SetApartmentState(ApartmentState.STA);
+						viewerThread.IsBackground = true;
 						// Any thread that might create a window must first be made into an STA thread: 
-						t.Start();
+						viewerThread.Start();
 					}
 				}), DispatcherPriority.Normal);
 		}

@@ -92,14 +92,14 @@ namespace ReSI.SSH
 							Logging.Debug("Not 3 Elements in Line: '" + line + "' " + elements.Count());
 							continue;
 						}
-						var e = new SshKnownHostsFileEntry
+						var entry = new SshKnownHostsFileEntry
 						          	{
 						          		Hostnames = elements[0].Split(','),
 						          		KeyType = elements[1],
 						          		Key = elements[2]
 						          	};
-						KnownHostsEntries.Add(e);
-						Logging.Debug(string.Format("Read new Entry: {0} {1} {2}", string.Join(", ", e.Hostnames), e.KeyType, e.Key));
+						KnownHostsEntries.Add(entry);
+						Logging.Debug(string.Format("Read new Entry: {0} {1} {2}", string.Join(", ", entry.Hostnames), entry.KeyType, entry.Key));
 					}
 				}
 				catch(Exception ex)

@@ -11,7 +11,7 @@ namespace ReSI.SSH
         /// </summary>
         public static int Run(string args)
         {
-            var p = new ProcessStartInfo("netsh", args)
+            var startInfo = new ProcessStartInfo("netsh", args)
             {
                 Verb = "runas",
                 UseShellExecute = true,
@@ -19,13 +19,13 @@ namespace ReSI.SSH
                 WindowStyle = ProcessWindowStyle.Hidden
             };
 
-            Logging.Info("Running '{0}' '{1}'", p.FileName, p.Arguments);
-            using (var e = new Process {StartInfo = p})
+            Logging.Info("Running '{0}' '{1}'", startInfo.FileName, startInfo.Arguments);
+            using (var process = new Process {StartInfo = startInfo})
             {
-                e.Start();
-                e.WaitForExit();
-                Logging.Info("ExitCode of '{0}' '{1}': {2}", p.FileName, p.Arguments, e.ExitCode);
-                return e.ExitCode;
+                process.Start();
+                process.WaitForExit();
+                Logging.Info("ExitCode of '{0}' '{1}': {2}", startInfo.FileName, startInfo.Arguments, process.ExitCode);
+                return process.ExitCode;
             }
         }
     }
