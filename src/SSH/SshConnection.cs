@@ -1343,9 +1343,9 @@ namespace ReSI.SSH
         private void RaiseWaitForSmartCardDone()
         {
             Logging.Debug("RaiseWaitForSmartCardDone");
-            WaitForSmartCardHandler waitForSmartCard = WaitForSmartCardDone;
-            if (waitForSmartCard != null)
-                waitForSmartCard(true, new SshWaitForSmartcardEventArgs(false));
+            WaitForSmartCardHandler waitForSmartCardDone = WaitForSmartCardDone;
+            if (waitForSmartCardDone != null)
+                waitForSmartCardDone(true, new SshWaitForSmartcardEventArgs(false));
         }
 
         private void _sshClient_ErrorOccurred(object sender, ExceptionEventArgs e)
