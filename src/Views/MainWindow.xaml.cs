@@ -591,7 +591,7 @@ namespace ReSI.Views
         /// Returns null when the dialog is cancelled or closed without a positive result, which
         /// LoadDataContext treats as giving up.
         /// </summary>
-        private AskCredentialsViewModel AskForPassword(bool isinital)
+        private AskCredentialsViewModel AskForPassword(bool isInitial)
         {
             var viewModel = new AskCredentialsViewModel
             {
@@ -599,9 +599,9 @@ namespace ReSI.Views
                 Text = Res.PasswordMainConfig,
                 AskForSave = !AppEnvironment.IsUsb(),
                 HintText = Res.PasswordMainConfigHint,
-                RequireConfirmation = isinital,
+                RequireConfirmation = isInitial,
                 EnableCancel = true,
-                AllowEmpty = !isinital
+                AllowEmpty = !isInitial
             };
 
             var dialogResult = new AskCredentialView { Owner = this, DataContext = viewModel }.ShowDialog();
@@ -1641,7 +1641,7 @@ namespace ReSI.Views
             new HistoryWindow { DataContext = viewmodel, Owner = this }.Show();
         }
 
-        private void ShowHideMainWindow_Cick(object sender, RoutedEventArgs e)
+        private void ShowHideMainWindow_Click(object sender, RoutedEventArgs e)
         {
             if (Visibility != Visibility.Visible)
             {
@@ -1692,14 +1692,14 @@ namespace ReSI.Views
                 return;
             }
 
-            var currentRendzvousconnectionviewmodel = viewmodel.SelectedDocument as RendezvousConnectionViewModel;
+            var currentRendezvousConnectionViewModel = viewmodel.SelectedDocument as RendezvousConnectionViewModel;
 
-            if (currentRendzvousconnectionviewmodel == null)
+            if (currentRendezvousConnectionViewModel == null)
             {
                 return;
             }
 
-            var sshcon = currentRendzvousconnectionviewmodel.SelectedConnection as SshConnection;
+            var sshcon = currentRendezvousConnectionViewModel.SelectedConnection as SshConnection;
 
             if (sshcon == null)
             {
@@ -1779,7 +1779,7 @@ namespace ReSI.Views
             return builder.ToString();
         }
 
-        private void ToogleDetails_OnExecuted(object sender, ExecutedRoutedEventArgs e)
+        private void ToggleDetails_OnExecuted(object sender, ExecutedRoutedEventArgs e)
         {
             var viewmodel = (DataContext as MainWindowViewModel);
             if (viewmodel == null)
