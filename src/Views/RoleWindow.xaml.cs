@@ -41,8 +41,8 @@ namespace ReSI.Views
             {
                 foreach (var textBox in _boxes)
                 {
-                    var memberBining = textBox.GetBindingExpression(TextBox.TextProperty);
-                    if (memberBining == null) return;
+                    var memberBinding = textBox.GetBindingExpression(TextBox.TextProperty);
+                    if (memberBinding == null) return;
                     switch (textBox.Name)
                     {
                         // An empty private key is allowed; only text that is present must parse as
@@ -51,16 +51,16 @@ namespace ReSI.Views
                             if (!String.IsNullOrEmpty(textBox.Text) && !PrivateKeyFile.PrivateKeyIsValid(textBox.Text))
                             {
                                 var ve1 = new ValidationError(new ExceptionValidationRule(),
-                                                          memberBining,
+                                                          memberBinding,
                                                           ReSI_Resources.Properties.Resources.InvalidPrivateKey, null);
                                 // MarkInvalid shows the error template without touching the
                                 // source, so an invalid value never reaches the Role.
-                                Validation.MarkInvalid(memberBining, ve1);
+                                Validation.MarkInvalid(memberBinding, ve1);
                                 error = true;
                             }
                             else
                             {
-                                Validation.ClearInvalid(memberBining);
+                                Validation.ClearInvalid(memberBinding);
                             }
                             break;
                         // Every other text box in _boxes is mandatory.
@@ -68,14 +68,14 @@ namespace ReSI.Views
                             if (String.IsNullOrEmpty(textBox.Text))
                             {
                                 var ve = new ValidationError(new ExceptionValidationRule(),
-                                                             memberBining,
+                                                             memberBinding,
                                                              ReSI_Resources.Properties.Resources.Mandatory, null);
-                                Validation.MarkInvalid(memberBining, ve);
+                                Validation.MarkInvalid(memberBinding, ve);
                                 error = true;
                             }
                             else
                             {
-                                Validation.ClearInvalid(memberBining);
+                                Validation.ClearInvalid(memberBinding);
                             }
                             break;
                     }
@@ -88,17 +88,17 @@ namespace ReSI.Views
                 if (!error)
                 {
                     // force a binding to update its source
-                    foreach (var textBox in _checkboxes.Select(textBox => textBox.GetBindingExpression(ToggleButton.IsCheckedProperty)))
+                    foreach (var binding in _checkboxes.Select(checkBox => checkBox.GetBindingExpression(ToggleButton.IsCheckedProperty)))
                     {
                         // A checkbox without a binding ends Save at once, and the window stays open.
-                        if (textBox == null) return;
-                        textBox.UpdateSource();
+                        if (binding == null) return;
+                        binding.UpdateSource();
                     }
                     // force a binding to update its source
-                    foreach (var textBox in _boxes.Select(textBox => textBox.GetBindingExpression(TextBox.TextProperty)))
+                    foreach (var binding in _boxes.Select(textBox => textBox.GetBindingExpression(TextBox.TextProperty)))
                     {
-                        if (textBox == null) return;
-                        textBox.UpdateSource();
+                        if (binding == null) return;
+                        binding.UpdateSource();
                     }
                     // The passphrase comes from a PasswordBox, which has no binding, so it is
                     // copied by hand and only for Maintainer roles.
