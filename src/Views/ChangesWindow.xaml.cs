@@ -154,19 +154,19 @@ namespace ReSI.Views
                             }
                             else if (count == 3 && items[2] is SshForwarding)
                             {
-                                var forwaring = (SshForwarding) items[2];
+                                var forwarding = (SshForwarding) items[2];
                                 switch (change.Value)
                                 {
                                     case SshChangeAction.Add:
-                                        connection.Forwardings.Add(forwaring);
+                                        connection.Forwardings.Add(forwarding);
                                         otherChanges.Remove(change.Key);
                                         continue;
                                     case SshChangeAction.Remove:
                                         // A forwarding that is active is stopped before it is
                                         // taken from the connection's list.
-                                        if (forwaring.IsConnected)
-                                            connection.StopForwarding(forwaring, true);
-                                        connection.Forwardings.Remove(forwaring);
+                                        if (forwarding.IsConnected)
+                                            connection.StopForwarding(forwarding, true);
+                                        connection.Forwardings.Remove(forwarding);
                                         otherChanges.Remove(change.Key);
                                         continue;
                                 }
