@@ -49,19 +49,19 @@ namespace ReSI.UserControls
 
             // The Tag decides the branch, so the order of the type checks matters only if one
             // class derives from another.
-            var maintainer = btn.Tag;
+            var tag = btn.Tag;
             try
             {
                 // Stays empty unless the history dialog runs, so starts without history pass an
                 // empty reason.
                 var reason = "";
-                if (maintainer is SshConnection)
+                if (tag is SshConnection)
                 {
-                    var sshMaintainer = maintainer as SshConnection;
+                    var sshConnection = tag as SshConnection;
 
-                    if (sshMaintainer.IsConnected)
+                    if (sshConnection.IsConnected)
                     {
-                        sshMaintainer.Stop();
+                        sshConnection.Stop();
                     }
                     else
                     {
@@ -69,7 +69,7 @@ namespace ReSI.UserControls
                         // reason dialog even if history is on.
                         if (viewModel.RendezvousConnection.Operator != null)
                         {
-                            sshMaintainer.Start(viewModel.RendezvousConnection.Operator, viewModel.RendezvousConnection,
+                            sshConnection.Start(viewModel.RendezvousConnection.Operator, viewModel.RendezvousConnection,
                                 reason);
                         }
                         else
@@ -94,18 +94,18 @@ namespace ReSI.UserControls
 
                             // Without an operator, the maintainer is passed as the first argument
                             // instead.
-                            sshMaintainer.Start(viewModel.RendezvousConnection.Maintainer,
+                            sshConnection.Start(viewModel.RendezvousConnection.Maintainer,
                                 viewModel.RendezvousConnection, reason);
                         }
                     }
                 }
-                else if (maintainer is L2tpConnection)
+                else if (tag is L2tpConnection)
                 {
-                    var l2tpMaintainer = maintainer as L2tpConnection;
+                    var l2tpConnection = tag as L2tpConnection;
 
-                    if (l2tpMaintainer.IsConnected)
+                    if (l2tpConnection.IsConnected)
                     {
-                        l2tpMaintainer.Stop();
+                        l2tpConnection.Stop();
                     }
                     else
                     {
@@ -127,12 +127,12 @@ namespace ReSI.UserControls
 
                         // Unlike the SSH branch, L2TP always starts with the maintainer and always
                         // asks when history is on.
-                        l2tpMaintainer.Start(viewModel.RendezvousConnection.Maintainer, reason);
+                        l2tpConnection.Start(viewModel.RendezvousConnection.Maintainer, reason);
                     }
                 }
-                else if (maintainer is SshForwarding)
+                else if (tag is SshForwarding)
                 {
-                    var forwarding = maintainer as SshForwarding;
+                    var forwarding = tag as SshForwarding;
                     // A forwarding with no port object cannot be toggled, so the click is ignored.
                     if (forwarding.ForwardedPort == null) return;
 

@@ -82,10 +82,10 @@ namespace ReSI.UserControls
             var connection = (DataContext as SshConnectionViewModel).SshConnection;
             if (connection == null) return;
 
-            var maintainer = btn.Tag;
-            if (maintainer is SSH.SshForwarding)
+            var tag = btn.Tag;
+            if (tag is SSH.SshForwarding)
             {
-                var forwarding = maintainer as SSH.SshForwarding;
+                var forwarding = tag as SSH.SshForwarding;
 
                 // Commands run only over a live connection. A stopped forwarding is started first,
                 // then the remote status must be true before anything launches.
@@ -113,7 +113,7 @@ namespace ReSI.UserControls
             }
             else
             {
-                Logging.Error("Unexpected Object-Type: " + maintainer, true);
+                Logging.Error("Unexpected Object-Type: " + tag, true);
             }
         }
 
@@ -122,15 +122,15 @@ namespace ReSI.UserControls
             var btn = sender as System.Windows.Controls.Button;
             if (btn == null) return;
 
-            var maintainer = btn.Tag;
+            var tag = btn.Tag;
             var connection = (DataContext as SshConnectionViewModel).SshConnection;
             if (connection == null) return;
 
             try
             {
-                if (maintainer is SSH.SshForwarding)
+                if (tag is SSH.SshForwarding)
                 {
-                    var forwarding = maintainer as SSH.SshForwarding;
+                    var forwarding = tag as SSH.SshForwarding;
 
                     if (forwarding.IsConnected)
                     {
@@ -145,7 +145,7 @@ namespace ReSI.UserControls
                 }
                 else
                 {
-                    Logging.Error("Unexpected Type: " + maintainer, true);
+                    Logging.Error("Unexpected Type: " + tag, true);
                 }
             }
             catch (Exception ex)
