@@ -31,19 +31,19 @@ namespace ReSI.UserControls
                 return;
             }
 
-            var constTag = button.Tag;
+            var tag = button.Tag;
 
-            if (constTag is L2tpTarget) {
-                var tag = constTag as L2tpTarget;
-                if (tag.Command == null) {
+            if (tag is L2tpTarget) {
+                var target = tag as L2tpTarget;
+                if (target.Command == null) {
                     Logging.Error("CommandNull", true);
                     return;
                 }
 
-                tag.Command.Start(tag);
+                target.Command.Start(target);
                 return;
             }
-            Logging.Error("Unexpected Object-Type: " + constTag.GetType(), true);
+            Logging.Error("Unexpected Object-Type: " + tag.GetType(), true);
         }
 
         private void L2tpConnectionView_OnLoaded(object sender, RoutedEventArgs e)
