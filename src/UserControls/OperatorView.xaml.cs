@@ -103,7 +103,7 @@ namespace ReSI.UserControls
             bool fullAccess = false;
 
             // History active means a reason is always asked, on both start and stop.
-            var connected = Properties.Settings.Default.ActivateHistory;
+            var asksReason = Properties.Settings.Default.ActivateHistory;
             // Record, share and access options are only asked when starting, never when stopping.
             var asksRecord = fbz.Forwardings.Any(f => f.Recording == true) && fbz.IsConnected == false;
             var asksShare = fbz.Forwardings.Any(f => String.IsNullOrEmpty(f.Share) == false) && fbz.IsConnected == false;
@@ -113,13 +113,13 @@ namespace ReSI.UserControls
             CheckRemembered(sshcon.ParentConnection.Operator.RememberedFbzList, fbz, sshcon);
 
             //if theres something to ask
-            if (connected || asksRecord || asksShare || asksFullAccess)
+            if (asksReason || asksRecord || asksShare || asksFullAccess)
             {
                 var askReasonVM = new AskReasonViewModel()
                 {
                     Title = String.Format(fbz.IsConnected ? ReSI_Resources.Properties.Resources.StoppingFbz : ReSI_Resources.Properties.Resources.StartingFbz, fbz.Name),
                     Connecting = fbz.IsConnected == false,
-                    AskReason = connected,
+                    AskReason = asksReason,
                     AskRecord = asksRecord,
                     AskShare = asksShare,
                     AskAccess = asksFullAccess
