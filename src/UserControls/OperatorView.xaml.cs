@@ -126,17 +126,17 @@ namespace ReSI.UserControls
                 };
 
                 //check remembered Option
-                var remWin = sshcon.ParentConnection.Operator.RememberedFbzList.FirstOrDefault(r => r.FbzId == fbz.ID && r.RconId == sshcon.ParentConnection.ID);
+                var remembered = sshcon.ParentConnection.Operator.RememberedFbzList.FirstOrDefault(r => r.FbzId == fbz.ID && r.RconId == sshcon.ParentConnection.ID);
                 // Remembered values are applied only for options that are actually asked this
                 // time.
-                if (remWin != null)
+                if (remembered != null)
                 {
                     if (asksShare)
-                        askReasonVM.Share = remWin.Share; 
+                        askReasonVM.Share = remembered.Share; 
                     if (asksRecord)
-                        askReasonVM.Record = remWin.Record;
+                        askReasonVM.Record = remembered.Record;
                     if (asksFullAccess)
-                        askReasonVM.FullAccess = remWin.FullAccess;
+                        askReasonVM.FullAccess = remembered.FullAccess;
                 }
 
                 var askDialog = new AskReasonView() 
@@ -160,16 +160,16 @@ namespace ReSI.UserControls
                 // place so the list keeps one entry per zone and connection.
                 if (askReasonVM.Remember)
                 {
-                    if (remWin == null)
+                    if (remembered == null)
                     {
-                        remWin = new RememberedFbz();
-                        sshcon.ParentConnection.Operator.RememberedFbzList.Add(remWin);
+                        remembered = new RememberedFbz();
+                        sshcon.ParentConnection.Operator.RememberedFbzList.Add(remembered);
                     }
-                    remWin.RconId = sshcon.ParentConnection.ID;
-                    remWin.FbzId = fbz.ID;
-                    remWin.Share = share;
-                    remWin.Record = record;
-                    remWin.FullAccess = fullAccess;
+                    remembered.RconId = sshcon.ParentConnection.ID;
+                    remembered.FbzId = fbz.ID;
+                    remembered.Share = share;
+                    remembered.Record = record;
+                    remembered.FullAccess = fullAccess;
                 }
             }
 
