@@ -51,21 +51,21 @@ namespace ReSI.UserControls.Settings
             if (vm == null)
                 return;
 
-            var b = sender as Button;
-            if (b == null)
+            var button = sender as Button;
+            if (button == null)
                 return;
 
-            var rof = b.Tag as Command;
+            var command = button.Tag as Command;
             // The button's Tag is the row's Command; a command no longer in the list has nothing
             // to remove.
-            if (rof == null || !vm.Commands.Contains(rof))
+            if (command == null || !vm.Commands.Contains(command))
                 return;
 
             var taskDialogOptions = new TaskDialogOptions
             {
                 Title = Properties.Resources.AskReallyRemove,
                 MainInstruction = string.Format(Properties.Resources.ReallyRemove,
-                    Properties.Resources.Command, rof.Name),
+                    Properties.Resources.Command, command.Name),
                 CustomButtons = new string[]
                                     {
                                         Properties.Resources._Yes, 
@@ -95,7 +95,7 @@ namespace ReSI.UserControls.Settings
                     a.sshConnection,
                     sshForwarding
                 })
-                .Where(a => a.sshForwarding.Command == rof)
+                .Where(a => a.sshForwarding.Command == command)
                 .Select(a => a.sshForwarding))
             {
                 sshForwarding.Command = null;
@@ -114,7 +114,7 @@ namespace ReSI.UserControls.Settings
                     a.l2TpConnection,
                     l2TpTarget
                 })
-                .Where(a => a.l2TpTarget.Command == rof)
+                .Where(a => a.l2TpTarget.Command == command)
                 .Select(a => a.l2TpTarget))
             {
                 l2tpTarget.Command = null;
@@ -122,7 +122,7 @@ namespace ReSI.UserControls.Settings
 
             // Removal comes last so the command is only dropped from the list after nothing points
             // at it.
-            vm.Commands.Remove(rof);
+            vm.Commands.Remove(command);
         }
 
         /// <summary>
