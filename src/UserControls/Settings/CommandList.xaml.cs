@@ -37,8 +37,7 @@ namespace ReSI.UserControls.Settings
             if (vm == null)
                 return;
 
-            MainWindowViewModel vm2 = (MainWindowViewModel)this.DataContext;
-            vm.Commands.Add(new Command(vm2.GetFreeCommandId()));
+            vm.Commands.Add(new Command(vm.GetFreeCommandId()));
         }
 
         /// <summary>

@@ -103,13 +103,11 @@ namespace ReSI.UserControls.Settings
             // A role is removed only from the collection matching its type.
             if (role is Maintainer)
             {
-                var m = (role as Maintainer);
-                vm.Maintainers.Remove(m);
+                vm.Maintainers.Remove(role as Maintainer);
             }
             if (role is Operator)
             {
-                var o = (role as Operator);
-                vm.Operators.Remove(o);
+                vm.Operators.Remove(role as Operator);
             }
 
             Logging.Info(string.Format(Properties.Resources.Removed, Properties.Resources.Role, role.Name));
