@@ -37,8 +37,8 @@ namespace ReSI.UserControls.Settings
             if (role == null)
                 return;
 
-            var ue = new RoleWindow { DataContext = role, Owner = Window.GetWindow(this) };
-            ue.ShowDialog();
+            var roleWindow = new RoleWindow { DataContext = role, Owner = Window.GetWindow(this) };
+            roleWindow.ShowDialog();
         }
 
         /// <summary>
