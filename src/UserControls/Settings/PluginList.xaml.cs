@@ -83,7 +83,6 @@ namespace ReSI.UserControls.Settings
 
 
             options.CustomButtons = buttonTitles;
-            options.CustomButtons = buttonTitles;
 
             options.MainIcon = VistaTaskDialogIcon.Information;
 
@@ -223,7 +222,6 @@ namespace ReSI.UserControls.Settings
             string[] buttonTitles = { ReSI_Resources.Properties.Resources._Yes, ReSI_Resources.Properties.Resources._No };
 
 
-            dialogOptions.CustomButtons = buttonTitles;
             dialogOptions.CustomButtons = buttonTitles;
 
             dialogOptions.MainIcon = VistaTaskDialogIcon.Information;
