@@ -51,14 +51,14 @@ namespace ReSI.UserControls.Settings
                 installer.PluginUpgrade += OnPluginUpgrade;
 
                 var installervm = new PluginInstallerDeinstallerViewModel(installer);
-                var deinstallerview = new PluginInstallerDeinstallerWindow { DataContext = installervm, Owner = Window.GetWindow(this) };
+                var installerview = new PluginInstallerDeinstallerWindow { DataContext = installervm, Owner = Window.GetWindow(this) };
 
-                installer.InstallCancel += (o, args) => deinstallerview.Close();
+                installer.InstallCancel += (o, args) => installerview.Close();
                 // Start waits until the window has loaded, so the install only begins once its
                 // progress view is visible.
-                deinstallerview.Loaded += (o, args) => installer.Start();
+                installerview.Loaded += (o, args) => installer.Start();
 
-                deinstallerview.ShowDialog();
+                installerview.ShowDialog();
             }
             catch (Exception ex)
             {
