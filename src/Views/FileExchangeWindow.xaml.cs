@@ -576,7 +576,7 @@ namespace ReSI.Views
             }
         }
 
-        private void EntriesListBox_OnPreviewMouseMove(object sender, MouseEventArgs e)
+        private void EntriesGrid_OnMouseLeave(object sender, MouseEventArgs e)
         {
             if (e.LeftButton != MouseButtonState.Pressed)
                 return;
