@@ -382,7 +382,7 @@ namespace ReSI.Views
                 return;
             }
 
-            var mvvm = new AskReasonViewModel
+            var askViewModel = new AskReasonViewModel
                        {
                            AskOneLineInput = true,
                            Title = ReSI_Resources.Properties.Resources.NewFolder
@@ -390,7 +390,7 @@ namespace ReSI.Views
 
             var view = new AskReasonView
                        {
-                           DataContext = mvvm,
+                           DataContext = askViewModel,
                            Owner = this
                        };
 
@@ -400,7 +400,7 @@ namespace ReSI.Views
                 if (!view.DialogResult.Value)
                     return;
 
-            if (string.IsNullOrEmpty(mvvm.OneLineInput))
+            if (string.IsNullOrEmpty(askViewModel.OneLineInput))
                 return;
 
             FileExchangeViewModel viewmodel = DataContext as FileExchangeViewModel;
@@ -408,7 +408,7 @@ namespace ReSI.Views
                 return;
 
             FileExchangeLoader.CreateDirectory(viewmodel.FullPath +
-                                               HttpUtility.UrlEncode(mvvm.OneLineInput, Encoding.GetEncoding("iso-8859-1")));
+                                               HttpUtility.UrlEncode(askViewModel.OneLineInput, Encoding.GetEncoding("iso-8859-1")));
 
             viewmodel.Refresh();
         }
