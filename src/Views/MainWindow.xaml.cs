@@ -252,7 +252,7 @@ namespace ReSI.Views
             }
 
             // The relative image path is resolved against this assembly.
-            var s = new SplashScreen("../Images/resi_loading.png");
+            var splash = new SplashScreen("../Images/resi_loading.png");
             try
             {
                 using (var configReader = new Importer())
@@ -260,7 +260,7 @@ namespace ReSI.Views
                     Logging.Info(Res.Importing, configfile);
                     configReader.AlreadyExists += importer_AlreadyExists;
                     configReader.PasswordNeeded += importer_PasswordNeeded;
-                    s.Show(false, false);
+                    splash.Show(false, false);
                     configReader.Import(configfile, viewModel);
 
                     XmlConfigurator.SaveConfig(viewModel);
@@ -287,16 +287,16 @@ namespace ReSI.Views
             finally
             {
                 // Fades the splash out over 500 ms on every path, including after errors.
-                s.Close(new TimeSpan(0,0,0,0,500));
+                splash.Close(new TimeSpan(0,0,0,0,500));
             }
         }
 
         private void LoadDataContext()
         {
-            var s = new SplashScreen("../Images/resi_loading.png");
+            var splash = new SplashScreen("../Images/resi_loading.png");
 
             MainWindowViewModel viewModel = null;
-            AskCredentialsViewModel obj = null;
+            AskCredentialsViewModel credentials = null;
             try
             {
                 var askForPasswordTries = 0;
@@ -315,13 +315,13 @@ namespace ReSI.Views
                     while (viewModel == null && askForPasswordTries < 3)
                     {
                         askForPasswordTries++;
-                        obj = AskForPassword(newconfig);
-                        if (obj == null)
+                        credentials = AskForPassword(newconfig);
+                        if (credentials == null)
                         {
                             return;
                         }
 
-                        ConfigPassword = obj.Password;
+                        ConfigPassword = credentials.Password;
                         viewModel = LoadConfig();
                     }
                 }
@@ -354,7 +354,7 @@ namespace ReSI.Views
                     return;
                 }
 
-                s.Show(false, false);
+                splash.Show(false, false);
 
                 // ObjectChanged is hooked before DataContext is set, so every change that follows
                 // can trigger auto-save.
@@ -424,9 +424,9 @@ namespace ReSI.Views
                         }
 
                         Logging.Debug("rcon: " + rcon.Name);
-                        var viewmodel = new RendezvousConnectionViewModel(rcon);
-                        args.Content = viewmodel;
-                        viewModel.Documents.Add(viewmodel);
+                        var connectionViewModel = new RendezvousConnectionViewModel(rcon);
+                        args.Content = connectionViewModel;
+                        viewModel.Documents.Add(connectionViewModel);
                     };
                     using (var reader = new StreamReader(dockconfig))
                     {
@@ -525,13 +525,13 @@ namespace ReSI.Views
                     }
 
                     //add config password on success
-                    if (obj != null && obj.SavePassword)
+                    if (credentials != null && credentials.SavePassword)
                     {
-                        SaveConfigPassword(obj.Password);
+                        SaveConfigPassword(credentials.Password);
                     }
                 }
 
-                s.Close(new TimeSpan(0, 0, 0, 0, 500));
+                splash.Close(new TimeSpan(0, 0, 0, 0, 500));
             }
         }
 
@@ -781,7 +781,7 @@ namespace ReSI.Views
                         return;
                     }
 
-                    var con = "";
+                    var location = "";
                     Logging.Debug("ConnectionStatusChanged: "+sender.GetType());
                     if (sender is L2tpConnection)
                     {
@@ -793,7 +793,7 @@ namespace ReSI.Views
                             return r.L2tpConnections.Any(l => l == l2tpConnection);
                         });
 
-                        con = string.Format("{0} {1} ({2})", rconn == null ? "unspecified" : rconn.Name, l2tpConnection.Address, "L2TP");
+                        location = string.Format("{0} {1} ({2})", rconn == null ? "unspecified" : rconn.Name, l2tpConnection.Address, "L2TP");
 
                     }
                     else if (sender is SshConnection)
@@ -806,12 +806,12 @@ namespace ReSI.Views
                             return r.SshConnections.Any(s => s == sshConnection);
                         });
                         
-                        con = string.Format("{0} {1} ({2})", rconn == null ? "unspecified" : rconn.Name, sshConnection.Address, "SSH");
+                        location = string.Format("{0} {1} ({2})", rconn == null ? "unspecified" : rconn.Name, sshConnection.Address, "SSH");
                     }
                     else if (sender is FBZ)
                     {
                         FBZ fbz = sender as FBZ;
-                        con = string.Format("{0} ({1})", fbz.Name, "FBZ");
+                        location = string.Format("{0} ({1})", fbz.Name, "FBZ");
                     }
 
                     var historyEntry = new HistoryEntry
@@ -820,7 +820,7 @@ namespace ReSI.Views
                         EndTime = e.EndTime,
                         Who = e.Role.Name,
                         Why = e.Reason,
-                        Where = con
+                        Where = location
                     };
                     Logging.Debug("ConnectionStatusChanged: " + historyEntry.GetPropertiesString());
 
@@ -1093,13 +1093,13 @@ namespace ReSI.Views
 
                 if (Visibility != Visibility.Visible)
                 {
-                    var x = new SysTrayPopUpViewModel
+                    var popUpViewModel = new SysTrayPopUpViewModel
                     {
                         Header = Res.ErrorOccured,
                         Severity = e.Severity,
                         Message = e.Message
                     };
-                    var sysTray = new SysTrayPopUp { DataContext = x };
+                    var sysTray = new SysTrayPopUp { DataContext = popUpViewModel };
                     sysTray.MouseDoubleClick += (o, args) => Show();
                     TaskbarIcon.ShowCustomBalloon(sysTray, PopupAnimation.Slide, 5000);
                     return;
@@ -1632,13 +1632,13 @@ namespace ReSI.Views
             if (viewModel == null)
                 return;
 
-            var viewmodel = new HistoryViewModel
+            var historyViewModel = new HistoryViewModel
             {
                 HistoryEntries = viewModel.HistoryEntries
             };
 
             // No modal window ... simply show
-            new HistoryWindow { DataContext = viewmodel, Owner = this }.Show();
+            new HistoryWindow { DataContext = historyViewModel, Owner = this }.Show();
         }
 
         private void ShowHideMainWindow_Click(object sender, RoutedEventArgs e)
